@@ -34,7 +34,7 @@ namespace BriveRia
         public static string LicenseFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\boclicense.dat";
 
         public static bool settingPWGood = false;
-        public static RegistryKey MyRegKey = Registry.LocalMachine.OpenSubKey("Software\\Bridge Communications\\BOCServer", true);
+        public static RegistryKey MyRegKey = Registry.LocalMachine.OpenSubKey("Software\\IxteRex\\BOCServer", true);
         public static List<string> SEPSlist = new List<string>();
         public static BridgeCrm.BridgeCRMClass myCrm = null;
         #endregion
@@ -922,7 +922,7 @@ namespace BriveRia
         }
         public static void UnlockSAAccount()
         {
-            SqlConnection cn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.GetKey("ServerIP") + ";Integrated Security=SSPI");
+            SqlConnection cn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.GetKey("ServerIP") + ";Integrated Security=SSPI");
             
             try
             {

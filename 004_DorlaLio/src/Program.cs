@@ -10,7 +10,7 @@ namespace DorlaLio
         /// </summary>
         static void Main()
         {
-            ServiceBase.Run(new BOCTapiService());
+            ServiceBase.Run(new RALTAVIOTapiService());
         }
     }
 }

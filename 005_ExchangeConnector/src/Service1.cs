@@ -170,7 +170,7 @@ namespace ExchangeConnector
         public static bool IsTAPI()
         {
             bool bAns = false;
-            SqlConnection Conn_SQL = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=10000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection Conn_SQL = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=10000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             try
             {
@@ -211,7 +211,7 @@ namespace ExchangeConnector
 
         public static DateTime getEndDate()
         {
-            SqlConnection Conn_SQL = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection Conn_SQL = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             string sdate = "";
             try
             {
@@ -302,21 +302,15 @@ namespace ExchangeConnector
         static void Main()
         {
             ServiceBase[] ServicesToRun;
-            ServicesToRun = new ServiceBase[] { new BOCExchange() };
+            ServicesToRun = new ServiceBase[] { new RALTAVIOExchange() };
             ServiceBase.Run(ServicesToRun);
         }
     }
-    [System.ComponentModel.RunInstaller(true)]
-    public class ProjectInstaller : System.Configuration.Install.Installer
+    public partial class ProjectInstaller : System.Configuration.Install.Installer
     {
         private System.ComponentModel.IContainer components = null;
         private System.ServiceProcess.ServiceProcessInstaller BOCExchangeInstaller1;
         private System.ServiceProcess.ServiceInstaller serviceInstaller1;
-
-        public ProjectInstaller()
-        {
-            InitializeComponent();
-        }
 
         protected override void Dispose(bool disposing)
         {

@@ -1,4 +1,3 @@
-using AvayaPhoneSystem;
 using System;
 using System.Data;
 using System.Data.SqlClient;

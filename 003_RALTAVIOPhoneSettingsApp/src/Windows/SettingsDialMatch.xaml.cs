@@ -1,4 +1,3 @@
-using AvayaPhoneSystem;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -12,7 +11,6 @@ using System.Windows.Documents;
 
 using System.Management;
 
-using ConnectToCrm;
 
 namespace BriveRia
 {
@@ -228,7 +226,7 @@ namespace BriveRia
             {
                 if (!(string.IsNullOrEmpty(setPhonesComboBox.SelectedItem.ToString())))
                 {
-                    List<String> names = MPF.GetStringInBetween("(", ")", setPhonesComboBox.SelectedItem.ToString(), false, false);
+                    List<String> names = MPF.GetStringInBetween("(", ")", setPhonesComboBox.SelectedItem.ToString(), false, false).ToList();
                     string ext = names[0];
 
                     string sql = "insert into phonemessage911_table(ext,name) values ('" + ext.Replace("'", "''") + "','911 Phone')";

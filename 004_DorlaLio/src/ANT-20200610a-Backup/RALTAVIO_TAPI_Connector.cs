@@ -5,9 +5,6 @@ using System.ServiceProcess;
 using PhoneMessageLibrary;
 using agsXMPP;
 using agsXMPP.Exceptions;
-using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Client;
-using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Win32;
 using DR;
 using System.Data;
@@ -18,12 +15,9 @@ using System.Linq;
 using System.Management;
 
 using System.Windows.Forms;
-using ATAPI;
-using AXLAPIService;
 
 using DorlaLio;
 using Newtonsoft.Json.Linq;
-using RemoteTSPAppLib;
 
 namespace DorlaLio
 {
@@ -1325,6 +1319,48 @@ public partial class RALTAVIOTapiService : ServiceBase
             StackTrace ErrorTrack = new StackTrace(ex, true);
 
             MPF.report_error("updateADTableLetterContact: An Error was trapped in RALTAVIO TAPI Connector." +
+            "\r\n" + ErrorTrack.GetFrame(0).GetMethod().Name + "\r\n" + ex.Message.ToString() + "Line: " + ErrorTrack.GetFrame(0).GetFileLineNumber() + "Column: " + ErrorTrack.GetFrame(0).GetFileColumnNumber());
+        }
+    }
+
+    private void updateADTableFull()
+    {
+        foreach (char a in "ABCDEFGHIJKLMNOPQRSTUVWXYZ")
+        {
+            foreach (char b in "ABCDEFGHIJKLMNOPQRSTUVWXYZ")
+            {
+                updateADTableforLetter(a.ToString() + b);
+                updateADTableforLetterContact(a.ToString() + b);
+            }
+        }
+    }
+
+    private void updateADTableforExt(string ext)
+    {
+        try
+        {
+            DirectorySearcher search = new System.DirectoryServices.DirectorySearcher(createDirectoryEntry());
+            search.SearchScope = SearchScope.Subtree;
+            search.Filter = "(&(objectCategory=*)(|(objectClass=user)(objectClass=userProxy))(" + MPF.IpPhoneField + "=*" + ext + ")" + (MPF.LDAPGetDisabled ? "" : "(!userAccountControl:1.2.840.113556.1.4.803:=2)") + MPF.GetKey("LDAPSearchFilter") + ")";
+            Func<SearchResult, string, int, string> p = (r, n, len) => r.Properties[n].Count > 0 ? MPF.STrim(r.Properties[n][0].ToString().Replace("'", ""), len) : "";
+            foreach (SearchResult r in search.FindAll())
+            {
+                string name = p(r, "displayName", 50);
+                if (string.IsNullOrEmpty(name))
+                {
+                    continue;
+                }
+                string manager = GetStringInBetween("CN=", ",", p(r, "manager", 200), false, false)[0];
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from AD_table where ext='" + MPF.fixphone(ext) + "'");
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into AD_table(ext,title,department,company,home,pager,mobile,fax,iphone,manager,office,email,telephone,location,name,custom,upn,assistant,secretary) values('" + MPF.fixphone(ext) + "','" + p(r, "title", 50) + "','" + p(r, "department", 50) + "','" + p(r, "company", 50) + "','" + p(r, "homephone", 50) + "','" + p(r, "pager", 50) + "','" + p(r, "mobile", 50) + "','" + p(r, "facsimileTelephoneNumber", 50) + "','" + MPF.STrim(ext, 50) + "','" + manager + "','" + p(r, "physicalDeliveryOfficeName", 50) + "','" + p(r, "mail", 200) + "','" + p(r, "telephoneNumber", 50) + "','" + p(r, "location", 50) + "','" + name + "','" + p(r, MPF.LdapCustomField, 50) + "','" + p(r, "userPrincipalName", 100) + "','" + GetStringInBetween("CN=", ",", p(r, "assistant", 200), false, false)[0] + "','" + GetStringInBetween("CN=", ",", p(r, "secretary", 200), false, false)[0] + "')");
+                SetTAPINameAXL(ext, name);
+                break;
+            }
+        }
+        catch (Exception ex)
+        {
+            StackTrace ErrorTrack = new StackTrace(ex, true);
+            MPF.report_error("updateADTableforExt: An Error was trapped in RALTAVIO TAPI Connector." +
             "\r\n" + ErrorTrack.GetFrame(0).GetMethod().Name + "\r\n" + ex.Message.ToString() + "Line: " + ErrorTrack.GetFrame(0).GetFileLineNumber() + "Column: " + ErrorTrack.GetFrame(0).GetFileColumnNumber());
         }
     }

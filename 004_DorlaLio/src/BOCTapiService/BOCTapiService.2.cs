@@ -23,7 +23,7 @@ using AXLLibrary;
 
 namespace DorlaLio
 {
-	public partial class BOCTapiService : ServiceBase
+	public partial class RALTAVIOTapiService : ServiceBase
 	{
 		private DirectoryEntry createDirectoryEntry()
 		{
@@ -58,7 +58,7 @@ namespace DorlaLio
 
 		private void oldCIDRoutine()
 		{
-			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "BOC" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "RALTAVIO" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 			try
 			{
 				SqlCommand sqlCommand = new SqlCommand();
@@ -131,14 +131,14 @@ namespace DorlaLio
 			string text = "";
 			string text2 = "Associating with Main Line\r\n\r\n";
 			this.AllLines.Clear();
-			new BOCTapiService.MainLines();
+			new RALTAVIOTapiService.MainLines();
 			foreach (TapiLine tapiLine in this.tapiManager.Lines)
 			{
 				int id = tapiLine.Id;
 				text = id.ToString();
 				foreach (TapiAddress tapiAddress in tapiLine.Addresses)
 				{
-					this.AllLines.Add(new BOCTapiService.MainLines(tapiAddress.Address, text));
+					this.AllLines.Add(new RALTAVIOTapiService.MainLines(tapiAddress.Address, text));
 					text2 = text2 + tapiAddress.Address + "," + text + "\r\n";
 				}
 			}
@@ -204,24 +204,24 @@ namespace DorlaLio
 						string cMTSPVer = aXLClass.GetCMTSPVer().Trim();
 						try
 						{
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='CMVer'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='CMTsp'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom1'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom2'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom3'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom4'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom5'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom6'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom7'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom8'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom9'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='GABCustom10'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='PK'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='Company'");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('PK','" + this.MyRegKey.GetValue("ProductKey").ToString().Replace("'", "''") + "')");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('Company','" + this.MyRegKey.GetValue("CompanyName").ToString().Replace("'", "''") + "')");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('CMVer','" + cMVer.Replace("'", "''") + "')");
-							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('CMTsp','" + cMTSPVer.Replace("'", "''") + "')");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='CMVer'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='CMTsp'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom1'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom2'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom3'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom4'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom5'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom6'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom7'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom8'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom9'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='GABCustom10'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='PK'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='Company'");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('PK','" + this.MyRegKey.GetValue("ProductKey").ToString().Replace("'", "''") + "')");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('Company','" + this.MyRegKey.GetValue("CompanyName").ToString().Replace("'", "''") + "')");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('CMVer','" + cMVer.Replace("'", "''") + "')");
+							MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('CMTsp','" + cMTSPVer.Replace("'", "''") + "')");
 							string[] array = MPF.GABCustoms.Split(new char[]
 							{
 								','
@@ -229,7 +229,7 @@ namespace DorlaLio
 							int num = 1;
 							foreach (string text in array)
 							{
-								MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", string.Concat(new string[]
+								MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", string.Concat(new string[]
 								{
 									"insert into settings_table(name,value) values ('GABCustom",
 									num.ToString(),
@@ -296,9 +296,9 @@ namespace DorlaLio
 			}
 			try
 			{
-				MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='Revoked'");
+				MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='Revoked'");
 				string pageContent = Dlib.GetPageContent("https://reseller.vendor.example/bocreseller/FeatureRevoke.aspx?pk=" + this.MyRegKey.GetValue("ProductKey").ToString());
-				MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('Revoked','" + pageContent.Replace("'", "''") + "')");
+				MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('Revoked','" + pageContent.Replace("'", "''") + "')");
 				if (pageContent.ToUpper().Contains("EXCHANGE"))
 				{
 					this.MyRegKey.SetValue("ExchActData", MPF.base64Encode("Not Entered"));
@@ -340,7 +340,7 @@ namespace DorlaLio
 		{
 			if (DateTime.Now.Hour == 3)
 			{
-				SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "BOC" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+				SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "RALTAVIO" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 				try
 				{
 					sqlConnection.Open();
@@ -378,7 +378,7 @@ namespace DorlaLio
 				finally
 				{
 					sqlConnection.Dispose();
-					MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from runningclients_table");
+					MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from runningclients_table");
 				}
 			}
 		}
@@ -386,7 +386,7 @@ namespace DorlaLio
 		private int deviceCount()
 		{
 			int result = 0;
-			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "BOC" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "RALTAVIO" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 			try
 			{
 				SqlCommand sqlCommand = new SqlCommand();
@@ -494,7 +494,7 @@ namespace DorlaLio
 
 		private void devTimerGo()
 		{
-			MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from forwards_table where expires < getdate()");
+			MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from forwards_table where expires < getdate()");
 			if (this.TapiDevices < 1)
 			{
 				MPF.report_info("No TAPI devices found, reinitializing...");
@@ -504,19 +504,19 @@ namespace DorlaLio
 			}
 			if (this.MyRegKey.GetValue("Debug").ToString() == "1")
 			{
-				MPF.BOCDebugMode = true;
+				MPF.RALTAVIODebugMode = true;
 			}
 			else
 			{
-				MPF.BOCDebugMode = false;
+				MPF.RALTAVIODebugMode = false;
 			}
-			if (MPF.BOCDebugMode)
+			if (MPF.RALTAVIODebugMode)
 			{
 				MPF.report_info("Device Timer Has Triggered");
 			}
 			if (MPF.CurrentCalls() < 10000)
 			{
-				if (MPF.BOCDebugMode)
+				if (MPF.RALTAVIODebugMode)
 				{
 					MPF.report_info("Device Timer Has Met Calls Requirement to Run");
 				}
@@ -537,7 +537,7 @@ namespace DorlaLio
 								}
 								else
 								{
-									MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into forwards_table(forwardfrom,forwardto,expires) values ('" + address.Address.Replace("'", "''") + "','',getdate())");
+									MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into forwards_table(forwardfrom,forwardto,expires) values ('" + address.Address.Replace("'", "''") + "','',getdate())");
 								}
 								if (MPF.DeviceExists(address.Address))
 								{
@@ -570,7 +570,7 @@ namespace DorlaLio
 						}
 					}
 				}
-				SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "BOC" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+				SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "RALTAVIO" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 				SqlCommand sqlCommand = new SqlCommand();
 				sqlCommand.Connection = sqlConnection;
 				sqlConnection.Open();
@@ -597,7 +597,7 @@ namespace DorlaLio
 				SqlConnection sqlConnection = new SqlConnection(string.Concat(new string[]
 				{
 					"DATABASE=",
-					"BOC",
+					"RALTAVIO",
 					";SERVER=",
 					PServerIP,
 					";user id=",
@@ -636,7 +636,7 @@ namespace DorlaLio
 
 		private void deletePendingTransferChannel(string chan)
 		{
-			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "BOC" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "RALTAVIO" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 			try
 			{
 				MPF.ConsultCalls.Remove(chan);
@@ -730,7 +730,7 @@ namespace DorlaLio
 
 		private void CleanDeadCalls()
 		{
-			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "BOC" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "RALTAVIO" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 			try
 			{
 				string text = "";
@@ -745,7 +745,7 @@ namespace DorlaLio
 					text = sqlDataReader.GetString(0);
 					if (this.IsChannelGone(text))
 					{
-						if (MPF.BOCDebugMode)
+						if (MPF.RALTAVIODebugMode)
 						{
 							MPF.report_info("CleanDeadCalls Running on channel: " + text);
 						}
@@ -776,7 +776,7 @@ namespace DorlaLio
 
 		private void CleanDeadPark()
 		{
-			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "BOC" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "RALTAVIO" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 			try
 			{
 				string text = "";
@@ -791,7 +791,7 @@ namespace DorlaLio
 					text = sqlDataReader.GetString(0);
 					if (this.IsChannelGone(text))
 					{
-						if (MPF.BOCDebugMode)
+						if (MPF.RALTAVIODebugMode)
 						{
 							MPF.report_info("CleanDeadPark Running on channel: " + text);
 						}
@@ -822,7 +822,7 @@ namespace DorlaLio
 
 		private void GetActiveChannels()
 		{
-			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "BOC" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+			SqlConnection sqlConnection = new SqlConnection("DATABASE=" + "RALTAVIO" + ";MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 			try
 			{
 				sqlConnection.Open();

@@ -9,13 +9,8 @@ using System.Threading.Tasks;
 
 namespace DorlaLio
 {
-    public partial class BOCTapiService : ServiceBase
+    public partial class RALTAVIOTapiService : ServiceBase
     {
-
-        private static string SqlText(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
 
         private static string SqlNumber(string value)
         {
@@ -46,34 +41,34 @@ namespace DorlaLio
             uint THype = 0x00200000;
 
 
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "drop table temprimary_table");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "select address,primaryext into temprimary_table from sharedlines_table where primaryext is not null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "drop table temprimary_table");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "select address,primaryext into temprimary_table from sharedlines_table where primaryext is not null");
             if (MPF.getRowCount("deploymentinfo_table") != "0")
             {
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "drop table tempdeploymentinfo_table");
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "select clientver,whatsnew,productkey,mycompany,cenddate,clc into tempdeploymentinfo_table from deploymentinfo_table where productkey is not null");
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "drop table tempdeploymentinfo_table");
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "select clientver,whatsnew,productkey,mycompany,cenddate,clc into tempdeploymentinfo_table from deploymentinfo_table where productkey is not null");
             }
 
             // clean up tables & start process
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"BOC", "delete from sharedlines_table");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"BOC", "update status_table set status='IN', notes='' where status='PHONE FWD'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"BOC", "delete from devices_table where devicetype='PARK'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"RALTAVIO", "delete from sharedlines_table");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"RALTAVIO", "update status_table set status='IN', notes='' where status='PHONE FWD'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"RALTAVIO", "delete from devices_table where devicetype='PARK'");
             try
             {
                 if (MyRegKey.GetValue("RemoveDevices").ToString() == "1")
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from devices_table where number not in (select ext from sharedlines_table)");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from devices_table where number not in (select ext from sharedlines_table)");
             }
             catch
             {
             }
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"BOC", "IF NOT EXISTS (SELECT * from tapilocations_table where location='" + SqlText(MyRegKey.GetValue("AllGroup").ToString()) + "') BEGIN Insert into tapilocations_table(location, startnum,endnum) values ('" + SqlText(MyRegKey.GetValue("AllGroup").ToString()) + "',1,999999999) END");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"RALTAVIO", "IF NOT EXISTS (SELECT * from tapilocations_table where location='" + SqlText(MyRegKey.GetValue("AllGroup").ToString()) + "') BEGIN Insert into tapilocations_table(location, startnum,endnum) values ('" + SqlText(MyRegKey.GetValue("AllGroup").ToString()) + "',1,999999999) END");
             // clear out cid lookup table 
 
             try
             {
                 DateTime targetDate = new DateTime(2022, 10, 1);
                 if (DateTime.Now < targetDate)
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from cidlookup_table");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from cidlookup_table");
             }
             catch (Exception ex)
             {
@@ -100,10 +95,10 @@ namespace DorlaLio
                 MPF.RunSQLScriptLong("delete from callhistory_table where calldate < getdate()-" + SqlNumber(MyRegKey.GetValue("CIDHistoryDays").ToString()), true);
             });
 
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"BOC", "delete from phonemessageshistory_table where messagetime < getdate()-" + SqlNumber(MyRegKey.GetValue("CIDHistoryDays").ToString()));
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"BOC", "delete from chat_table where msgtime < getdate()-" + SqlNumber(MyRegKey.GetValue("ChatHistoryDays").ToString()));
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"BOC", "delete from actionslog_table where actiondate < getdate() - 90");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"BOC", "delete from actions_table where actiondate < getdate() - 90"); }
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"RALTAVIO", "delete from phonemessageshistory_table where messagetime < getdate()-" + SqlNumber(MyRegKey.GetValue("CIDHistoryDays").ToString()));
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"RALTAVIO", "delete from chat_table where msgtime < getdate()-" + SqlNumber(MyRegKey.GetValue("ChatHistoryDays").ToString()));
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"RALTAVIO", "delete from actionslog_table where actiondate < getdate() - 90");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,"RALTAVIO", "delete from actions_table where actiondate < getdate() - 90"); }
             catch
             {
             }
@@ -121,7 +116,7 @@ namespace DorlaLio
 
                         TapiDevices++;
                         l.CallStateChanged += OnCallStateChanged;
-                        if (MPF.BOCDebugMode)
+                        if (MPF.RALTAVIODebugMode)
                             MPF.report_info("Monitoring Phone .. " + l.Name.ToString());
                         try
                         {
@@ -238,19 +233,19 @@ namespace DorlaLio
                                 {
                                     if (!MPF.StatusExists(sharedwith.Address))
                                     {
-                                        MPF.RunSQLScript (MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into status_table(exten, status) values ('" + SqlText(sharedwith.Address) + "','IN')");
+                                        MPF.RunSQLScript (MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into status_table(exten, status) values ('" + SqlText(sharedwith.Address) + "','IN')");
                                     }
                                     if (!MPF.ADExists(sharedwith.Address) && MyRegKey.GetValue("LDAPExcludeNonAD").ToString() == "0")
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into AD_table(ext) values ('" + SqlText(sharedwith.Address) + "')", true);
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into AD_table(ext) values ('" + SqlText(sharedwith.Address) + "')", true);
                                     }
                                     if (!MPF.HeartbeatExists(sharedwith.Address))
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into heartbeat_table(exten) values ('" + SqlText(sharedwith.Address) + "')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into heartbeat_table(exten) values ('" + SqlText(sharedwith.Address) + "')");
                                     }
                                     if (!MPF.SecurityExists(sharedwith.Address))
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into security_table(ext,password) values ('" + SqlText(sharedwith.Address) + "','1234')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into security_table(ext,password) values ('" + SqlText(sharedwith.Address) + "','1234')");
                                     }
 
                                 }
@@ -269,7 +264,7 @@ namespace DorlaLio
                             {
                                 string partitionname = GetStringInBetween("[", "]", l.Name.ToString(), false, false)[0];
                                 string extnum = GetStringInBetween("(", ")", l.Name.ToString(), false, false)[0];          // should return 2131 from High Speed (2131)
-                                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into sharedlines_table(name,address,ext) values ('" + SqlText(l.Name.ToString()) + "','" + SqlText(partitionname) + "','" + SqlText(extnum) + "')");
+                                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into sharedlines_table(name,address,ext) values ('" + SqlText(l.Name.ToString()) + "','" + SqlText(partitionname) + "','" + SqlText(extnum) + "')");
                             }
                             catch
                             {
@@ -338,24 +333,24 @@ namespace DorlaLio
 
                         if (!MPF.StatusExists(d))
                         {
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into status_table(exten, status) values ('" + SqlText(MPF.fixphone(d)) + "','IN')");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into status_table(exten, status) values ('" + SqlText(MPF.fixphone(d)) + "','IN')");
                         }
                         if (!MPF.ADExists(d) && MyRegKey.GetValue("LDAPExcludeNonAD").ToString() == "0")
                         {
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into AD_table(ext) values ('" + SqlText(MPF.fixphone(d)) + "')");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into AD_table(ext) values ('" + SqlText(MPF.fixphone(d)) + "')");
                         }
                         if (!MPF.HeartbeatExists(d))
                         {
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into heartbeat_table(exten) values ('" + SqlText(MPF.fixphone(d)) + "')");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into heartbeat_table(exten) values ('" + SqlText(MPF.fixphone(d)) + "')");
                         }
                         if (!MPF.SecurityExists(d))
                         {
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into security_table(ext,password) values ('" + SqlText(MPF.fixphone(d)) + "','1234')");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into security_table(ext,password) values ('" + SqlText(MPF.fixphone(d)) + "','1234')");
                         }
                     }
 
                     try {
-                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update AD_table set name = (select name from devices_table where number=ad_table.ext) where LEN(ad_table.name)=0");
+                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update AD_table set name = (select name from devices_table where number=ad_table.ext) where LEN(ad_table.name)=0");
                     }
                     catch
                     {
@@ -369,48 +364,48 @@ namespace DorlaLio
             }
 
 
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "ALTER TABLE settings_table ALTER COLUMN value VARCHAR (250)");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update status_table set name = (select name from tapinames_table where ext=status_table.exten)");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update devices_table set name = (select name from tapinames_table where ext=devices_table.number) where (select name from tapinames_table where ext=devices_table.number) is not null");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update cidlookup_table set cidname = (select name from tapinames_table where ext=cidlookup_table.cid) where (select name from tapinames_table where ext=cidlookup_table.cid) is not null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "ALTER TABLE settings_table ALTER COLUMN value VARCHAR (250)");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update status_table set name = (select name from tapinames_table where ext=status_table.exten)");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update devices_table set name = (select name from tapinames_table where ext=devices_table.number) where (select name from tapinames_table where ext=devices_table.number) is not null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update cidlookup_table set cidname = (select name from tapinames_table where ext=cidlookup_table.cid) where (select name from tapinames_table where ext=cidlookup_table.cid) is not null");
 
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('AllowChat','True')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('AllowFWD','True')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('Security','False')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='DIPaging'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='SocketPort'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='SocketIP'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='BackupServerIP'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='cmUser'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='cmPassword'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='VMPrepend'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='DialForOutside'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='AllowFWD'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='DisableAllUpdates'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='DIMC'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='HideAllGroup'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='DisableCIDVisibility'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='OnPageField'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from settings_table where name='SecureSocket'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('AllowChat','True')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('AllowFWD','True')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('Security','False')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='DIPaging'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='SocketPort'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='SocketIP'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='BackupServerIP'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='cmUser'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='cmPassword'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='VMPrepend'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='DialForOutside'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='AllowFWD'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='DisableAllUpdates'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='DIMC'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='HideAllGroup'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='DisableCIDVisibility'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='OnPageField'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from settings_table where name='SecureSocket'");
 
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('DIPaging','" + SqlText(MyRegKey.GetValue("DIPaging").ToString()) + "')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('BackupServerIP','" + SqlText(MyRegKey.GetValue("BackupServerIP").ToString()) + "')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('cmUser','" + SqlText(MyRegKey.GetValue("CMUser").ToString()) + "')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('cmPassword','" + SqlText(MyRegKey.GetValue("CMPassword").ToString()) + "')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('VMPrepend','" + SqlText(MyRegKey.GetValue("VMPrepend").ToString()) + "')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('DialForOutside','" + SqlText(MyRegKey.GetValue("DialForOutside").ToString()) + "')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('DisableAllUpdates','" + SqlText(MyRegKey.GetValue("DisableAllUpdates").ToString()) + "')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('DisableCIDVisibility','" + SqlText(MyRegKey.GetValue("DisableCIDVisibility").ToString()) + "')");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('OnPageField','" + SqlText(MyRegKey.GetValue("OnPageField").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('DIPaging','" + SqlText(MyRegKey.GetValue("DIPaging").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('BackupServerIP','" + SqlText(MyRegKey.GetValue("BackupServerIP").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('cmUser','" + SqlText(MyRegKey.GetValue("CMUser").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('cmPassword','" + SqlText(MyRegKey.GetValue("CMPassword").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('VMPrepend','" + SqlText(MyRegKey.GetValue("VMPrepend").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('DialForOutside','" + SqlText(MyRegKey.GetValue("DialForOutside").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('DisableAllUpdates','" + SqlText(MyRegKey.GetValue("DisableAllUpdates").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('DisableCIDVisibility','" + SqlText(MyRegKey.GetValue("DisableCIDVisibility").ToString()) + "')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('OnPageField','" + SqlText(MyRegKey.GetValue("OnPageField").ToString()) + "')");
             try
             {
                 if (MyRegKey.GetValue("DisableAllFWD").ToString() == "1")
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('AllowFWD','False')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('AllowFWD','False')");
                 }
                 else
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('AllowFWD','True')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('AllowFWD','True')");
                 }
             }
             catch
@@ -421,11 +416,11 @@ namespace DorlaLio
             {
                 if (MyRegKey.GetValue("SecureSocket").ToString() == "1")
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('SecureSocket','True')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('SecureSocket','True')");
                 }
                 else
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('SecureSocket','False')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('SecureSocket','False')");
                 }
             }
             catch
@@ -436,11 +431,11 @@ namespace DorlaLio
             {
                 if (MyRegKey.GetValue("HideAllGroup").ToString() == "1")
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('HideAllGroup','True')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('HideAllGroup','True')");
                 }
                 else
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('HideAllGroup','False')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('HideAllGroup','False')");
                 }
             }
             catch
@@ -451,15 +446,15 @@ namespace DorlaLio
             {
                 if (MyRegKey.GetValue("EnableSockets").ToString() == "1")
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('DIPaging','" + SqlText(MyRegKey.GetValue("DIPaging").ToString()) + "')");
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('SocketPort','" + SqlText(MyRegKey.GetValue("SocketPort").ToString()) + "')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('DIPaging','" + SqlText(MyRegKey.GetValue("DIPaging").ToString()) + "')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('SocketPort','" + SqlText(MyRegKey.GetValue("SocketPort").ToString()) + "')");
                     if (!string.IsNullOrEmpty(MyRegKey.GetValue("SocketDefaultIP").ToString()))
                     {
-                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('SocketIP','" + SqlText(MyRegKey.GetValue("SocketDefaultIP").ToString()) + "')");
+                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('SocketIP','" + SqlText(MyRegKey.GetValue("SocketDefaultIP").ToString()) + "')");
                     }
                     else
                     {
-                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('SocketIP','" + SqlText(MPF.getmyIP()) + "')");
+                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('SocketIP','" + SqlText(MPF.getmyIP()) + "')");
                     }
                 }
             }
@@ -471,12 +466,12 @@ namespace DorlaLio
                 if (MPF.base64Decode(MyRegKey.GetValue("DIMC").ToString()) == "Cluster")
                 {
                     MPF.EnableMultiCluser = true;
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('DIMC','True')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('DIMC','True')");
                 }
                 else
                 {
                     MPF.EnableMultiCluser = false;
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('DIMC','False')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('DIMC','False')");
                 }
             }
             catch
@@ -498,11 +493,11 @@ namespace DorlaLio
             {
                 if (MPF.base64Decode(MyRegKey.GetValue("DIOnPage").ToString()) == "OnPage")
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('OnPage','True')");                    
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('OnPage','True')");                    
                 }
                 else
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into settings_table(name,value) values ('OnPage','False')");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into settings_table(name,value) values ('OnPage','False')");
                 }
             }
             catch
@@ -511,19 +506,19 @@ namespace DorlaLio
 
             // below update statements should fix empty values in the table after bulk upload
             
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update security_table set groupname=\'None\' where groupname is null");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update speeddial_table set email=\'\' where email is null");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update ad_table set title=\'\',department=\'\',company=\'\',home=\'\',pager=\'\',mobile=\'\',fax=\'\',iphone=\'\',manager=\'\',office=\'\',email=\'\',telephone=\'\',location=\'\',assistant=\'\',secretary=\'\' where iphone is null");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update treatasshared_table set controlphone=\'\' where controlphone is null");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update customphonebook_table set location=\'My Custom\', locationtype=\'LOCAL\' where location is null");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update devices_table set name=\'No Name\' where name is null");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update devices_table set name=\'No Name\' where name =\'Not Available\'");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update status_table set name=\'No Name\' where name is null");
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update status_table set status=\'IN\' where status like \'%DND%\'"); //After server reboot, BOC is showing extensions that are in DND as DND even when not in DND. This will correct that.
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update status_table set status=\'IN\' where status like \'%PHONE FWD%\'"); //After server reboot, BOC is showing extensions that are in Phone FWD as FWD even when not in FWD. This will correct that. 
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "  update boc..AD_table set name= (select name from devices_table where number = ad_table.ext) where LEN(name)<1");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update security_table set groupname=\'None\' where groupname is null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update speeddial_table set email=\'\' where email is null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update ad_table set title=\'\',department=\'\',company=\'\',home=\'\',pager=\'\',mobile=\'\',fax=\'\',iphone=\'\',manager=\'\',office=\'\',email=\'\',telephone=\'\',location=\'\',assistant=\'\',secretary=\'\' where iphone is null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update treatasshared_table set controlphone=\'\' where controlphone is null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update customphonebook_table set location=\'My Custom\', locationtype=\'LOCAL\' where location is null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update devices_table set name=\'No Name\' where name is null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update devices_table set name=\'No Name\' where name =\'Not Available\'");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update status_table set name=\'No Name\' where name is null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update status_table set status=\'IN\' where status like \'%DND%\'"); //After server reboot, BOC is showing extensions that are in DND as DND even when not in DND. This will correct that.
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update status_table set status=\'IN\' where status like \'%PHONE FWD%\'"); //After server reboot, BOC is showing extensions that are in Phone FWD as FWD even when not in FWD. This will correct that. 
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "  update RALTAVIO..AD_table set name= (select name from devices_table where number = ad_table.ext) where LEN(name)<1");
 
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update sharedlines_table set primaryext = (select top 1 primaryext from temprimary_table where temprimary_table.address = sharedlines_table.address) where (select top 1 primaryext from temprimary_table where temprimary_table.address = sharedlines_table.address) is not null");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update sharedlines_table set primaryext = (select top 1 primaryext from temprimary_table where temprimary_table.address = sharedlines_table.address) where (select top 1 primaryext from temprimary_table where temprimary_table.address = sharedlines_table.address) is not null");
             
             MPF.report_info(lcount.ToString() + " Phones registered for monitoring.");
             this.totalPhones = lcount;

@@ -20,7 +20,7 @@ namespace DorlaLio
         public static List<string> get911PhoneIPforExt()
         {
             List<string> IPs = new List<string>();
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
 
             try
             {
@@ -221,7 +221,7 @@ namespace DorlaLio
         public static List<string> getPhoneIPforPageGroup(string group, string type)
         {
             List<string> IPs = new List<string>();
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
 
             try
             {
@@ -263,7 +263,7 @@ namespace DorlaLio
         public static List<string> getPhoneIPforPageGroupNotTalking(string group, string type, List<string> oncall)
         {
             List<string> IPs = new List<string>();
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
 
             try
             {
@@ -307,7 +307,7 @@ namespace DorlaLio
         public static List<string> getPhoneIPforExtGroup(string group, string type, string cext)
         {
             List<string> IPs = new List<string>();
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
 
             try
             {
@@ -349,7 +349,7 @@ namespace DorlaLio
         public static List<string> getPhoneIPforExtGroupNotTalking(string group, string type, string cext, List<string> nocall)
         {
             List<string> IPs = new List<string>();
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
 
             try
             {
@@ -391,7 +391,7 @@ namespace DorlaLio
 
         public static void saveSQLImage(string ext, byte[] bytBLOBData)
         {
-            SqlConnection con = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=10000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection con = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=10000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
             try
             {
                 con.Open();
@@ -682,7 +682,7 @@ namespace DorlaLio
         {
             try
             {
-                using (SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword))
+                using (SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword))
                 using (SqlCommand comm = new SqlCommand(commandText, conn))
                 {
                     comm.Parameters.AddRange(parameters);
@@ -701,8 +701,8 @@ namespace DorlaLio
         {
             //get IP Address information
             List<string> myIPs = new List<string>();
-            RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\Bridge Communications\\BOCServer");
-            key = Registry.LocalMachine.CreateSubKey("Software\\Bridge Communications\\BOCServer");
+            RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\IxteRex\\BOCServer");
+            key = Registry.LocalMachine.CreateSubKey("Software\\IxteRex\\BOCServer");
             String ipstr = "?";
             try
             {
@@ -769,7 +769,7 @@ namespace DorlaLio
 
         public static string getSetting(string setting)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
             try
             {
                 conn.Open();
@@ -798,7 +798,7 @@ namespace DorlaLio
 
         public static string getRowCount(string setting)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
             try
             {
                 conn.Open();

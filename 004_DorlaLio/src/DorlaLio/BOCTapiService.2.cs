@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace DorlaLio
 {
-    public partial class BOCTapiService : System.ServiceProcess.ServiceBase
+    public partial class RALTAVIOTapiService : System.ServiceProcess.ServiceBase
     {
 
         #region service Methods
@@ -289,7 +289,7 @@ namespace DorlaLio
 
 
                             REGquery2 = MPF.GetResource("DorlaLio.scripts.sqlpatch" + ii.ToString() + ".txt");
-                            MPF.RunSQLScript(System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), "BOC", REGquery2);
+                            MPF.RunSQLScript(System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), "RALTAVIO", REGquery2);
 
 
 
@@ -309,7 +309,7 @@ namespace DorlaLio
 
 
                             REGquery2 = MPF.GetResource("DorlaLio.scripts.sqlpatch" + ii.ToString() + ".txt");
-                            MPF.RunSQLScript(System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), "BOC", REGquery2);
+                            MPF.RunSQLScript(System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), "RALTAVIO", REGquery2);
 
 
 
@@ -329,7 +329,7 @@ namespace DorlaLio
 
 
                             REGquery2 = MPF.GetResource("DorlaLio.scripts.sqlpatch" + t.ToString() + ".txt");
-                            MPF.RunSQLScript(System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), "BOC", REGquery2);
+                            MPF.RunSQLScript(System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), "RALTAVIO", REGquery2);
 
 
 
@@ -468,7 +468,7 @@ namespace DorlaLio
         private void getredirectsql() {
             redirectRules.Clear();
 
-            System.Data.SqlClient.SqlConnection objConnection8 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" +
+            System.Data.SqlClient.SqlConnection objConnection8 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" +
                         MPF.PServerIP
                         + ";user id=" +
                         MPF.PServerUser +
@@ -488,7 +488,7 @@ namespace DorlaLio
 
                 while (objdata.Read())
                 {
-                    redirectRules.Add(new cacheRedirect(objdata.GetString(0).ToString(), objdata.GetString(1).ToString(), objdata.GetString(2).ToString()));
+                    redirectRules.Add(new cacheRedirect(objdata.GetString(0).ToString(), objdata.GetString(1).ToString(), objdata.GetString(2).ToString()) { Regexp = objdata.GetString(1).ToString(), Devpin = objdata.GetString(0).ToString() });
                 }
 
 
@@ -513,7 +513,7 @@ namespace DorlaLio
         private void loadCIDBlocks() {
             redirectRules.Clear();
 
-            SqlConnection objConnection8 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" +
+            SqlConnection objConnection8 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" +
                         MPF.PServerIP
                         + ";user id=" +
                         MPF.PServerUser +
@@ -578,7 +578,7 @@ namespace DorlaLio
                 SqlDataReader objdata;
 
                 objCommand8.Connection = objConnection8;
-                objCommand8.CommandText = "select name from sysdatabases where name = 'BOC'";
+                objCommand8.CommandText = "select name from sysdatabases where name = 'RALTAVIO'";
                 objdata = null;
                 objdata = objCommand8.ExecuteReader();
 
@@ -628,7 +628,7 @@ namespace DorlaLio
                 SqlDataReader objdata;
 
                 objCommand8.Connection = objConnection8;
-                objCommand8.CommandText = "select name from sysdatabases where name = 'BOC'";
+                objCommand8.CommandText = "select name from sysdatabases where name = 'RALTAVIO'";
                 objdata = null;
                 objdata = objCommand8.ExecuteReader();
 
@@ -672,7 +672,7 @@ namespace DorlaLio
             });
 
 
-            SqlConnection objConnection8 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" +
+            SqlConnection objConnection8 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" +
                         MPF.PServerIP
                         + ";user id=" +
                         MPF.PServerUser +
@@ -709,7 +709,7 @@ namespace DorlaLio
         private void NewMainThread() {
             DateTime SWStart = System.DateTime.Now;
 
-            MPF.RunSQLScript(System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), "BOC", "delete from forwards_table where expires < getdate()");
+            MPF.RunSQLScript(System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), "RALTAVIO", "delete from forwards_table where expires < getdate()");
             MPF.ClearOldParkFor("", System.Convert.ToString(MPF.PServerIP), System.Convert.ToString(MPF.PServerUser), System.Convert.ToString(MPF.PServerPassword), MPF.PServerType);
             
 
@@ -741,14 +741,14 @@ namespace DorlaLio
                 
                 foreach (TapiLine line in tapiManager.Lines)
                 {
-                    if (MPF.BOCDebugMode)
+                    if (MPF.RALTAVIODebugMode)
                         MPF.report_info("Staring Line Worker Thread: " + line.Name.ToString());    
                     Task.Factory.StartNew(() => lineworker(line));
                 }
             
 
             TimeSpan SWDuration = System.DateTime.Now - SWStart;
-            if (MPF.BOCDebugMode)
+            if (MPF.RALTAVIODebugMode)
                 MPF.report_info("MainTimer has completed in " + SWDuration.TotalMilliseconds.ToString() + " miliseconds.");
             try
             {

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
-using Microsoft.Xrm.Sdk;
 using agsXMPP;
 using System.Data.SqlClient;
 using AXLLibrary;
@@ -19,7 +18,7 @@ namespace DorlaLio
     using System.Data;
     using static MPF;
 
-    public partial class BOCTapiService : ServiceBase
+    public partial class RALTAVIOTapiService : ServiceBase
     {
         #region TAPI Functions
 
@@ -31,7 +30,7 @@ namespace DorlaLio
         private void SetPrimaryExtforSEPDepreciated(string FindSEP)
         {
             string CUCMX = CUCMAXLAPI.Replace("http://www.cisco.com/AXL/API/", "");
-            SqlConnection w5 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection w5 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
 
             // AXL
             string Pri = "";
@@ -163,9 +162,9 @@ namespace DorlaLio
                                 {
                                     if (!ArCurLine(Pri, rdrw5.GetString(0).ToString(), curipaddr))
                                     {
-                                        RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "delete from registeredphones_table where name='" + SqlEscape(rdrw5.GetString(0).ToString()) + "'");
+                                        RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "delete from registeredphones_table where name='" + SqlEscape(rdrw5.GetString(0).ToString()) + "'");
                                         tip2 = "insert into registeredphones_table(ext,name,ipaddr,httpd,reg) values ('" + SqlEscape(Pri) + "','" + SqlEscape(rdrw5.GetString(0).ToString()) + "','" + SqlEscape(curipaddr) + "','" + SqlEscape(httpd) + "','" + SqlEscape(regstatus) + "')";
-                                        RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", tip2);
+                                        RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", tip2);
                                     }
                                 }
                             }
@@ -186,9 +185,9 @@ namespace DorlaLio
             }
             finally
             {
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update sharedlines_table set primaryext = SUBSTRING(name,CHARINDEX('(',name)+1, CHARINDEX(')',name) - CHARINDEX('(',name)-1) where primaryext='EM'");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update registeredphones_table set ext = (select top 1 primaryext from sharedlines_table where address = registeredphones_table.name) where name = '" + SqlEscape(FindSEP) + "'");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update sharedlines_table set primaryext = ext where primaryext is null and address='" + SqlEscape(FindSEP) + "'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update sharedlines_table set primaryext = SUBSTRING(name,CHARINDEX('(',name)+1, CHARINDEX(')',name) - CHARINDEX('(',name)-1) where primaryext='EM'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update registeredphones_table set ext = (select top 1 primaryext from sharedlines_table where address = registeredphones_table.name) where name = '" + SqlEscape(FindSEP) + "'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update sharedlines_table set primaryext = ext where primaryext is null and address='" + SqlEscape(FindSEP) + "'");
                 w5.Dispose();
             }
         }
@@ -214,7 +213,7 @@ namespace DorlaLio
                 report_info("Phone Messaging is now enabled");
             }
 
-            SqlConnection w5 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection w5 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
 
             // AXL
             string Pri = "";
@@ -353,10 +352,10 @@ namespace DorlaLio
             }
             finally
             {
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update sharedlines_table set primaryext = SUBSTRING(name,CHARINDEX('(',name)+1, CHARINDEX(')',name) - CHARINDEX('(',name)-1) where primaryext='EM'");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update sharedlines_table set primaryext = ext where primaryext is null and address like '%SEP%'");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update sharedlines_table set primaryext = ext where primaryext is null");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update registeredphones_table set ext = (select top 1 primaryext from sharedlines_table where address = registeredphones_table.name)");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update sharedlines_table set primaryext = SUBSTRING(name,CHARINDEX('(',name)+1, CHARINDEX(')',name) - CHARINDEX('(',name)-1) where primaryext='EM'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update sharedlines_table set primaryext = ext where primaryext is null and address like '%SEP%'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update sharedlines_table set primaryext = ext where primaryext is null");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update registeredphones_table set ext = (select top 1 primaryext from sharedlines_table where address = registeredphones_table.name)");
                 w5.Dispose();
             }
             report_info("Finished primary extension lookup - " + PrimaryPhones.Count.ToString() + " Found");
@@ -403,9 +402,9 @@ namespace DorlaLio
                                     {
                                         if (!ArCurLine(Pri, sep, curipaddr))
                                         {
-                                            RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "delete from registeredphones_table where name='" + SqlEscape(sep) + "'");
+                                            RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "delete from registeredphones_table where name='" + SqlEscape(sep) + "'");
                                             input = "insert into registeredphones_table(ext,name,ipaddr,httpd,reg) values ('" + SqlEscape(Pri) + "','" + SqlEscape(sep) + "','" + SqlEscape(curipaddr) + "','" + SqlEscape(tip) + "','" + SqlEscape(regstatus) + "')";
-                                            RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", input);
+                                            RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", input);
                                         }
                                     }
                                 }
@@ -441,7 +440,7 @@ namespace DorlaLio
         private void SetPrimaryExtforSEP(string FindSEP)
         {
             string CUCMX = CUCMAXLAPI.Replace("http://www.cisco.com/AXL/API/", "");
-            SqlConnection w5 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection w5 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
 
             // AXL
             string Pri = "";
@@ -569,9 +568,9 @@ namespace DorlaLio
             }
             finally
             {
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update sharedlines_table set primaryext = SUBSTRING(name,CHARINDEX('(',name)+1, CHARINDEX(')',name) - CHARINDEX('(',name)-1) where primaryext='EM'");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update registeredphones_table set ext = (select top 1 primaryext from sharedlines_table where address = registeredphones_table.name) where name = '" + SqlEscape(FindSEP) + "'");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "update sharedlines_table set primaryext = ext where primaryext is null and address='" + SqlEscape(FindSEP) + "'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update sharedlines_table set primaryext = SUBSTRING(name,CHARINDEX('(',name)+1, CHARINDEX(')',name) - CHARINDEX('(',name)-1) where primaryext='EM'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update registeredphones_table set ext = (select top 1 primaryext from sharedlines_table where address = registeredphones_table.name) where name = '" + SqlEscape(FindSEP) + "'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "update sharedlines_table set primaryext = ext where primaryext is null and address='" + SqlEscape(FindSEP) + "'");
                 w5.Dispose();
             }
         }
@@ -622,10 +621,10 @@ namespace DorlaLio
                         {
                             if (!ArCurLine(ext, SEP, curipaddr))
                             {
-                                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "delete from registeredphones_table where name='" + SqlEscape(SEP) + "'");
+                                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "delete from registeredphones_table where name='" + SqlEscape(SEP) + "'");
                                 input = "insert into registeredphones_table(ext,name,ipaddr,httpd,reg) values ('" + SqlEscape(ext) + "','" + SqlEscape(SEP) + "','" + SqlEscape(curipaddr) + "','" + SqlEscape(httpd) + "','" + SqlEscape(regstatus) + "')";
 
-                                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", input);
+                                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", input);
                             }
                         }
                     }
@@ -687,9 +686,9 @@ namespace DorlaLio
                         {
                             if (!ArCurLine(ext, SEP, curipaddr) || force)
                             {
-                                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "delete from registeredphones_table where name='" + SqlEscape(SEP) + "'");
+                                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "delete from registeredphones_table where name='" + SqlEscape(SEP) + "'");
                                 input = "insert into registeredphones_table(ext,name,ipaddr,httpd,reg) values ('" + SqlEscape(ext) + "','" + SqlEscape(SEP) + "','" + SqlEscape(curipaddr) + "','" + SqlEscape(httpd) + "','" + SqlEscape(regstatus) + "')";
-                                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", input);
+                                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", input);
                             }
                         }
                     }
@@ -707,7 +706,7 @@ namespace DorlaLio
 
         private void updatePrimaryExt(string address, string priext)
         {
-            SqlConnection proc = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection proc = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
             if (!string.IsNullOrEmpty(priext))
             {
                 try
@@ -747,7 +746,7 @@ namespace DorlaLio
 
             if (GetName(ext) != name && NoLocalCIDUpdates)
             {
-                SqlConnection w = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+                SqlConnection w = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
                 try
                 {
                     if (!string.IsNullOrEmpty(name))
@@ -793,7 +792,7 @@ namespace DorlaLio
 
             if (GetName(ext) != name)
             {
-                SqlConnection w = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+                SqlConnection w = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
                 try
                 {
                     if (!string.IsNullOrEmpty(name))
@@ -832,7 +831,7 @@ namespace DorlaLio
 
         private void AddLocation(string ext, string loc)
         {
-            SqlConnection w = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection w = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
             try
             {
                 if (!string.IsNullOrEmpty(loc) && !string.IsNullOrEmpty(ext))
@@ -862,7 +861,7 @@ namespace DorlaLio
         private bool LocationExists(string ext, string location)
         {
             bool src = false;
-            SqlConnection srcdb = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
+            SqlConnection srcdb = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";password=" + PServerPassword);
             try
             {
                 srcdb.Open();

@@ -4,7 +4,6 @@ using System.DirectoryServices;
 using System.Linq;
 using System.ServiceProcess;
 using System.Text;
-using ConnectToCrm;
 using PhoneNumbers;
 using PhoneMessageLibrary;
 using System.Net.NetworkInformation;
@@ -20,7 +19,7 @@ using System.Net.Sockets;
 
 namespace DorlaLio
 {
-    public partial class BOCTapiService : ServiceBase
+    public partial class RALTAVIOTapiService : ServiceBase
     {
         private void HandleClientComm(object client)
         {
@@ -837,7 +836,7 @@ namespace DorlaLio
                                 {
                                     ext = MPF.getEXTforSEP(ext);
                                 }
-                                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update status_table set status='ALERT', notes='" + xMessage.Replace("'", "''") + "', returndate='' where exten='" + (ext ?? "").Replace("'", "''") + "'");
+                                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update status_table set status='ALERT', notes='" + xMessage.Replace("'", "''") + "', returndate='' where exten='" + (ext ?? "").Replace("'", "''") + "'");
 
                                 htmldata = SC.AckAlert("", "Alert has been enabled", ext, ext);
 
@@ -862,7 +861,7 @@ namespace DorlaLio
                                 {
                                     ext = MPF.getEXTforSEP(ext);
                                 }
-                                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update status_table set status='', notes='', returndate='' where exten='" + (ext ?? "").Replace("'", "''") + "'");
+                                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update status_table set status='', notes='', returndate='' where exten='" + (ext ?? "").Replace("'", "''") + "'");
 
                                 htmldata = SC.AckAlert("", "Alert has been disabled", ext, ext);
 
@@ -890,7 +889,7 @@ namespace DorlaLio
                                 string estatus = MPF.getUserStatus(ext);
                                 if (estatus!="ALERT")
                                 {
-                                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update status_table set status='ALERT', notes='" + xMessage.Replace("'", "''") + "', returndate='' where exten='" + (ext ?? "").Replace("'", "''") + "'");
+                                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update status_table set status='ALERT', notes='" + xMessage.Replace("'", "''") + "', returndate='' where exten='" + (ext ?? "").Replace("'", "''") + "'");
 
                                     htmldata = SC.AckAlert("", "Alert has been enabled", ext, ext);
 
@@ -898,7 +897,7 @@ namespace DorlaLio
                                 }
                                 else
                                 {
-                                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update status_table set status='', notes='', returndate='' where exten='" + (ext ?? "").Replace("'", "''") + "'");
+                                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update status_table set status='', notes='', returndate='' where exten='" + (ext ?? "").Replace("'", "''") + "'");
 
                                     htmldata = SC.AckAlert("", "Alert has been disabled", ext, ext);
 

@@ -2,39 +2,27 @@
 
 #region System Includes
 using System;
-using System.Activities;
 using System.Data;
 using System.Data.SqlClient;
 using System.DirectoryServices;
 using System.Diagnostics;
 using System.ServiceProcess;
-using ATAPILib;
 using System.Windows.Forms;
 using agsXMPP;
-using BOCTCLib;
 using Microsoft.Win32;
-using Axl;
-using AxlDiagnostic;
-using BOCTapiServices;
 using System.Linq;
 using System.Security.Principal;
-using BOCSITXMPPLibrary;
 using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Microsoft.Xrm.Tooling.Connector;
-using Microsoft.Xrm.Sdk.Messages;
-using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Query;
 using System.Net.Mail;
 using System.Xml.Serialization;
-using TransferLibrary;
 #endregion System Includes
 
 #endregion Namespace Includes
 namespace DorlaLio
 {
-    public partial class BOCTapiService : System.ServiceProcess.ServiceBase
+    public partial class RALTAVIOTapiService : System.ServiceProcess.ServiceBase
     {
         #region Functions
 

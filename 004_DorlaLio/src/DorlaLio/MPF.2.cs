@@ -22,7 +22,7 @@ namespace DorlaLio
 
         public static void nullCleanup(string tablename)
         {
-            SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 MyConnection2.Open();
@@ -41,7 +41,7 @@ namespace DorlaLio
                 {
                     if (MyReader1.GetString(0).ToString().Contains(tablename))
                     {
-                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", MyReader1.GetString(0).ToString());
+                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", MyReader1.GetString(0).ToString());
                     }
 
                 }
@@ -92,7 +92,7 @@ namespace DorlaLio
 
         public static void loadCurrentPrimaryLines()
         {
-            SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 MyConnection2.Open();
@@ -132,7 +132,7 @@ namespace DorlaLio
         public static void loadEMPhones()
         {
             EMPhoneSEPs.Clear();
-            SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 MyConnection2.Open();
@@ -176,7 +176,7 @@ namespace DorlaLio
         public static void loadVLANS()
         {
             List<string> temp = new List<string>();
-            SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
 
             try
             {
@@ -227,7 +227,7 @@ namespace DorlaLio
         public static void loadDMVLANS()
         {
             List<string> temp = new List<string>();
-            SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
 
             try
             {
@@ -366,7 +366,7 @@ namespace DorlaLio
             public static List<string> getADEmailsforExt(string ext)
             {
                 List<string> temp = new List<string>();
-                SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+                SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
 
                 try
                 {
@@ -401,7 +401,7 @@ namespace DorlaLio
             public static List<string> getUPNforExt(string ext)
             {
                 List<string> temp = new List<string>();
-                SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+                SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
 
                 try
                 {
@@ -436,7 +436,7 @@ namespace DorlaLio
         
         public static void resizeAllPics()
         {
-            SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 MyConnection2.Open();
@@ -466,7 +466,7 @@ namespace DorlaLio
         }
         public static void resizePic(string ext)
         {
-            SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 MyConnection2.Open();
@@ -509,7 +509,7 @@ namespace DorlaLio
         }
         public static void loadActiveUsers()
         {
-            SqlConnection MyConnection2 = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection MyConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;" + "SERVER=" + PServerIP + ";" + "user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
 
             try
             {
@@ -575,7 +575,7 @@ namespace DorlaLio
             string tempstr = "";
 
 
-            RegistryKey radminregistrykey = Registry.LocalMachine.OpenSubKey(@"Software\Bridge Communications\BOCServer", true);
+            RegistryKey radminregistrykey = Registry.LocalMachine.OpenSubKey(@"Software\IxteRex\BOCServer", true);
 
             try
             {
@@ -644,7 +644,7 @@ namespace DorlaLio
             string tempstr = "";
 
 
-            RegistryKey radminregistrykey = Registry.LocalMachine.OpenSubKey(@"Software\Bridge Communications\BOCServer", true);
+            RegistryKey radminregistrykey = Registry.LocalMachine.OpenSubKey(@"Software\IxteRex\BOCServer", true);
             try
             {
                 if (radminregistrykey.GetValue("LICCSendCID").ToString() == "1")
@@ -726,7 +726,7 @@ namespace DorlaLio
             try
             {
                 MPF.report_info("Purging Server Created Extension Groups");
-                RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from tapilocations_table where startnum = endnum");
+                RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from tapilocations_table where startnum = endnum");
             }
             catch { }
         }

@@ -7,6 +7,7 @@ namespace DorlaLio
     using Microsoft.Win32;
     using PhoneNumbers;
     using DR;
+    using BridgeCrm;
 
     partial class MPF
     {
@@ -61,7 +62,7 @@ namespace DorlaLio
 
         public static bool ProgClosing = false;
         public static bool OperationPending = false;
-        public static bool BOCDebugMode = false;
+        public static bool RALTAVIODebugMode = false;
         public static bool NoLocalCIDUpdates = false;
         public static int OperationsSkpped = 0;
         public static bool ForwardInternal = false;
@@ -145,7 +146,6 @@ namespace DorlaLio
         public static bool SecureSocket = false;
         public static string updateReason = "Windows Updates";
         public static RegistryKey MyRegKey = Registry.LocalMachine.OpenSubKey(@"Software\IxteRex\BOCServer", true);
-        public static DradeRix.GarleRix myCrm;
         public static int NumberofErrors = 0;
         public static List<PopClass> popClients = new List<PopClass>();
 

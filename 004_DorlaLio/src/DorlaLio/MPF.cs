@@ -358,6 +358,11 @@ namespace DorlaLio
             return result;
         }
 
+        public static string[] GetStringInBetween(string strBegin, string strEnd, string strSource)
+        {
+            return GetStringInBetween(strBegin, strEnd, strSource, false, false);
+        }
+
 
         public static string GetDeviceAddressFromExt(string ext)
         {

@@ -38,7 +38,7 @@ namespace DorlaLio
         private int totalOOS;
         private int totalTapiAdded;
         private TapiManager tapiManager = new TapiManager("LanleVel.com" + System.Environment.MachineName + DateTime.Now.Millisecond.ToString() + Process.GetCurrentProcess().Id.ToString() + "TC");
-        private RegistryKey MyRegKey = Registry.LocalMachine.OpenSubKey("Software\\Bridge Communications\\RALTAVIOServer", true);
+        private RegistryKey MyRegKey = Registry.LocalMachine.OpenSubKey("Software\\IxteRex\\BOCServer", true);
 
         private string backupFix = "use RALTAVIO\r\nGO\r\nsp_removedbreplication\r\nGO\r\ncheckpoint\r\nGO\r\nALTER DATABASE RALTAVIO SET RECOVERY " +
                    "FULL\r\nGO\r\nBACKUP DATABASE RALTAVIO TO DISK = 'RALTAVIODaily.Bak' WITH FORMAT, MEDIANAME = 'RALTAVIOBackup', NAME = 'Daily Backup of RALTAVIO'\r\n" +
@@ -683,7 +683,7 @@ namespace DorlaLio
             Thread x = new Thread(dieNoStop);
             x.Start();
 
-            RegistryKey stopRegKey = Registry.LocalMachine.CreateSubKey("Software\\Bridge Communications\\RALTAVIOServer");
+            RegistryKey stopRegKey = Registry.LocalMachine.CreateSubKey("Software\\IxteRex\\BOCServer");
 
             try
             {

@@ -15,8 +15,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Runtime.CompilerServices;
-using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Query;
 namespace DorlaLio
 {
     public partial class RALTAVIOTapiService : ServiceBase

@@ -8,7 +8,6 @@ using System.Diagnostics;
 using JulMar.Atapi;
 using System.Timers;
 using Microsoft.Win32;
-using ConnectToCrm;
 using System.Collections.Concurrent;
 
 namespace DorlaLio

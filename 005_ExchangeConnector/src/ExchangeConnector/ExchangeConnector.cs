@@ -162,7 +162,7 @@ namespace ExchangeConnector
 
             try
             {
-                foreach (string myuser in MyRegKey.GetValue("ExchExclude").ToString().Split(',')){
+                foreach (string myuser in MyRegKey.GetValue("ExchExcluded").ToString().Split(',')){
                     exclUsers.Add(myuser);
                 }
             }
@@ -650,12 +650,12 @@ namespace ExchangeConnector
                 }
                 if (MyRegKey.GetValue("LDAPIPPhoneField") == null)
                 {
-                    MyRegKey.SetValue("LDAPIPPHoneField", "ipphone");
+                    MyRegKey.SetValue("LDAPIPPhoneField", "ipphone");
                     MPF.IpPhoneField = "ipphone";
                 }
                 else
                 {
-                    MPF.IpPhoneField = MyRegKey.GetValue("LDAPIPPHoneField").ToString();
+                    MPF.IpPhoneField = MyRegKey.GetValue("LDAPIPPhoneField").ToString();
                 }
 
 

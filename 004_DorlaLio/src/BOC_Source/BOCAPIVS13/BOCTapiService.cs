@@ -15,7 +15,7 @@ using DorlaLio;
 
 namespace DorlaLio
 {
-    public partial class BOCTapiService : ServiceBase
+    public partial class RALTAVIOTapiService : ServiceBase
     {
         private void getDeploymentfile4(string ver, string fname)
         {
@@ -137,7 +137,7 @@ namespace DorlaLio
 
 
 
-            SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=10000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=10000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 mycon.Open();
@@ -229,13 +229,13 @@ namespace DorlaLio
 
         private void autoaddsharedlines()
         {
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from treatasshared_table");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from treatasshared_table");
             try
             {
                 loadTreatAstoArray(null);
             }
             catch { }
-            SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 SqlCommand mycomm = new SqlCommand();
@@ -254,14 +254,14 @@ namespace DorlaLio
             finally
             {
                 mycon.Dispose();
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from otherext_table where otherext in (select ext from treatasshared_table)");
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from otherext_table where otherext in (select ext from treatasshared_table)");
             }
         }
 
         private void insertShardeLine(string ext)
         {
 
-            SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 mycon.Open();
@@ -269,7 +269,7 @@ namespace DorlaLio
                 mycomm.Connection = mycon;
                 mycomm.CommandText = ("insert into treatasshared_table(ext,controlphone) values (@ext,'')");
                 mycomm.Parameters.AddWithValue("@ext", ext ?? "");
-                if (MPF.BOCDebugMode) { MPF.report_info("insertSharedLine" + "\r\n" + mycomm.CommandText); }
+                if (MPF.RALTAVIODebugMode) { MPF.report_info("insertSharedLine" + "\r\n" + mycomm.CommandText); }
                 mycomm.ExecuteNonQuery();
                 mycon.Close();
                 mycon.Dispose();
@@ -320,7 +320,7 @@ namespace DorlaLio
         private void addRosterLDAP()
         {
             string result = "Add XMPP Roster" + "\r\n\r\n";
-            SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 SqlCommand mycomm = new SqlCommand();
@@ -366,7 +366,7 @@ namespace DorlaLio
         private void addRosterOther(string domain)
         {
             string result = "Add XMPP Roster - " + domain + "\r\n\r\n";
-            SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 SqlCommand mycomm = new SqlCommand();
@@ -401,7 +401,7 @@ namespace DorlaLio
 
         private string getADForExt(string ext)
         {
-            SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             string allinfo = "";
             try
             {
@@ -507,7 +507,7 @@ namespace DorlaLio
         {
             if (!messidExists(messid))
             {
-                SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=10000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+                SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=10000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
                 try
                 {
                     FileStream fs = new FileStream(imagename, FileMode.Open, FileAccess.Read);
@@ -553,7 +553,7 @@ namespace DorlaLio
 
         private bool messidExists(string messid)
         {
-            SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             bool result = false;
             try
             {
@@ -624,7 +624,7 @@ namespace DorlaLio
 
         private bool TAPMessagesExists()
         {
-            SqlConnection mycon = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection mycon = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             bool result = false;
             try
             {

@@ -315,11 +315,6 @@ namespace DorlaLio
             { }
         }
 
-        private static string SqlText(string value)
-        {
-            return value == null ? "" : value.Replace("'", "''");
-        }
-
         public static bool upExists(string ext, string name)
         {
             bool ret = false;

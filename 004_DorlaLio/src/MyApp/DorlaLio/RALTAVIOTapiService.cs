@@ -21,13 +21,7 @@ namespace DorlaLio
 {
     public partial class RALTAVIOTapiService : System.ServiceProcess.ServiceBase
     {
-        bool PhoneScanRunning;
 
-        TapiManager tapiManager;
-        RegistryKey MyRegKey;
-        private List<string> ConfArray;
-        private List<string> HoldArray;
-        private System.Timers.Timer PhoneScanTimer;
         private void OperationsThread()
         {
             SqlConnection myConnection2 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using ConnectToCrm;
 using JulMar.Atapi;
 using System.Diagnostics;
 using System.ServiceProcess;
@@ -77,6 +76,8 @@ namespace DorlaLio
             public string Type { get; private set; }
             public string To { get; private set; }
             public string From { get; private set; }
+            public string Regexp { get; set; }
+            public string Devpin { get; set; }
         }
 
 

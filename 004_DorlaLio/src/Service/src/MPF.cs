@@ -113,8 +113,8 @@ namespace DorlaLio
                     EventLog.CreateEventSource(sSource, sLog);
                 }
                 EventLog.WriteEntry(sSource, sEvent, EventLogEntryType.Warning,8675);
-                RegistryKey SMTPregistry = Registry.LocalMachine.OpenSubKey(@"Software\Bridge Communications\BOCServer");
-                SMTPregistry = Registry.LocalMachine.CreateSubKey(@"Software\Bridge Communications\BOCServer");
+                RegistryKey SMTPregistry = Registry.LocalMachine.OpenSubKey(@"Software\IxteRex\BOCServer");
+                SMTPregistry = Registry.LocalMachine.CreateSubKey(@"Software\IxteRex\BOCServer");
                 if (!msg.Contains("SMTP"))
                 {
                     string.IsNullOrEmpty(SMTPregistry.GetValue("SMTPFrom").ToString());
@@ -197,7 +197,7 @@ namespace DorlaLio
         }
         public static void ClearDevicesForServer(string server, string serverip, string username, string secret, string servertype)
         {
-            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=BOC;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
+            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=RALTAVIO;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
             try
             {
                 SqlDataAdapter MyOdbcAdapter = new SqlDataAdapter();
@@ -237,11 +237,11 @@ namespace DorlaLio
         {
             try
             {
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "insert into callhistory_table select newid() as rowguid,DATEADD(SECOND,0-calls_table.seconds,GETDATE()) as calldate, calleridname as clid, callerid as src, extension as dst, context as dcontext, channel as channel, channel as dstchannel, '' as lastapp, '' as lastdata, seconds as duration, seconds as billsec, 'ANSWERED' as disposition,  0 as amaflags, '' as accountcode, callerid+extension+channel as uniqueid, '' as userfield, 'TAPI' as server from calls_table where account='delete' and state like '%Talk%'");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "BOC", "insert into callhistory_table select newid() as rowguid,DATEADD(SECOND,0-calls_table.seconds,GETDATE()) as calldate, calleridname as clid, callerid as src, extension as dst, context as dcontext, channel as channel, channel as dstchannel, '' as lastapp, '' as lastdata, seconds as duration, seconds as billsec, 'NO ANSWER' as disposition,  0 as amaflags, '' as accountcode, callerid+extension+channel as uniqueid, '' as userfield, 'TAPI' as server from calls_table where account='delete' and state like '%Ring%'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "insert into callhistory_table select newid() as rowguid,DATEADD(SECOND,0-calls_table.seconds,GETDATE()) as calldate, calleridname as clid, callerid as src, extension as dst, context as dcontext, channel as channel, channel as dstchannel, '' as lastapp, '' as lastdata, seconds as duration, seconds as billsec, 'ANSWERED' as disposition,  0 as amaflags, '' as accountcode, callerid+extension+channel as uniqueid, '' as userfield, 'TAPI' as server from calls_table where account='delete' and state like '%Talk%'");
+                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "insert into callhistory_table select newid() as rowguid,DATEADD(SECOND,0-calls_table.seconds,GETDATE()) as calldate, calleridname as clid, callerid as src, extension as dst, context as dcontext, channel as channel, channel as dstchannel, '' as lastapp, '' as lastdata, seconds as duration, seconds as billsec, 'NO ANSWER' as disposition,  0 as amaflags, '' as accountcode, callerid+extension+channel as uniqueid, '' as userfield, 'TAPI' as server from calls_table where account='delete' and state like '%Ring%'");
             }
             catch{}
-            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=BOC;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
+            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=RALTAVIO;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
             try
             {
                 SqlDataAdapter MyOdbcAdapter = new SqlDataAdapter();
@@ -272,7 +272,7 @@ namespace DorlaLio
         }
         public static void ClearParkedForServer(string server, string serverip, string username, string secret, string servertype)
         {
-            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=BOC;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
+            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=RALTAVIO;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
             try
             {
                 BOCODBCConn.Open();
@@ -301,7 +301,7 @@ namespace DorlaLio
         }
         public static void ClearOldParkFor(string server, string serverip, string username, string secret, string servertype)
         {
-            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=BOC;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
+            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=RALTAVIO;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
             try
             {
                 SqlDataAdapter MyOdbcAdapter = new SqlDataAdapter();
@@ -309,7 +309,7 @@ namespace DorlaLio
                 SqlCommand deleteCommand = new SqlCommand();
                 deleteCommand.Connection = BOCODBCConn;
                 deleteCommand.CommandText = "delete from parkedfor_table where channel not in (select channel from parked_table)";
-                if (BOCDebugMode == true) { report_info("ClearOldParkFor\r\n" + deleteCommand.CommandText); }
+                if (RALTAVIODebugMode == true) { report_info("ClearOldParkFor\r\n" + deleteCommand.CommandText); }
                 deleteCommand.ExecuteNonQuery();
                 BOCODBCConn.Close();
                 return;
@@ -330,14 +330,14 @@ namespace DorlaLio
 
         public static int NumberOfServers()
         {
-            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection BOCODBCConn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 BOCODBCConn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = BOCODBCConn;
                 cmd.CommandText = "select count(*) as cnt from servers_table";
-                if (BOCDebugMode == true) { report_info("NumberOfServers\r\n" + cmd.CommandText); }
+                if (RALTAVIODebugMode == true) { report_info("NumberOfServers\r\n" + cmd.CommandText); }
                 SqlDataReader MyReader = cmd.ExecuteReader();
                 MyReader.Read();
                 int MyServerCount = MyReader.GetInt32(0);
@@ -475,7 +475,7 @@ namespace DorlaLio
 
         public static void RunSQLScript(string script, bool logerror)
         {
-            SqlConnection DBConn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection DBConn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 SqlDataAdapter MyOdbcAdapter = new SqlDataAdapter();
@@ -510,7 +510,7 @@ namespace DorlaLio
         }
         public static void RunSQLScriptLong(string script, bool logerror)
         {
-            SqlConnection DBConn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection DBConn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 SqlDataAdapter MyOdbcAdapter = new SqlDataAdapter();                            
@@ -749,7 +749,7 @@ namespace DorlaLio
 
         public static string GetNameDepreciated(string ext)
         {
-            SqlConnection DBConn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection DBConn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 string tName = "";
@@ -758,7 +758,7 @@ namespace DorlaLio
                 cmd.Connection = DBConn;
                 cmd.CommandText = "select name from tapinames_table where ext=@ext";
                 cmd.Parameters.AddWithValue("@ext", ext ?? "");
-                if (BOCDebugMode == true) { report_info("GetName\r\n" + cmd.CommandText); }
+                if (RALTAVIODebugMode == true) { report_info("GetName\r\n" + cmd.CommandText); }
                 SqlDataReader myReader = null;
                 myReader = cmd.ExecuteReader();
                 if (!myReader.HasRows)
@@ -820,7 +820,7 @@ namespace DorlaLio
         }
         public static string GetLocationDepreciated(string ext)
         {
-            SqlConnection DBConn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
+            SqlConnection DBConn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + PServerIP + ";user id=" + PServerUser + ";" + "password=" + PServerPassword + "");
             try
             {
                 if (ext.Contains("XX") == false)
@@ -831,7 +831,7 @@ namespace DorlaLio
                     cmd.Connection = DBConn;
                     cmd.CommandText = "select location from tapilocations_table where startnum <=@ext and endnum >=@ext";
                     cmd.Parameters.AddWithValue("@ext", ext);
-                    if (BOCDebugMode == true) { report_info("GetLocation\r\n" + cmd.CommandText); }
+                    if (RALTAVIODebugMode == true) { report_info("GetLocation\r\n" + cmd.CommandText); }
                     SqlDataReader myReader = null;
                     myReader = cmd.ExecuteReader();
                     if (!myReader.HasRows)

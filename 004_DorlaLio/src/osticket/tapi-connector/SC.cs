@@ -253,7 +253,7 @@ namespace DorlaLio
         //User Functions called through CTI Commands------------------------------
         public static bool Login(string user,string pw)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -302,9 +302,9 @@ namespace DorlaLio
             strUpdate = "update heartbeat_table set lastbeat=getdate(), notes='" + SqlText(notes) + "', version='" + SqlText(version) + "', platform='" + SqlText(platform) + "' where exten='" + SqlText(ext) + "'";
             strDelete = "delete from usage_table where ext='" + SqlText(ext.Trim()) + "-" + SqlText(name.Trim()) + "'";
             strInsert = "insert into usage_table (ext,pcname,lastdate) values ('" + SqlText(ext.Trim()) + "-" + SqlText(name.Trim()) + "','" + SqlText(name.Trim()) + "-" + SqlText(platform.Trim()) + "',getdate())";
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strUpdate);
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strDelete);
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strInsert);
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strUpdate);
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strDelete);
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strInsert);
 
             return "Success";
         }//end SendHeartBeat
@@ -312,7 +312,7 @@ namespace DorlaLio
         //Extension Functions-------------------------------------
         public static string ListExtensionGroups()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -352,7 +352,7 @@ namespace DorlaLio
 
         public static string ListExtensionGroupsExt(string ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -393,7 +393,7 @@ namespace DorlaLio
 
         public static string ListLocationObjectsSearch(string tosearch)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -443,7 +443,7 @@ namespace DorlaLio
 
         public static string ListExtensions()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -483,7 +483,7 @@ namespace DorlaLio
 
         public static string ListParkedCalls(string ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -532,7 +532,7 @@ namespace DorlaLio
 
         public static string ListAllCalls()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -575,7 +575,7 @@ namespace DorlaLio
 
         public static string ListExtensionsForGroup(string ext, string group)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -670,7 +670,7 @@ namespace DorlaLio
         {
             if (!string.IsNullOrEmpty(loc))
             {
-                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
                 System.Data.SqlClient.SqlDataReader datRead;
@@ -721,7 +721,7 @@ namespace DorlaLio
         {
             if (!string.IsNullOrEmpty(loc))
             {
-                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
                 System.Data.SqlClient.SqlDataReader datRead;
@@ -769,7 +769,7 @@ namespace DorlaLio
         }//END IsCustomGlobal
         public static string ListExtensionsForSearch(string tofind)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -818,7 +818,7 @@ namespace DorlaLio
         }//END ListExtensionsForSearch
         public static string getUsageCount(string ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -864,7 +864,7 @@ namespace DorlaLio
 
         public static string getDeploymentInfo(string setting)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -901,7 +901,7 @@ namespace DorlaLio
 
         public static string ListOtherExtensions(string ext, string sep)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -944,7 +944,7 @@ namespace DorlaLio
 
         public static string ListSEPSForExt(string ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -985,7 +985,7 @@ namespace DorlaLio
         }//END ListSEPSForExt
         public static string ListStatus()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1026,7 +1026,7 @@ namespace DorlaLio
 
         public static string ListForwards()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1065,7 +1065,7 @@ namespace DorlaLio
         }//END ListForwards
         public static string ListCallHistory(string ext, string numrec)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1106,7 +1106,7 @@ namespace DorlaLio
 
         public static void AddParkFor(string callerid, string calleridname, string parkedby, string parkedbyname, string parkedforname, string parkedforext, string channel)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
 
             try
@@ -1196,7 +1196,7 @@ namespace DorlaLio
 
         public static void AddParkForGroup(string callerid, string calleridname, string parkedby, string parkedbyname,string parkedforname,string parkedforext, string channel)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
 
             try
@@ -1292,7 +1292,7 @@ namespace DorlaLio
             try
             {
                 string strInsert = "insert into phonemessages_table(toext,toname,fromext,fromname,phoneip,title,message,prompt,directoryname,directorynumber,soundfile,messagetype) values ('" + SqlText(toext) + "','" + SqlText(toname) + "','" + SqlText(fromext) + "','" + SqlText(fromname) + "','" + SqlText(phoneip) + "','" + SqlText(title) + "','" + SqlText(message) + "','" + SqlText(prompt) + "','" + SqlText(directoryname) + "','" + SqlText(directorynumber) + "','" + SqlText(soundfile) + "','" + SqlText(messagetype) + "')";
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strInsert);
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strInsert);
             }catch{
             }
         }//END PMInsertMessage
@@ -1304,7 +1304,7 @@ namespace DorlaLio
             try
             {
                 string strInsert = "insert into phonemessages_table(toext,toname,fromext,fromname,phoneip,title,message,prompt,directoryname,directorynumber,soundfile,messagetype,messagetime) values ('" + SqlText(toext) + "','" + SqlText(toname) + "','" + SqlText(fromext) + "','" + SqlText(fromname) + "','" + SqlText(phoneip) + "','" + SqlText(title) + "','" + SqlText(message) + "','" + SqlText(prompt) + "','" + SqlText(directoryname) + "','" + SqlText(directorynumber) + "','" + SqlText(soundfile) + "','" + SqlText(messagetype) + "','" + SqlText(messagetime) + "')";
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strInsert);
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strInsert);
             }
             catch
             {
@@ -1314,7 +1314,7 @@ namespace DorlaLio
         public static string GetParkPositionForChannel(string channel)
         {
             string foo = "";
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 dsArrCons.Open();
@@ -1349,7 +1349,7 @@ namespace DorlaLio
         public static string GetAnotherPhonesIP(string ext)
         {
             string foo = "";
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             System.Data.SqlClient.SqlCommand cmd;
             System.Data.SqlClient.SqlDataReader datRead;
 
@@ -1387,7 +1387,7 @@ namespace DorlaLio
         //Paging Group Functions-----------------------------------
         public static string ListGMVoiceGroups()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1427,7 +1427,7 @@ namespace DorlaLio
 
         public static string ListGMTextGroups()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1468,7 +1468,7 @@ namespace DorlaLio
         //My Address Book Function-------------------------------------
         public static string ListMyABForCat(string ext, string cat)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1513,7 +1513,7 @@ namespace DorlaLio
 
         public static string ListMyABForSearch(string ext, string search)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1561,7 +1561,7 @@ namespace DorlaLio
             //Deletes a Personal Address Book Record from the Address Book
             try
             {
-                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
                 dsArrCons.Open();
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
@@ -1588,7 +1588,7 @@ namespace DorlaLio
             //Deletes a Personal Address Book Category from the Address Book
             try
             {
-                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
                 dsArrCons.Open();
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
@@ -1615,7 +1615,7 @@ namespace DorlaLio
         {
             try
             {
-                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+                System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
                 dsArrCons.Open();
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
@@ -1636,7 +1636,7 @@ namespace DorlaLio
 
         public static string ListMyABCategories(string ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1682,7 +1682,7 @@ namespace DorlaLio
         //AD Functions----------------------------------------------------------
         public static string ListADForSearch(string tosearch)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1726,7 +1726,7 @@ namespace DorlaLio
 
         public static string ListGLOBALForSearch(string tosearch)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1771,7 +1771,7 @@ namespace DorlaLio
         //Chat Functions-------------------------------------
         public static string ListChatUsers()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1816,7 +1816,7 @@ namespace DorlaLio
 
         public static string ListChatNewMsg(string toExt)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1863,7 +1863,7 @@ namespace DorlaLio
 
         public static string ListChatMessages(string toExt, string fromExt)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1910,7 +1910,7 @@ namespace DorlaLio
 
         public static void ReadChatMessage(string rowguid)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             try
             {
@@ -1939,7 +1939,7 @@ namespace DorlaLio
 
         public static void SendChatMessage(string toExt, string fromExt, string msg)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             try
             {
@@ -1971,7 +1971,7 @@ namespace DorlaLio
         //Any Extension Function----------------------------------
         public static void UpdateExtStatus(string ext, string status, string notes)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
 
             try
@@ -2003,7 +2003,7 @@ namespace DorlaLio
 
         public static void DeleteForward(string ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
 
             try
@@ -2033,7 +2033,7 @@ namespace DorlaLio
         }//END DeleteForward
         public static void SetForward(string fromext, string toext, string forwardtime, string setbyext, string setbyname)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
 
             try
@@ -2076,12 +2076,12 @@ namespace DorlaLio
 
         public static void SetPhoneForward(string fromext, string toext)
         {
-            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into operations_table(operation, server, exten, destination, sep) values ('BEGINFORWARD','TAPI','" + SqlText(fromext) + "','" + SqlText(toext.Trim()) + "','')");
+            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into operations_table(operation, server, exten, destination, sep) values ('BEGINFORWARD','TAPI','" + SqlText(fromext) + "','" + SqlText(toext.Trim()) + "','')");
         }//END SetPhoneForward
 
         public static string ListLocationObjects(string Ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -2127,7 +2127,7 @@ namespace DorlaLio
 
         public static void InsertIntoExcluded(string ext, string exttoexclude)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             try
             {
@@ -2158,7 +2158,7 @@ namespace DorlaLio
         // UC2 Group Management------------
         public static string ListExtensionGroupsEditable(string ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -2199,7 +2199,7 @@ namespace DorlaLio
 
         public static string ListExtensionGroupMembers(string ext, string group)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -2252,7 +2252,7 @@ namespace DorlaLio
 
         public static string ListAllExtName()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -2296,7 +2296,7 @@ namespace DorlaLio
 
         public static string NewExtGroup(string ext, string group, string type)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             string retVal = "";
 
             if (IsCustomGlobal(group) == true)
@@ -2351,7 +2351,7 @@ namespace DorlaLio
 
         public static string NewExtGroupRecord(string ext, string group, string type, string newext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             string retVal = "";
 
             if (string.IsNullOrEmpty(retVal))
@@ -2397,7 +2397,7 @@ namespace DorlaLio
 
         public static string DeleteExtGroupRecord(string ext, string group, string type, string newext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             string retVal = "";
             
             if (string.IsNullOrEmpty(retVal))
@@ -2442,7 +2442,7 @@ namespace DorlaLio
         }//END DeleteExtGroupRecord
         public static string RemoveEntireExtGroup(string ext, string group, string type)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             string retVal = "";
 
             if (string.IsNullOrEmpty(retVal))
@@ -2517,7 +2517,7 @@ namespace DorlaLio
         //Conference Functions-----------------------------
         public static string ListConferences()
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -2560,7 +2560,7 @@ namespace DorlaLio
 
         public static string ListConfAct(string conf)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -2605,7 +2605,7 @@ namespace DorlaLio
         //Calendar Functions
         public static string ListExtPropCal(string ext)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -2716,7 +2716,7 @@ namespace DorlaLio
             {
                 if (string.IsNullOrEmpty(message))
                 {
-                    System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+                    System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
                     try
                     {
                         dsArrCons.Open();
@@ -2817,7 +2817,7 @@ namespace DorlaLio
             {
                 //send chat msg to the user
                 string strInsert = "insert into chat_table(toext,fromext,msg) values('"+SqlText(fromext)+"','"+SqlText(toext)+"','Message Acknowledged\r\n[" + message.Replace("%20"," ").Replace("'","''") + "]')";
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strInsert);
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strInsert);
             }
             catch
             {
@@ -2903,10 +2903,10 @@ namespace DorlaLio
             {
                 //send chat msg to the user
                 string strInsert = "insert into chat_table(toext,fromext,msg) values('" + SqlText(fromext) + "','" + SqlText(toext) + "','Declined Acceptance of Parked Call - " + SqlText(message) + "')";
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strInsert);
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strInsert);
 
                 //set the parked_for extension to blank - so you dont see the parked for, and see the parked by person
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "update parkedfor_table set parkedforext='', parkedforname='DECLINED BY-'+parkedforname where parkedforext='"+SqlText(toext)+"' and parkedby='"+SqlText(fromext)+"'");
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "update parkedfor_table set parkedforext='', parkedforname='DECLINED BY-'+parkedforname where parkedforext='"+SqlText(toext)+"' and parkedby='"+SqlText(fromext)+"'");
             }
             catch
             {
@@ -2957,7 +2957,7 @@ namespace DorlaLio
             {
                 //send chat msg to the user
                 string strInsert = "insert into chat_table(toext,fromext,msg) values('" + SqlText(fromext) + "','" + SqlText(toext) + "','[From Phone] " + message.Replace("%20", " ").Replace("'", "''") + "')";
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strInsert);
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strInsert);
             }
             catch
             {
@@ -3020,7 +3020,7 @@ namespace DorlaLio
             try
             {
                 string strInsert = "delete from forwards_table where forwardfrom='" + SqlText(toext) + "'";
-                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", strInsert);
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", strInsert);
             }
             catch
             {
@@ -3079,7 +3079,7 @@ namespace DorlaLio
         }//end SendDial
         public static string DisplayParkedCalls(string ext)
         {      
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -3131,7 +3131,7 @@ namespace DorlaLio
         }//end DisplayParkedCalls
         public static string DisplayMessageHistory(string sguid)
         {
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
@@ -3215,7 +3215,7 @@ namespace DorlaLio
         public static string lastPMHistGuid(string ext)
         {
             string retVal = "4";
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 dsArrCons.Open();
@@ -3314,7 +3314,7 @@ namespace DorlaLio
             string retVal = "";
             string responses = "";
 
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 dsArrCons.Open();
@@ -3379,7 +3379,7 @@ namespace DorlaLio
             string retVal = "";
             string responses = "";
 
-            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
                 dsArrCons.Open();

@@ -19,7 +19,7 @@ namespace DorlaLio
     using Microsoft.Win32;
     using System.Linq;
     
-    public partial class BOCTapiService:ServiceBase
+    public partial class RALTAVIOTapiService:ServiceBase
     {
        private string checkredirect(TapiCall e)
         {
@@ -55,7 +55,7 @@ namespace DorlaLio
         
         private void loadNamestoArray(object data)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
         
             int rows = 0;
             SqlDataReader MyDataReader = null;
@@ -105,7 +105,7 @@ namespace DorlaLio
         
         private void loadDevicestoArray(object data)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
         
             int rows = 0;
             SqlDataReader MyDataReader = null;
@@ -154,7 +154,7 @@ namespace DorlaLio
         
         private void loadLoctoArray(object data)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
         
             int rows = 0;
             SqlDataReader MyDataReader = null;
@@ -206,7 +206,7 @@ namespace DorlaLio
 
         private void loadVMtoArray(object data)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             int rows = 0;
             SqlDataReader MyDataReader = null;
@@ -255,7 +255,7 @@ namespace DorlaLio
 
         private void loadSLtoArray(object data)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             int rows = 0;
             SqlDataReader MyDataReader = null;
@@ -307,7 +307,7 @@ namespace DorlaLio
 
         private void loadMeetMetoArray(object data)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             try
             {
@@ -344,7 +344,7 @@ namespace DorlaLio
 
         private void loadCIDtoArray(object data)
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             int rows = 0;
             SqlDataReader MyDataReader = null;
@@ -393,7 +393,7 @@ namespace DorlaLio
 
         private void loadTreatAstoArray(object data) 
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             int rows = 0;
             SqlDataReader MyDataReader = null;
@@ -439,7 +439,7 @@ namespace DorlaLio
 
         private void loadTreatAsHunttoArray(object data) 
         {
-            SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+            SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
             int rows = 0;
             SqlDataReader MyDataReader = null;
@@ -624,7 +624,7 @@ namespace DorlaLio
 		{
 			if (!string.IsNullOrEmpty(phoneip))
 			{
-				SqlConnection conn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+				SqlConnection conn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 				SqlDataReader MyDataReader = null;
 				try
 				{

@@ -19,7 +19,7 @@ using System.Web;
 
 namespace DorlaLio
 {
-    public partial class BOCTapiService : ServiceBase
+    public partial class RALTAVIOTapiService : ServiceBase
     {
 
         private void tapiManager_LineChanged(object sender, LineInfoChangeEventArgs e)
@@ -114,8 +114,8 @@ namespace DorlaLio
                             string address = (string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0];
                             string ext = (string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0];
 
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from sharedlines_table where address = '" + EscapeSql((string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0]) + "' and ext='" + EscapeSql((string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0]) + "'");
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into sharedlines_table(name,address,ext) values ('" + EscapeSql(e.Line.Name.ToString()) + "','" + EscapeSql(address) + "','" + EscapeSql(ext) + "')");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from sharedlines_table where address = '" + EscapeSql((string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0]) + "' and ext='" + EscapeSql((string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0]) + "'");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into sharedlines_table(name,address,ext) values ('" + EscapeSql(e.Line.Name.ToString()) + "','" + EscapeSql(address) + "','" + EscapeSql(ext) + "')");
 
                             MPF.report_info("Line Added: " + e.Line.Name.ToString() + ", " + address + ", " + ext);
                         }
@@ -138,15 +138,15 @@ namespace DorlaLio
                                 {
                                     if (MPF.StatusExists(myaddresses.Address) == false)
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into status_table(exten, status) values ('" + EscapeSql(myaddresses.Address) + "','IN')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into status_table(exten, status) values ('" + EscapeSql(myaddresses.Address) + "','IN')");
                                     }
                                     if (MPF.HeartbeatExists(myaddresses.Address) == false)
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into heartbeat_table(exten) values ('" + EscapeSql(myaddresses.Address) + "')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into heartbeat_table(exten) values ('" + EscapeSql(myaddresses.Address) + "')");
                                     }
                                     if (MPF.SecurityExists(myaddresses.Address) == false)
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into security_table(ext,password) values ('" + EscapeSql(myaddresses.Address) + "','1234')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into security_table(ext,password) values ('" + EscapeSql(myaddresses.Address) + "','1234')");
                                     }
                                 }
                             }
@@ -294,8 +294,8 @@ namespace DorlaLio
                             string address = (string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0];
                             string ext = (string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0];
 
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "delete from sharedlines_table where address = '" + EscapeSql((string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0]) + "' and ext='" + EscapeSql((string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0]) + "'");
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into sharedlines_table(name,address,ext) values ('" + EscapeSql(e.Line.Name.ToString()) + "','" + EscapeSql(address) + "','" + EscapeSql(ext) + "')");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from sharedlines_table where address = '" + EscapeSql((string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0]) + "' and ext='" + EscapeSql((string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0]) + "'");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into sharedlines_table(name,address,ext) values ('" + EscapeSql(e.Line.Name.ToString()) + "','" + EscapeSql(address) + "','" + EscapeSql(ext) + "')");
                         }
                         catch { }
 
@@ -309,22 +309,22 @@ namespace DorlaLio
                                 {
                                     if (MPF.StatusExists(myaddresses.Address) == false)
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into status_table(exten, status) values ('" + EscapeSql(myaddresses.Address) + "','IN')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into status_table(exten, status) values ('" + EscapeSql(myaddresses.Address) + "','IN')");
                                     }
 
                                     if (MPF.ADExists(myaddresses.Address) == false  &&   MyRegKey.GetValue("LDAPExcludeNonAD").ToString()=="0")
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into AD_table(ext) values ('" + EscapeSql(myaddresses.Address) + "')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into AD_table(ext) values ('" + EscapeSql(myaddresses.Address) + "')");
                                     }
 
                                     if (MPF.HeartbeatExists(myaddresses.Address) == false)
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into heartbeat_table(exten) values ('" + EscapeSql(myaddresses.Address) + "')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into heartbeat_table(exten) values ('" + EscapeSql(myaddresses.Address) + "')");
                                     }
                                     
                                     if (MPF.SecurityExists(myaddresses.Address) == false)
                                     {
-                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into security_table(ext,password) values ('" + EscapeSql(myaddresses.Address) + "','1234')");
+                                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into security_table(ext,password) values ('" + EscapeSql(myaddresses.Address) + "','1234')");
                                     }
                                 }
                             }
@@ -406,7 +406,7 @@ namespace DorlaLio
                 try
                 {
 
-                    SqlConnection myConn = new SqlConnection("DATABASE=BOC;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
+                    SqlConnection myConn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
 
                     try
                     {
@@ -484,7 +484,7 @@ namespace DorlaLio
 
             TimeSpan ts = DateTime.Now - start;
 
-            if (MPF.BOCDebugMode == true)
+            if (MPF.RALTAVIODebugMode == true)
             {
                 MPF.report_info("CallTimer has completed in " + ts.TotalMilliseconds + " miliseconds.");
             }
@@ -528,7 +528,7 @@ namespace DorlaLio
 
                             if (MPF.ForwardRecordExists(addys.Address) == false)
                             {
-                                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into forwards_table(forwardfrom,forwardto,expires) values ('" + EscapeSql(addys.Address) + "','',getdate())");
+                                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into forwards_table(forwardfrom,forwardto,expires) values ('" + EscapeSql(addys.Address) + "','',getdate())");
                             }
 
 
@@ -651,7 +651,7 @@ namespace DorlaLio
 
                 if (MPF.ForwardRecordExists(ext) == false)
                 {
-                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "BOC", "insert into forwards_table(forwardfrom,forwardto,expires) values ('" + EscapeSql(ext) + "','',getdate())");
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into forwards_table(forwardfrom,forwardto,expires) values ('" + EscapeSql(ext) + "','',getdate())");
                 }
 
 

@@ -13,10 +13,8 @@ using Microsoft.Win32;
 using System.Text;
 using JulMar.Atapi;
 using agsXMPP;
-using ConnectToCrm;
 using Newtonsoft.Json;
 using PhoneNumbers;
-using MPF = PhoneMessageLibrary.mpf;
 
 namespace DorlaLio
 {
@@ -1002,6 +1000,138 @@ namespace DorlaLio
                              st.GetFrame(0).GetMethod().Name + "\r\n" + ex.Message.ToString() + "Line: " +
                              st.GetFrame(0).GetFileLineNumber() + "Column: " +
                              st.GetFrame(0).GetFileColumnNumber());
+            }
+        }
+
+        private AXLLibrary.AXLClass AXLUser()
+        {
+            return new AXLLibrary.AXLClass(MyRegKey.GetValue("CMUser").ToString(), MPF.base64Decode(MyRegKey.GetValue("CMPassword").ToString()),
+                                           MyRegKey.GetValue("CMServer").ToString(), MPF.CUCMVer, MPF.CUCMAXLAPI, MPF.LogAXL);
+        }
+
+        private void HLOGInAXL(string extension)
+        {
+            try
+            {
+                AXLUser().HLOGIn(MPF.getSEPFromPrimartEXT(extension));
+                MPF.report_info("Hunt Group Login for " + extension);
+            }
+            catch (Exception ex)
+            {
+                MPF.report_error("HLOGInAXL: An Error was trapped in RALTAVIO Tapi Service.\r\n" + ex.Message);
+            }
+        }
+
+        private void HLOGOutAXL(string extension)
+        {
+            try
+            {
+                AXLUser().HLOGOut(MPF.getSEPFromPrimartEXT(extension));
+                MPF.report_info("Hunt Group Logout for " + extension);
+            }
+            catch (Exception ex)
+            {
+                MPF.report_error("HLOGOutAXL: An Error was trapped in RALTAVIO Tapi Service.\r\n" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        ///     AXL poll: DND of every phone and Call Forward All of every line, shown in status_table as DND / PHONE FWD
+        /// </summary>
+        private void RunAXLFunctions(object state)
+        {
+            try
+            {
+                var ax = AXLUser();
+                foreach (var row in ax.GetDNDAll().Split(new[] {"</row>"}, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var ext = MPF.getPrimaryLineForSep(MPF.GetStringInBetween("<name>", "</name>", row)[0]);
+                    var dnd = MPF.GetStringInBetween("<dndstatus>", "</dndstatus>", row)[0] == "t" ? "DND" : "";
+                    if (ext != "" && !MPF.ArCurDevDND(ext, dnd))
+                    {
+                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", dnd == "DND"
+                            ? "update status_table set status='DND' where exten='" + EscapeSqlText(ext) + "'"
+                            : "update status_table set status='IN' where status='DND' and exten='" + EscapeSqlText(ext) + "'");
+                    }
+                }
+                var forwarded = new List<string> {"''"};
+                foreach (var row in ax.GetCFWDALL().Split(new[] {"</row>"}, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var ext = MPF.GetStringInBetween("<dnorpattern>", "</dnorpattern>", row)[0];
+                    var fwd = MPF.GetStringInBetween("<cfadestination>", "</cfadestination>", row)[0];
+                    forwarded.Add("'" + EscapeSqlText(ext) + "'");
+                    if (ext != "" && !MPF.ArCurDevFWD(ext, fwd))
+                    {
+                        MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO",
+                            "update status_table set status='PHONE FWD', notes='" + EscapeSqlText(fwd) + "' where exten='" + EscapeSqlText(ext) + "'");
+                    }
+                }
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO",
+                    "update status_table set status='IN', notes='' where status='PHONE FWD' and exten not in (" + string.Join(",", forwarded) + ")");
+            }
+            catch (Exception ex)
+            {
+                MPF.report_error("RunAXLFunctions: An Error was trapped in RALTAVIO Tapi Service.\r\n" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        ///     Hunt group login state of each phone (HLOGStatusGather), kept in unifiedstatus_table with source HLOG
+        /// </summary>
+        private void RunAXLHlogStatus()
+        {
+            try
+            {
+                foreach (var row in AXLUser().GetHuntStatus().Split(new[] {"</row>"}, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var sep = MPF.GetStringInBetween("<name>", "</name>", row)[0];
+                    var hlog = MPF.GetStringInBetween("<hlog>", "</hlog>", row)[0] == "t" ? "Logged In" : "Logged Out";
+                    MPF.unifiedP(MPF.GetStringInBetween("<dnorpattern>", "</dnorpattern>", row)[0], sep, hlog, "", "HLOG", "", row);
+                }
+            }
+            catch (Exception ex)
+            {
+                MPF.report_error("RunAXLHlogStatus: An Error was trapped in RALTAVIO Tapi Service.\r\n" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        ///     Hunt pilots from CM into huntstatus_table, and a PerfMon session with their counters for ProcessHuntPerf
+        /// </summary>
+        private void RunAXLHuntPilots()
+        {
+            try
+            {
+                var ax = new AXLLibrary.AXLClass(MyRegKey.GetValue("CCMAdminUser").ToString(), MPF.base64Decode(MyRegKey.GetValue("CCMAdminPassword").ToString()),
+                                                 MyRegKey.GetValue("CMServer").ToString(), MPF.CUCMVer, MPF.CUCMAXLAPI, false);
+                var pilots = AXLUser().GetHuntPilots("").Split(new[] {"</row>"}, StringSplitOptions.RemoveEmptyEntries);
+                var sess = MyRegKey.GetValue("HuntStatusPerformance").ToString() == "1" ? ax.GetPerfSession() : "";
+                MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from huntstatus_table");
+                foreach (var row in pilots)
+                {
+                    var number = MPF.GetStringInBetween("<dnorpattern>", "</dnorpattern>", row)[0];
+                    if (number == "")
+                    {
+                        continue;
+                    }
+                    var name = MPF.GetStringInBetween("<name>", "</name>", row)[0];
+                    MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO",
+                        "insert into huntstatus_table(name,number) values ('" + EscapeSqlText(name) + "','" + EscapeSqlText(number) + "')");
+                    if (sess != "")
+                    {
+                        ax.AddPerfHuntPilotCounters(MyRegKey.GetValue("CMServer").ToString(), sess, number);
+                        ax.AddPerfHuntListCounters(MyRegKey.GetValue("CMServer").ToString(), sess, name);
+                    }
+                }
+                if (MPF.PSession != "")
+                {
+                    ax.ClosePerfSession(MPF.PSession);
+                }
+                MPF.PSession = sess;
+            }
+            catch (Exception ex)
+            {
+                MPF.report_error("RunAXLHuntPilots: An Error was trapped in RALTAVIO Tapi Service.\r\n" + ex.Message);
             }
         }
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    public class MyPublicFunctionsTests
+    public class Part001MyPublicFunctionsTests
     {
         // A one-request HTTP server on 127.0.0.1: answers with the page, keeps the request line.
         sealed class OnePageServer : IDisposable
