@@ -51,7 +51,7 @@ public partial class RALTAVIOTapiService : ServiceBase
             }
             else
             {
-                search.Filter = "(&(objectCategory=*)(|(objectClass=user)(objectClass=userProxy))(displayName=" + letter + "*)(!userAccountControl:1.2.840.113556.1.4.803:=2)" + MPF.GetKey("LDAPSearchFilter") + ")";
+                search.Filter = "(&(objectCategory=*)(|(objectClass=user)(objectClass=userProxy))(displayName=" + letter + "*)(!(userAccountControl:1.2.840.113556.1.4.803:=2))" + MPF.GetKey("LDAPSearchFilter") + ")";
             }
 
             search.PropertiesToLoad.Add("cn");
@@ -715,7 +715,7 @@ public partial class RALTAVIOTapiService : ServiceBase
             }
             else
             {
-                search.Filter = "(&(objectCategory=person)(objectClass=contact)(displayName=" + letter + "*)(!userAccountControl:1.2.840.113556.1.4.803:=2))";
+                search.Filter = "(&(objectCategory=person)(objectClass=contact)(displayName=" + letter + "*)(!(userAccountControl:1.2.840.113556.1.4.803:=2)))";
             }
             search.PropertiesToLoad.Add("cn");
             search.PropertiesToLoad.Add("displayName");
@@ -1341,11 +1341,11 @@ public partial class RALTAVIOTapiService : ServiceBase
         {
             DirectorySearcher search = new System.DirectoryServices.DirectorySearcher(createDirectoryEntry());
             search.SearchScope = SearchScope.Subtree;
-            search.Filter = "(&(objectCategory=*)(|(objectClass=user)(objectClass=userProxy))(" + MPF.IpPhoneField + "=*" + ext + ")" + (MPF.LDAPGetDisabled ? "" : "(!userAccountControl:1.2.840.113556.1.4.803:=2)") + MPF.GetKey("LDAPSearchFilter") + ")";
-            Func<SearchResult, string, int, string> p = (r, n, len) => r.Properties[n].Count > 0 ? MPF.STrim(r.Properties[n][0].ToString().Replace("'", ""), len) : "";
+            search.Filter = "(&(objectCategory=*)(|(objectClass=user)(objectClass=userProxy))(" + MPF.IpPhoneField + "=*" + ext + ")" + (MPF.LDAPGetDisabled ? "" : "(!(userAccountControl:1.2.840.113556.1.4.803:=2))") + MPF.GetKey("LDAPSearchFilter") + ")";
+            Func<SearchResult, string, int, string> p = (r, n, len) => r.Properties[n]?.Count > 0 ? MPF.STrim(r.Properties[n][0].ToString().Replace("'", ""), len) : "";
             foreach (SearchResult r in search.FindAll())
             {
-                string name = p(r, "displayName", 50);
+                string name = MyRegKey.GetValue("CMAXLNameFormat").ToString() == "LAST, FIRST" ? MPF.STrim((p(r, "sn", 50) + ", " + p(r, "givenName", 50)).Trim(',', ' '), 50) : p(r, "displayName", 50);
                 if (string.IsNullOrEmpty(name))
                 {
                     continue;

@@ -1068,6 +1068,7 @@ namespace DorlaLio
                 }
                 MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO",
                     "update status_table set status='IN', notes='' where status='PHONE FWD' and exten not in (" + string.Join(",", forwarded) + ")");
+                MPF.CurrentDevices.ForEach(d => { if (!forwarded.Contains("'" + EscapeSqlText(d.Ext) + "'")) d.FWD = ""; });
             }
             catch (Exception ex)
             {
@@ -1086,7 +1087,7 @@ namespace DorlaLio
                 {
                     var sep = MPF.GetStringInBetween("<name>", "</name>", row)[0];
                     var hlog = MPF.GetStringInBetween("<hlog>", "</hlog>", row)[0] == "t" ? "Logged In" : "Logged Out";
-                    MPF.unifiedP(MPF.GetStringInBetween("<dnorpattern>", "</dnorpattern>", row)[0], sep, hlog, "", "HLOG", "", row);
+                    MPF.unifiedP(MPF.GetStringInBetween("<dnorpattern>", "</dnorpattern>", row)[0].Replace("\\", ""), sep, hlog, "", "HLOG", "", row);
                 }
             }
             catch (Exception ex)
