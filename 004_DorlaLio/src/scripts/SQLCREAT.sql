@@ -1,13 +1,12 @@
 -- RALTAVIO database: every table that parts 003, 004 and 005 read or write.
--- Run once on master by 004's datacheck (one batch). Column order follows the code's ordinal reads.
+-- Run once on master by 004's datacheck (one batch, so the tables are named RALTAVIO.dbo.x). Column order follows the code's ordinal reads.
 CREATE DATABASE RALTAVIO;
-USE RALTAVIO;
 
-CREATE TABLE actions_table (
+CREATE TABLE RALTAVIO.dbo.actions_table (
     actiondate datetime DEFAULT (getdate())
 );
 
-CREATE TABLE actionslog_table (
+CREATE TABLE RALTAVIO.dbo.actionslog_table (
     ext nvarchar(255),
     name nvarchar(255),
     action nvarchar(255),
@@ -15,7 +14,7 @@ CREATE TABLE actionslog_table (
     actiondate datetime DEFAULT (getdate())
 );
 
-CREATE TABLE ad_table (
+CREATE TABLE RALTAVIO.dbo.ad_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     ext nvarchar(255),
     title nvarchar(255) DEFAULT '',
@@ -38,7 +37,7 @@ CREATE TABLE ad_table (
     secretary nvarchar(255) DEFAULT ''
 );
 
-CREATE TABLE calendar_table (
+CREATE TABLE RALTAVIO.dbo.calendar_table (
     ext nvarchar(255),
     event nvarchar(max),
     location nvarchar(max),
@@ -52,7 +51,7 @@ CREATE TABLE calendar_table (
     notes nvarchar(max)
 );
 
-CREATE TABLE callhistory_table (
+CREATE TABLE RALTAVIO.dbo.callhistory_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     calldate datetime DEFAULT (getdate()),
     clid nvarchar(255),
@@ -73,7 +72,7 @@ CREATE TABLE callhistory_table (
     server nvarchar(255)
 );
 
-CREATE TABLE calls_table (
+CREATE TABLE RALTAVIO.dbo.calls_table (
     channel nvarchar(255),
     callerid nvarchar(255),
     calleridname nvarchar(255),
@@ -89,7 +88,7 @@ CREATE TABLE calls_table (
     linkid nvarchar(255)
 );
 
-CREATE TABLE chat_table (
+CREATE TABLE RALTAVIO.dbo.chat_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     toext nvarchar(255),
     fromext nvarchar(255),
@@ -98,53 +97,53 @@ CREATE TABLE chat_table (
     msgread bit DEFAULT 0
 );
 
-CREATE TABLE cidblockvisible_table (
+CREATE TABLE RALTAVIO.dbo.cidblockvisible_table (
     ext nvarchar(255),
     name nvarchar(255)
 );
 
-CREATE TABLE cidlookup_table (
+CREATE TABLE RALTAVIO.dbo.cidlookup_table (
     cid nvarchar(255),
     cidname nvarchar(255)
 );
 
-CREATE TABLE cucm_table (
+CREATE TABLE RALTAVIO.dbo.cucm_table (
     ipaddress nvarchar(255)
 );
 
-CREATE TABLE customobjects_table (
+CREATE TABLE RALTAVIO.dbo.customobjects_table (
     number nvarchar(255),
     name nvarchar(255),
     devicetype nvarchar(50)
 );
 
-CREATE TABLE customorder_table (
+CREATE TABLE RALTAVIO.dbo.customorder_table (
     myext nvarchar(255),
     exten nvarchar(255),
     sorder int
 );
 
-CREATE TABLE customorderloc_table (
+CREATE TABLE RALTAVIO.dbo.customorderloc_table (
     myext nvarchar(255),
     exten nvarchar(255),
     location nvarchar(255),
     sorder int
 );
 
-CREATE TABLE customphonebook_table (
+CREATE TABLE RALTAVIO.dbo.customphonebook_table (
     localuser nvarchar(255),
     ext nvarchar(255),
     location nvarchar(255),
     locationtype nvarchar(50)
 );
 
-CREATE TABLE deployment_table (
+CREATE TABLE RALTAVIO.dbo.deployment_table (
     filename nvarchar(255),
     filever nvarchar(50),
     filedata image
 );
 
-CREATE TABLE deploymentinfo_table (
+CREATE TABLE RALTAVIO.dbo.deploymentinfo_table (
     clientver nvarchar(255),
     whatsnew nvarchar(max),
     productkey nvarchar(255),
@@ -153,7 +152,7 @@ CREATE TABLE deploymentinfo_table (
     clc nvarchar(255)
 );
 
-CREATE TABLE devices_table (
+CREATE TABLE RALTAVIO.dbo.devices_table (
     server nvarchar(255),
     devicetype nvarchar(50),
     number nvarchar(255),
@@ -161,13 +160,13 @@ CREATE TABLE devices_table (
     dial nvarchar(255)
 );
 
-CREATE TABLE DI_MC_table (
+CREATE TABLE RALTAVIO.dbo.DI_MC_table (
     name nvarchar(255),
     ip nvarchar(255),
     port nvarchar(50)
 );
 
-CREATE TABLE DI_Medical_ptTable (
+CREATE TABLE RALTAVIO.dbo.DI_Medical_ptTable (
     ext nvarchar(255),
     room nvarchar(255),
     bed nvarchar(255),
@@ -176,7 +175,7 @@ CREATE TABLE DI_Medical_ptTable (
     ptid nvarchar(255)
 );
 
-CREATE TABLE dialmatchvlan_table (
+CREATE TABLE RALTAVIO.dbo.dialmatchvlan_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     dialmatch nvarchar(255),
     alerttype nvarchar(255),
@@ -185,28 +184,28 @@ CREATE TABLE dialmatchvlan_table (
     message nvarchar(max)
 );
 
-CREATE TABLE excluded_table (
+CREATE TABLE RALTAVIO.dbo.excluded_table (
     ext nvarchar(255),
     exttoexclude nvarchar(255)
 );
 
-CREATE TABLE excludedeg_table (
+CREATE TABLE RALTAVIO.dbo.excludedeg_table (
     ext nvarchar(255),
     location nvarchar(255)
 );
 
-CREATE TABLE excludedlco_table (
+CREATE TABLE RALTAVIO.dbo.excludedlco_table (
     ext nvarchar(255),
     exttoexclude nvarchar(255)
 );
 
-CREATE TABLE forwards_table (
+CREATE TABLE RALTAVIO.dbo.forwards_table (
     forwardfrom nvarchar(255),
     forwardto nvarchar(255),
     expires datetime
 );
 
-CREATE TABLE globalab_table (
+CREATE TABLE RALTAVIO.dbo.globalab_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     primaryphone nvarchar(255),
     name nvarchar(255),
@@ -246,11 +245,11 @@ CREATE TABLE globalab_table (
     updated bit DEFAULT 0
 );
 
-CREATE TABLE globalabpermissions_table (
+CREATE TABLE RALTAVIO.dbo.globalabpermissions_table (
     ext nvarchar(255)
 );
 
-CREATE TABLE globalphonebook_table (
+CREATE TABLE RALTAVIO.dbo.globalphonebook_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     phone nvarchar(255),
     name nvarchar(255),
@@ -261,7 +260,7 @@ CREATE TABLE globalphonebook_table (
     email nvarchar(255)
 );
 
-CREATE TABLE heartbeat_table (
+CREATE TABLE RALTAVIO.dbo.heartbeat_table (
     exten nvarchar(255),
     lastbeat datetime DEFAULT (getdate()),
     notes nvarchar(max),
@@ -269,7 +268,7 @@ CREATE TABLE heartbeat_table (
     platform nvarchar(255)
 );
 
-CREATE TABLE huntstatus_table (
+CREATE TABLE RALTAVIO.dbo.huntstatus_table (
     name nvarchar(255),
     number nvarchar(255),
     CallsAbandoned nvarchar(50) DEFAULT '0',
@@ -288,17 +287,17 @@ CREATE TABLE huntstatus_table (
     QeueCallsRingNoAnswer nvarchar(50) DEFAULT '0'
 );
 
-CREATE TABLE lyncusers_table (
+CREATE TABLE RALTAVIO.dbo.lyncusers_table (
     uri nvarchar(255),
     ccotherphone nvarchar(255)
 );
 
-CREATE TABLE manualdevices_table (
+CREATE TABLE RALTAVIO.dbo.manualdevices_table (
     number nvarchar(255),
     name nvarchar(255)
 );
 
-CREATE TABLE meetme_table (
+CREATE TABLE RALTAVIO.dbo.meetme_table (
     channel nvarchar(255),
     cidnum nvarchar(255),
     cidname nvarchar(255),
@@ -308,27 +307,27 @@ CREATE TABLE meetme_table (
     status nvarchar(50)
 );
 
-CREATE TABLE MelleTec_ptTable (
+CREATE TABLE RALTAVIO.dbo.MelleTec_ptTable (
     ext nvarchar(255)
 );
 
-CREATE TABLE messages_table (
+CREATE TABLE RALTAVIO.dbo.messages_table (
     messid nvarchar(255),
     subject nvarchar(255),
     messfile image
 );
 
-CREATE TABLE notes_table (
+CREATE TABLE RALTAVIO.dbo.notes_table (
     ext nvarchar(255),
     notes nvarchar(max)
 );
 
-CREATE TABLE onpagegroups_table (
+CREATE TABLE RALTAVIO.dbo.onpagegroups_table (
     name nvarchar(255),
     description nvarchar(255)
 );
 
-CREATE TABLE operations_table (
+CREATE TABLE RALTAVIO.dbo.operations_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     operation nvarchar(50),
     server nvarchar(255),
@@ -338,23 +337,23 @@ CREATE TABLE operations_table (
     sep nvarchar(255) DEFAULT ''
 );
 
-CREATE TABLE otherext_table (
+CREATE TABLE RALTAVIO.dbo.otherext_table (
     ext nvarchar(255),
     otherext nvarchar(255)
 );
 
-CREATE TABLE paginggroups_table (
+CREATE TABLE RALTAVIO.dbo.paginggroups_table (
     type nvarchar(50),
     ext nvarchar(255),
     name nvarchar(255)
 );
 
-CREATE TABLE pagingvlan_table (
+CREATE TABLE RALTAVIO.dbo.pagingvlan_table (
     name nvarchar(255),
     vlan nvarchar(255)
 );
 
-CREATE TABLE parked_table (
+CREATE TABLE RALTAVIO.dbo.parked_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     server nvarchar(255),
     exten nvarchar(255),
@@ -365,7 +364,7 @@ CREATE TABLE parked_table (
     parktime datetime DEFAULT (getdate())
 );
 
-CREATE TABLE parkedfor_table (
+CREATE TABLE RALTAVIO.dbo.parkedfor_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     callerid nvarchar(255),
     calleridname nvarchar(255),
@@ -377,26 +376,26 @@ CREATE TABLE parkedfor_table (
     channel nvarchar(255)
 );
 
-CREATE TABLE pendingtransfer_table (
+CREATE TABLE RALTAVIO.dbo.pendingtransfer_table (
     channel nvarchar(255),
     tempchannel nvarchar(255)
 );
 
-CREATE TABLE pforsettings_table (
+CREATE TABLE RALTAVIO.dbo.pforsettings_table (
     licensecount nvarchar(255),
     version nvarchar(255)
 );
 
-CREATE TABLE pforusage_table (
+CREATE TABLE RALTAVIO.dbo.pforusage_table (
     lastdate datetime DEFAULT (getdate())
 );
 
-CREATE TABLE phonemessage911_table (
+CREATE TABLE RALTAVIO.dbo.phonemessage911_table (
     ext nvarchar(255),
     name nvarchar(255)
 );
 
-CREATE TABLE phonemessages_table (
+CREATE TABLE RALTAVIO.dbo.phonemessages_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     toext nvarchar(255),
     toname nvarchar(255),
@@ -413,7 +412,7 @@ CREATE TABLE phonemessages_table (
     messagetime datetime DEFAULT (getdate())
 );
 
-CREATE TABLE phonemessageshistory_table (
+CREATE TABLE RALTAVIO.dbo.phonemessageshistory_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     toext nvarchar(255),
     toname nvarchar(255),
@@ -430,30 +429,30 @@ CREATE TABLE phonemessageshistory_table (
     messagetime datetime DEFAULT (getdate())
 );
 
-CREATE TABLE pictures_table (
+CREATE TABLE RALTAVIO.dbo.pictures_table (
     ext nvarchar(255),
     pic image
 );
 
-CREATE TABLE picturespermissions_table (
+CREATE TABLE RALTAVIO.dbo.picturespermissions_table (
     ext nvarchar(255)
 );
 
-CREATE TABLE pt_table (
+CREATE TABLE RALTAVIO.dbo.pt_table (
     actiondate datetime DEFAULT (getdate())
 );
 
-CREATE TABLE redirectrules_table (
+CREATE TABLE RALTAVIO.dbo.redirectrules_table (
     redtype nvarchar(50),
     redfrom nvarchar(255),
     redto nvarchar(255)
 );
 
-CREATE TABLE redirectusers_table (
+CREATE TABLE RALTAVIO.dbo.redirectusers_table (
     ext nvarchar(255)
 );
 
-CREATE TABLE registeredphones_table (
+CREATE TABLE RALTAVIO.dbo.registeredphones_table (
     ext nvarchar(255),
     name nvarchar(255),
     ipaddr nvarchar(255),
@@ -461,25 +460,25 @@ CREATE TABLE registeredphones_table (
     reg nvarchar(255)
 );
 
-CREATE TABLE ringgroups (
+CREATE TABLE RALTAVIO.dbo.ringgroups (
     server nvarchar(255)
 );
 
-CREATE TABLE runningclients_table (
+CREATE TABLE RALTAVIO.dbo.runningclients_table (
     platform nvarchar(255),
     pk nvarchar(255),
     cname nvarchar(255),
     ver nvarchar(255)
 );
 
-CREATE TABLE script_table (
+CREATE TABLE RALTAVIO.dbo.script_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     ext nvarchar(255),
     hunt nvarchar(255),
     script nvarchar(max)
 );
 
-CREATE TABLE security_table (
+CREATE TABLE RALTAVIO.dbo.security_table (
     ext nvarchar(255),
     password nvarchar(255),
     slevel nvarchar(50),
@@ -487,30 +486,30 @@ CREATE TABLE security_table (
     groupname nvarchar(255)
 );
 
-CREATE TABLE securitygroups_table (
+CREATE TABLE RALTAVIO.dbo.securitygroups_table (
     groupname nvarchar(255),
     CID nvarchar(50),
     FWD nvarchar(50),
     TRANSFER nvarchar(50)
 );
 
-CREATE TABLE servers_table (
+CREATE TABLE RALTAVIO.dbo.servers_table (
     server nvarchar(255)
 );
 
-CREATE TABLE settings_table (
+CREATE TABLE RALTAVIO.dbo.settings_table (
     name nvarchar(100) NOT NULL UNIQUE,
     value nvarchar(250)
 );
 
-CREATE TABLE sharedlines_table (
+CREATE TABLE RALTAVIO.dbo.sharedlines_table (
     name nvarchar(255),
     address nvarchar(255),
     ext nvarchar(255),
     primaryext nvarchar(255)
 );
 
-CREATE TABLE speeddial_table (
+CREATE TABLE RALTAVIO.dbo.speeddial_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     exten nvarchar(255),
     number nvarchar(255),
@@ -520,7 +519,7 @@ CREATE TABLE speeddial_table (
     email nvarchar(255)
 );
 
-CREATE TABLE status_table (
+CREATE TABLE RALTAVIO.dbo.status_table (
     rowguid uniqueidentifier DEFAULT (newid()),
     exten nvarchar(255),
     name nvarchar(255),
@@ -529,18 +528,18 @@ CREATE TABLE status_table (
     returndate nvarchar(255) DEFAULT ''
 );
 
-CREATE TABLE tapilocations_table (
+CREATE TABLE RALTAVIO.dbo.tapilocations_table (
     location nvarchar(255),
     startnum bigint,
     endnum bigint
 );
 
-CREATE TABLE tapinames_table (
+CREATE TABLE RALTAVIO.dbo.tapinames_table (
     ext nvarchar(255),
     name nvarchar(255)
 );
 
-CREATE TABLE TAPMessages_table (
+CREATE TABLE RALTAVIO.dbo.TAPMessages_table (
     messageid uniqueidentifier DEFAULT (newid()),
     messagetime datetime DEFAULT (getdate()),
     toext nvarchar(255),
@@ -556,7 +555,7 @@ CREATE TABLE TAPMessages_table (
     webserverport nvarchar(50)
 );
 
-CREATE TABLE tempdeploymentinfo_table (
+CREATE TABLE RALTAVIO.dbo.tempdeploymentinfo_table (
     clientver nvarchar(255),
     whatsnew nvarchar(max),
     productkey nvarchar(255),
@@ -565,21 +564,21 @@ CREATE TABLE tempdeploymentinfo_table (
     clc nvarchar(255)
 );
 
-CREATE TABLE temprimary_table (
+CREATE TABLE RALTAVIO.dbo.temprimary_table (
     address nvarchar(255),
     primaryext nvarchar(255)
 );
 
-CREATE TABLE treatashunt_table (
+CREATE TABLE RALTAVIO.dbo.treatashunt_table (
     ext nvarchar(255)
 );
 
-CREATE TABLE treatasshared_table (
+CREATE TABLE RALTAVIO.dbo.treatasshared_table (
     ext nvarchar(255),
     controlphone nvarchar(255)
 );
 
-CREATE TABLE unifiedstatus_table (
+CREATE TABLE RALTAVIO.dbo.unifiedstatus_table (
     ext nvarchar(255),
     name nvarchar(255),
     status nvarchar(255),
@@ -590,20 +589,20 @@ CREATE TABLE unifiedstatus_table (
     lastUpdate datetime DEFAULT (getdate())
 );
 
-CREATE TABLE usage_table (
+CREATE TABLE RALTAVIO.dbo.usage_table (
     ext nvarchar(255),
     pcname nvarchar(255),
     lastdate datetime DEFAULT (getdate())
 );
 
-CREATE TABLE voicemail_table (
+CREATE TABLE RALTAVIO.dbo.voicemail_table (
     extension nvarchar(255),
     server nvarchar(255),
     vmnew nvarchar(50),
     vmold nvarchar(50)
 );
 
-CREATE TABLE xmppstatus_table (
+CREATE TABLE RALTAVIO.dbo.xmppstatus_table (
     jid nvarchar(255),
     presence nvarchar(50),
     status nvarchar(255),

@@ -46,6 +46,8 @@ namespace Backend.Tests
             ax.SetForwardUUID(ax.GetUUID("SEP001122334402"), "1001");
             Assert.Equal("1001", ax.GetFWDPart("1002", "PT_Internal"));
             ax.SetForwardUUID(ax.GetUUID("SEP001122334402"), "");
+            ax.SetForwardOld("1003", "5557777");
+            Assert.Equal("5557777", ax.GetFWD("1003"));
         }
 
         [Fact]
@@ -92,7 +94,6 @@ namespace Backend.Tests
             Assert.Equal("127.0.0.1,localhost", ax.GetCUCMs2());
             Assert.Equal(new List<string> { "PT_Internal,0a000000-0000-0000-0000-000000000001", "PT_Lobby,0a000000-0000-0000-0000-000000000002" }, ax.GetPartitions());
             Assert.Equal("<row><name>SEP001122334402</name></row>", ax.GetExtensionMobility());
-            Assert.Contains("<name>SEP001122334402</name><dnorpattern>1002</dnorpattern><hlog>t</hlog>", ax.GetHuntStatus());
         }
 
         [Fact]

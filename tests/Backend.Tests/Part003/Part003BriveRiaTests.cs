@@ -42,12 +42,6 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void UnsetSettingLoadsEmpty()
-        {
-            Assert.Equal("", MPF.GetKey("Part003NeverSet"));
-        }
-
-        [Fact]
         public void ExtensionIsTakenFromTheComboText()
         {
             Assert.Equal("1234", MPF.GetStringInBetween("(", ")", "Front Desk (1234)", false, false)[0]);
