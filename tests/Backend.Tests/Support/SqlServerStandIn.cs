@@ -64,6 +64,8 @@ namespace Backend.Tests
 
         public void Dispose()
         {
+            // pooled connections would outlive this server, and a later one may get the same port
+            System.Data.SqlClient.SqlConnection.ClearAllPools();
             try { if (!process.HasExited) { process.Kill(); process.WaitForExit(5000); } } catch (InvalidOperationException) { }
             process.Dispose();
             try { Directory.Delete(DataDir, true); } catch (IOException) { }
