@@ -2,8 +2,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
-using System.Threading;
 using AXLLibrary;
 using Microsoft.Win32;
 
@@ -25,16 +23,10 @@ namespace Backend.Tests
                 Settings.SetValue("AXLSession" + i + "R", "");
                 Settings.SetValue("AXLSession" + i + "S", "");
             }
-            if (Listening()) throw new InvalidOperationException("127.0.0.1:8443 is already in use; the CUCM stand-in needs it");
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Backend.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string stub = Path.Combine(root, "stubs", "Cucm");
+            if (StandIn.Answers(8443)) throw new InvalidOperationException("127.0.0.1:8443 is already in use; the CUCM stand-in needs it");
+            string stub = Path.Combine(SqlServerStandIn.RepoRoot, "stubs", "Cucm");
             server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(stub, "bin", "Debug", "net10.0", "Cucm.dll")}\" \"{Path.Combine(stub, "cucm.json")}\"") { UseShellExecute = false });
-            for (int i = 0; !Listening(); i++)
-            {
-                if (i == 150 || server.HasExited) throw new InvalidOperationException("the CUCM stand-in did not start");
-                Thread.Sleep(100);
-            }
+            if (!StandIn.WaitFor(server, 8443)) throw new InvalidOperationException("the CUCM stand-in did not start");
         }
 
         // as 004 and 003 make it: CM login, CMServer, CUCMVer and CUCMAXLAPI for the cluster's version
@@ -42,12 +34,6 @@ namespace Backend.Tests
             new AXLClass(user, password, "127.0.0.1", "CUCM:DB ver=" + api, "http://www.cisco.com/AXL/API/" + api, false);
 
         public int Count(string name) => int.Parse((string)Settings.GetValue(name));
-
-        static bool Listening()
-        {
-            try { using (new TcpClient("127.0.0.1", 8443)) return true; }
-            catch (SocketException) { return false; }
-        }
 
         public void Dispose()
         {

@@ -2,9 +2,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 
 namespace Backend.Tests
 {
@@ -18,17 +15,10 @@ namespace Backend.Tests
         public ExchangeStandIn(string mailboxJson)
         {
             File.WriteAllText(MailboxFile, mailboxJson);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = StandIn.FreePort();
             string dll = Path.Combine(SqlServerStandIn.RepoRoot, "stubs", "Exchange", "bin", "Debug", "net10.0", "Exchange.dll");
             server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {Port} \"{MailboxFile}\"") { UseShellExecute = false });
-            for (int i = 0; ; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", Port)) return; }
-                catch (SocketException) when (i < 100 && !server.HasExited) { Thread.Sleep(100); }
-            }
+            if (!StandIn.WaitFor(server, Port)) throw new InvalidOperationException("the Exchange stand-in did not start on port " + Port);
         }
 
         public void Dispose()

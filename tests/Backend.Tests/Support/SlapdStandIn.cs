@@ -2,9 +2,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 
 namespace Backend.Tests
 {
@@ -21,17 +18,10 @@ namespace Backend.Tests
             Directory.CreateDirectory(Dir);
             string ldif = Path.Combine(Dir, "users.ldif");
             File.WriteAllText(ldif, users);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = StandIn.FreePort();
             // the script ends in exec slapd -d 0 (foreground): this process is slapd, and Dispose kills it
             slapd = Process.Start(new ProcessStartInfo("/bin/sh", $"\"{Path.Combine(SqlServerStandIn.RepoRoot, "stubs", "ldap", "start.sh")}\" {Port} \"{Dir}\" \"{ldif}\"") { UseShellExecute = false });
-            for (int i = 0; ; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", Port)) return; }
-                catch (SocketException) when (i < 100 && !slapd.HasExited) { Thread.Sleep(100); }
-            }
+            if (!StandIn.WaitFor(slapd, Port)) throw new InvalidOperationException("slapd did not start on port " + Port);
         }
 
         // an AD-like user entry: objectClass user with ipPhone and mail

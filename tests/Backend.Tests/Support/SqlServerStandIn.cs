@@ -2,10 +2,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace Backend.Tests
 {
@@ -31,10 +28,7 @@ namespace Backend.Tests
 
         public SqlServerStandIn()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = StandIn.FreePort();
             DataDir = Path.Combine(Path.GetTempPath(), "sqlserver-standin-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataDir);
             string dll = Path.Combine(RepoRoot, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServer.dll");
@@ -46,19 +40,12 @@ namespace Backend.Tests
             process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            var until = DateTime.UtcNow.AddSeconds(30);
-            while (true)
+            if (!StandIn.WaitFor(process, Port))
             {
-                try { using (var c = new TcpClient()) { c.Connect(IPAddress.Loopback, Port); return; } }
-                catch (SocketException) { }
-                if (process.HasExited || DateTime.UtcNow > until)
-                {
-                    string why;
-                    lock (log) why = log.ToString();
-                    Dispose();
-                    throw new InvalidOperationException("SQL Server stand-in did not start on port " + Port + ": " + why);
-                }
-                Thread.Sleep(100);
+                string why;
+                lock (log) why = log.ToString();
+                Dispose();
+                throw new InvalidOperationException("SQL Server stand-in did not start on port " + Port + ": " + why);
             }
         }
 
