@@ -1054,12 +1054,12 @@ namespace DorlaLio
                             : "update status_table set status='IN' where status='DND' and exten='" + EscapeSqlText(ext) + "'");
                     }
                 }
-                var forwarded = new List<string> {"''"};
+                var forwarded = new List<string> {""};
                 foreach (var row in ax.GetCFWDALL().Split(new[] {"</row>"}, StringSplitOptions.RemoveEmptyEntries))
                 {
                     var ext = MPF.GetStringInBetween("<dnorpattern>", "</dnorpattern>", row)[0];
                     var fwd = MPF.GetStringInBetween("<cfadestination>", "</cfadestination>", row)[0];
-                    forwarded.Add("'" + EscapeSqlText(ext) + "'");
+                    forwarded.Add(ext);
                     if (ext != "" && !MPF.ArCurDevFWD(ext, fwd))
                     {
                         MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO",
@@ -1067,8 +1067,8 @@ namespace DorlaLio
                     }
                 }
                 MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO",
-                    "update status_table set status='IN', notes='' where status='PHONE FWD' and exten not in (" + string.Join(",", forwarded) + ")");
-                MPF.CurrentDevices.ForEach(d => { if (!forwarded.Contains("'" + EscapeSqlText(d.Ext) + "'")) d.FWD = ""; });
+                    "update status_table set status='IN', notes='' where status='PHONE FWD' and exten not in ('" + string.Join("','", forwarded.ConvertAll(EscapeSqlText)) + "')");
+                MPF.CurrentDevices.ForEach(d => { if (!forwarded.Contains(d.Ext)) d.FWD = ""; });
             }
             catch (Exception ex)
             {
