@@ -1,8 +1,5 @@
 using System;
-using System.Data.SqlClient;
-using System.IO;
 using System.Reflection;
-using System.Text;
 using DorlaLio;
 using Microsoft.Win32;
 using Xunit;
@@ -12,68 +9,29 @@ namespace Backend.Tests
     // 004's start as mono-service runs it: OnStart on a fresh SQL stand-in, up to the product-key gate.
     public class Part004DorlaLioStartTests
     {
-        static RegistryKey SettingsKey()
-        {
-            return Registry.LocalMachine.CreateSubKey(@"Software\IxteRex\BOCServer");
-        }
-
         [Fact]
         public void StartCreatesTheDatabaseWritesTheDefaultsAndStopsAtTheProductKeyGate()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "dorlalio-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string lines = Path.Combine(dir, "tapilines.txt");
-            File.WriteAllText(lines, "Cisco Line: [SEP001122334455] (1001)|1|1001\n");
-            string oldDir = Environment.CurrentDirectory;
-            string oldLines = Environment.GetEnvironmentVariable("TAPI_STANDIN_LINES");
-            using (var sql = new SqlServerStandIn())
+            using (var service = new DorlaLioBehindGate("Cisco Line: [SEP001122334455] (1001)|1|1001\n"))
             {
-                RegistryKey key = SettingsKey();
-                foreach (string name in key.GetValueNames())
-                {
-                    key.DeleteValue(name);
-                }
-                key.SetValue("ServerIP", sql.ServerIP);
-                key.SetValue("ServerUser", "sa");
-                key.SetValue("ServerPassword", Convert.ToBase64String(Encoding.UTF8.GetBytes("sa")));
-                Environment.SetEnvironmentVariable("TAPI_STANDIN_LINES", lines);
-                Environment.CurrentDirectory = dir;
-                try
-                {
-                    var service = new RALTAVIOTapiService();
-                    MethodInfo onStart = typeof(RALTAVIOTapiService).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic);
-                    var e = Assert.Throws<TargetInvocationException>(() => onStart.Invoke(service, new object[] { new string[0] }));
-                    Assert.Equal("The Product Key is Invalid, Please Enter a Valid Key.", e.InnerException.Message);
-                }
-                finally
-                {
-                    Environment.CurrentDirectory = oldDir;
-                    Environment.SetEnvironmentVariable("TAPI_STANDIN_LINES", oldLines);
-                }
-
+                RegistryKey key = service.Settings;
                 Assert.True(key.GetValueNames().Length > 150);
                 Assert.Equal("Not Entered", key.GetValue("ProductKey"));
                 Assert.Equal("10", key.GetValue("AXLPollTimer"));
                 Assert.Equal("1", key.GetValue("HLOGStatusGather"));
 
-                using (var conn = new SqlConnection(sql.ConnectionString("master")))
+                Assert.Equal("RALTAVIO", service.Scalar("select name from master..sysdatabases where name = 'RALTAVIO'"));
+                foreach (string table in new[] { "status_table", "operations_table", "redirectrules_table", "huntstatus_table", "ad_table" })
                 {
-                    conn.Open();
-                    Assert.Equal("RALTAVIO", new SqlCommand("select name from sysdatabases where name = 'RALTAVIO'", conn).ExecuteScalar());
-                    conn.ChangeDatabase("RALTAVIO");
-                    foreach (string table in new[] { "status_table", "operations_table", "redirectrules_table", "huntstatus_table", "ad_table" })
-                    {
-                        Assert.Equal(0, Convert.ToInt32(new SqlCommand("select count(*) from " + table, conn).ExecuteScalar()));
-                    }
+                    Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from " + table)));
                 }
             }
-            Directory.Delete(dir, true);
         }
 
         [Fact]
         public void RegistryCheckKeepsAValueAlreadySet()
         {
-            RegistryKey key = SettingsKey();
+            RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\IxteRex\BOCServer");
             key.SetValue("AXLPollTimer", "25");
             typeof(RALTAVIOTapiService).GetMethod("RegistryCheck", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new RALTAVIOTapiService(), null);
             Assert.Equal("25", key.GetValue("AXLPollTimer"));
