@@ -188,7 +188,7 @@ namespace DorlaLio
                                         {
                                             if (!string.IsNullOrEmpty(myuri))
                                                 {
-                                                SendSocketToLync("<RALTAVIO><BOCLYNC><TO>" + myuri + "</TO><MSG>" + fromname + "(" + fromext + ") has parked a call for you from " + directoryname + " at park position " + directorynumber + ". Click Here to Dial tel:" + directorynumber + "</MSG>");                                                
+                                                SendSocketToLync("<BOC><BOCLYNC><TO>" + myuri + "</TO><MSG>" + fromname + "(" + fromext + ") has parked a call for you from " + directoryname + " at park position " + directorynumber + ". Click Here to Dial tel:" + directorynumber + "</MSG>");                                                
                                                 }
                                         });
                                         newthread.Start();
