@@ -1,15 +1,26 @@
-// Stand-in for JulMar.Atapi (ATAPI.NET over the Cisco TSP): the TAPI lines, addresses and phones come from a lines file.
+// Stand-in for JulMar.Atapi (ATAPI.NET over the Cisco TSP): the TAPI lines, addresses and phones come from a lines file,
+// and the calls on them (TapiCall.cs) take the states, parties and features that the Cisco TSP gives.
 //
 // Lines file: the environment variable TAPI_STANDIN_LINES gives its path (no variable or no file: TAPI is not
 // there, Initialize throws, and the System.Management stand-in reports TapiSrv "Stopped"). One TAPI line a row:
-//     <line name>|<permanent id>|<address>[,<address>...][|<phone info>]
-//     Cisco Line: [SEP001122334455] (1001)|1001|1001|Cisco 7961
+//     <line name>|<permanent id>|<address>[,<address>...][|<phone info>[|<display name>]]
+//     Cisco Line: [SEP001122334455] (1001)|1001|1001|Cisco 7961|John Smith
 // Blank rows and rows starting with # are skipped. Line ids are the row order (0, 1, ...); each line has one
-// associated phone of the same name.
+// associated phone of the same name. The display name is the line's caller-ID name (CUCM gives none when the line
+// has none). A line whose name holds "CtiPark" is a Call Park DN line: its address is a park number, its parked
+// calls show on it (OnHold), and non-directed Park takes the first free one.
+//
+// The network (the stand-in's own input): rows appended to the file "<lines file>.calls" while the lines are up,
+//     <from number>|<from name>|<to number>
+// are calls as the switch sees them, read every 200 ms. A from number that a line holds is that phone's user dialing
+// the to number (MakeCall without the application); any other from number is an outside caller ringing the line that
+// holds the to number (no line holds it: the network sends the call elsewhere and nothing happens here).
+// Digits sent on a call (GenerateDigits) are appended to "<lines file>.digits" as "<call id>|<from>|<to>|<digits>".
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace JulMar.Atapi
 {
@@ -23,6 +34,11 @@ namespace JulMar.Atapi
         private readonly string appName;
         private TapiLine[] lines = new TapiLine[0];
         private TapiPhone[] phones = new TapiPhone[0];
+        private readonly Dictionary<string, TapiCall> parked = new Dictionary<string, TapiCall>();
+        private string network;
+        private long networkRead;
+        private Timer networkTimer;
+        private readonly object reading = new object();
 
         public TapiManager(string appName) { this.appName = appName; }
 
@@ -45,15 +61,51 @@ namespace JulMar.Atapi
                 string[] f = row.Split('|');
                 if (f.Length < 3) throw new TapiException("lines file: bad row '" + row + "'");
                 found.Add(new TapiLine(this, found.Count, f[0].Trim(), int.Parse(f[1].Trim()),
-                    f[2].Split(',').Select(a => a.Trim()).Where(a => a.Length > 0), f.Length > 3 ? f[3].Trim() : ""));
+                    f[2].Split(',').Select(a => a.Trim()).Where(a => a.Length > 0), f.Length > 3 ? f[3].Trim() : "", f.Length > 4 ? f[4].Trim() : ""));
             }
             lines = found.ToArray();
             phones = lines.Select(l => l.Phone).ToArray();
+            Digits = file + ".digits";
+            network = file + ".calls";
+            networkRead = File.Exists(network) ? new FileInfo(network).Length : 0;
+            networkTimer?.Dispose();
+            networkTimer = new Timer(_ => ReadNetwork(), null, 200, 200);
             return true;
+        }
+
+        internal string Digits { get; private set; }
+
+        // New rows of the network file: phone users dialing, outside callers ringing the lines.
+        private void ReadNetwork()
+        {
+            lock (reading)
+            {
+                string text;
+                try
+                {
+                    if (!File.Exists(network) || new FileInfo(network).Length <= networkRead) return;
+                    using (var stream = new FileStream(network, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        stream.Seek(networkRead, SeekOrigin.Begin);
+                        text = new StreamReader(stream).ReadToEnd();
+                    }
+                }
+                catch (IOException) { return; }
+                text = text.Substring(0, text.LastIndexOf('\n') + 1);
+                networkRead += System.Text.Encoding.UTF8.GetByteCount(text);
+                foreach (string[] f in text.Split('\n').Select(r => r.Trim().Split('|')).Where(f => f.Length == 3))
+                {
+                    TapiAddress from = FindAddress(f[0].Trim());
+                    if (from != null) from.Dial(f[2].Trim());
+                    else TapiCall.FromNetwork(this, f[0].Trim(), f[1].Trim(), f[2].Trim());
+                }
+            }
         }
 
         public void Shutdown()
         {
+            networkTimer?.Dispose();
+            networkTimer = null;
             foreach (TapiLine l in lines) l.Close();
             lines = new TapiLine[0];
             phones = new TapiPhone[0];
@@ -62,6 +114,23 @@ namespace JulMar.Atapi
         internal TapiAddress FindAddress(string number)
         {
             return lines.SelectMany(l => l.Addresses).FirstOrDefault(a => a.Address == number);
+        }
+
+        // The caller-ID name the switch gives a number: a line's display name, "Park Number" for a park number.
+        internal string NameOf(string number)
+        {
+            TapiAddress a = FindAddress(number);
+            if (parked.ContainsKey(number) || (a != null && a.Line.IsPark)) return "Park Number";
+            return a == null ? "" : a.Line.DisplayName;
+        }
+
+        internal Dictionary<string, TapiCall> Parked { get { return parked; } }
+
+        internal string FreeParkNumber()
+        {
+            TapiAddress a = lines.Where(l => l.IsPark).SelectMany(l => l.Addresses).FirstOrDefault(p => !parked.ContainsKey(p.Address));
+            if (a == null) throw new TapiException("LINEERR_OPERATIONFAILED: no free park number");
+            return a.Address;
         }
 
         internal void OnNewCall(TapiCall call)
@@ -97,8 +166,9 @@ namespace JulMar.Atapi
     {
         private readonly List<TapiCall> calls = new List<TapiCall>();
 
-        internal TapiLine(TapiManager manager, int id, string name, int permanentId, IEnumerable<string> addresses, string phoneInfo)
+        internal TapiLine(TapiManager manager, int id, string name, int permanentId, IEnumerable<string> addresses, string phoneInfo, string displayName)
         {
+            DisplayName = displayName;
             Manager = manager;
             Id = id;
             Name = name;
@@ -110,6 +180,8 @@ namespace JulMar.Atapi
         internal TapiManager Manager { get; private set; }
         internal TapiPhone Phone { get; private set; }
         internal Privilege Privilege { get; private set; }
+        internal string DisplayName { get; private set; }
+        internal bool IsPark { get { return Name.Contains("CtiPark"); } }
 
         public int Id { get; private set; }
         public int PermanentId { get; private set; }
@@ -171,8 +243,14 @@ namespace JulMar.Atapi
         public TapiCall MakeCall(string address)
         {
             if (!Line.IsOpen || Line.Privilege != Privilege.Owner) throw new TapiException("LINEERR_OPERATIONUNAVAIL: line is not open as owner");
-            var call = new TapiCall(this, CallOrigin.Outbound, CallReason.Direct, Address, "", "", "");
-            call.Dial(address, 0);
+            return Dial(address);
+        }
+
+        // A call from this address to 'number' (the application's MakeCall, or the phone's user dialing).
+        internal TapiCall Dial(string number)
+        {
+            TapiCall call = TapiCall.Outbound(this);
+            call.Dial(number, 0);
             return call;
         }
     }
