@@ -15,7 +15,7 @@ namespace Backend.Tests
     // screen pops and LICC. Phones, the SMTP server and the pop and LICC clients are listeners on 127.0.0.1 opened here.
     public class Part004PhoneMessagesAndAlertsTests
     {
-        const string Lines = "Cisco Line: [SEP001122334455] (1001)|1|1001\nCisco Line: [SEP001122334466] (1002)|2|1002\n";
+        const string Lines = "Cisco Line: [SEP001122334455] (1001)|1|1001||Ann Lee\nCisco Line: [SEP001122334466] (1002)|2|1002||Bob Roe\n";
 
         // a phone: its /CGI/Execute takes CiscoIPPhone XML pushes (the decoded XML= of each POST) and answers with success
         sealed class Phone : IDisposable
@@ -173,6 +173,23 @@ namespace Backend.Tests
             }
         }
 
+        // The phone scan (scanForNewMessagePhones, hourly and on PHONEIPSCAN) asks CUCM's RisPort for the address of each
+        // line's phone not yet known and keeps it in registeredphones_table, where the pushes look for it.
+        [Fact]
+        public void PhoneScanKeepsTheAddressCucmGivesForANewPhone()
+        {
+            using (var cucm = new CucmStandIn())
+            using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1", "ForceTLS12", "1",
+                "CCMAdminUser", CucmStandIn.Admin, "CCMAdminPassword", MPF.base64Encode(CucmStandIn.AdminPassword)))
+            {
+                service.Execute("insert into sharedlines_table(name, address, ext, primaryext) values ('Cisco Line: [SEP001122334401] (1003)', 'SEP001122334401', '1003', '1003')");
+
+                service.Run("scanForNewMessagePhones");
+
+                Assert.Equal("127.0.0.1", service.Scalar("select ipaddr from registeredphones_table where name = 'SEP001122334401' and httpd = 'Yes'"));
+            }
+        }
+
         // A desktop client parks a call for 1002 (<PARKFOR>): SendParkForPM queues a PARKFOR message with the park position,
         // which the timer pushes to 1002's phone as a directory to dial, and copies to 1002's Lync client (LyncSendIM).
         [Fact]
@@ -265,12 +282,12 @@ namespace Backend.Tests
                 string mail = smtp.Next();
                 Assert.Contains("RCPT TO:<security@example.com>", mail);
                 Assert.Contains("Subject: Emergency Call Dialed", mail);
-                Assert.Contains("1001 - ", mail);
-                Assert.Contains("Name: Ann Lee", mail);
+                Assert.Contains("1001 - Ann Lee", mail);
+                Assert.Contains("Department: Shipping", mail);
                 service.Run("PhoneMessageTimer_Elapsed", null, null);
                 string alert = phone.Push("CiscoIPPhoneText");
                 Assert.Contains("<Title>Emergency Call Dialed</Title>", alert);
-                Assert.Contains("1001 - ", alert);
+                Assert.Contains("1001 - Ann Lee", alert);
             }
         }
 
@@ -299,6 +316,34 @@ namespace Backend.Tests
             }
         }
 
+        // Screen pops (behind the DIPopScreen purchase: the test sets MPF.hasScreenPop as the purchase would): a pop client
+        // registers for 1002's phone on the socket, and an outside call answered there pops up with the caller's number and name.
+        [Fact]
+        public void ScreenPopReachesThePopClientWithTheCallersNumberAndName()
+        {
+            using (var pop = new Client(0))
+            using (var service = new DorlaLioBehindGate(Lines))
+            {
+                service.Listen();
+                service.RegisterLines();
+                service.LoadArrays();
+                service.Send("<BOC><POP><SEP>SEP001122334466</SEP><PORT>" + pop.Port + "</PORT></BOC>");
+                MPF.hasScreenPop = true;
+                try
+                {
+                    File.AppendAllText(service.LinesFile + ".calls", "5550100|Carl Doe|1002\n");
+                    DorlaLioBehindGate.Poll(() => service.Tapi.Lines[1].GetCalls().Length == 1, "the outside call at 1002");
+                    service.Tapi.Lines[1].GetCalls()[0].Answer();
+
+                    Assert.Equal("<BOC><POP><CID>5550100</CID><CIDN>Carl Doe</CIDN>", pop.Next());
+                }
+                finally
+                {
+                    MPF.hasScreenPop = false;
+                }
+            }
+        }
+
         // LICC (LICCEnabled): ProcessChannel gives the call's states to ProcesLICC, which hands them to SendSocketToLICC
         // (CONNECTED with the other party, then IDLE); without the DILICC purchase nothing goes to the LICC client.
         [Fact]
@@ -320,7 +365,7 @@ namespace Backend.Tests
                     service.Tapi.Lines[0].MakeCall("1002");
                     DorlaLioBehindGate.Poll(() => service.Tapi.Lines[1].GetCalls().Length == 1, "the call at 1002");
                     service.Tapi.Lines[1].GetCalls()[0].Answer();
-                    DorlaLioBehindGate.Poll(() => log.ToString().Contains("LICC Message Sent: sip:ann@example.com : CONNECTED : 1002"), "LICC CONNECTED");
+                    DorlaLioBehindGate.Poll(() => log.ToString().Contains("LICC Message Sent: sip:ann@example.com : CONNECTED : 1002 - Bob Roe"), "LICC CONNECTED");
                     service.Tapi.Lines[0].GetCalls()[0].Drop();
                     DorlaLioBehindGate.Poll(() => log.ToString().Contains("LICC Message Sent: sip:ann@example.com : IDLE : "), "LICC IDLE");
                     Assert.Empty(licc.Messages);
