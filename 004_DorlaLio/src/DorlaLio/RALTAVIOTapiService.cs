@@ -929,7 +929,7 @@ namespace DorlaLio
                                 title = eval;
                                 prompt = "";
 
-                                msgs.Add(messageid.Trim());
+                                msgs.Add(messageid.Trim() + "|" + attempts + "|" + tm);
 
                                 switch (mtype.ToUpper())
                                 {
@@ -993,7 +993,8 @@ namespace DorlaLio
 
                         foreach (string msgid in msgs)
                         {
-                            DorlaLio.MPF.MarkMessageSendAttempt(msgid, attempts + 1, MPF.AddMinuteToDateTime(Convert.ToDateTime(tm), 1));
+                            string[] sent = msgid.Split('|');
+                            DorlaLio.MPF.MarkMessageSendAttempt(sent[0], Convert.ToInt32(sent[1]) + 1, MPF.AddMinuteToDateTime(Convert.ToDateTime(sent[2]), 1));
                         }
 
                     }

@@ -239,7 +239,7 @@ namespace Backend.Tests
         }
 
         // The TAP timer (started when TAPMessages_table exists) pushes a nurse call to the phone of its extension, with an
-        // Accept key back to the web server that queued it, and counts the attempt.
+        // Accept key back to the web server that queued it, and counts each message's own attempt.
         [Fact]
         public void TapMessageReachesItsPhone()
         {
@@ -247,9 +247,11 @@ namespace Backend.Tests
             using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1"))
             {
                 PhoneFor(service, "1002", "SEP001122334466", phone);
+                service.Execute("insert into TAPMessages_table(messagetime, toext, message, attempts, messagetype, unit, room, bed, event, webserverip, webserverport) " +
+                    "values (dateadd(minute, -2, getdate()), '1999', 'Bed exit', 3, 'NURSE CALL', '4 West', '11', 'A', 'Bed Exit Alarm', '127.0.0.1', '8080')");
                 service.Execute("insert into TAPMessages_table(messagetime, toext, message, messagetype, unit, room, bed, event, webserverip, webserverport) " +
                     "values (dateadd(minute, -1, getdate()), '1002', 'Bed exit', 'NURSE CALL', '4 West', '12', 'B', 'Bed Exit Alarm', '127.0.0.1', '8080')");
-                string id = service.Scalar("select messageid from TAPMessages_table").ToString();
+                string id = service.Scalar("select messageid from TAPMessages_table where toext = '1002'").ToString();
                 Assert.True((bool)service.Run("TAPMessagesExists"));
 
                 service.Run("TAPMessageTimer_Elapsed", null, null);
@@ -258,7 +260,7 @@ namespace Backend.Tests
                 Assert.Contains("<Title>Bed Exit Alarm</Title>", push);
                 Assert.Contains("<Text>Unit:4 West\r\nRoom:12\r\nBed:B</Text>", push);
                 Assert.Contains("<URL>http://127.0.0.1:8080/ackmessage.htm?messageid=" + id + "</URL>", push);
-                Assert.Equal(1, Convert.ToInt32(service.Scalar("select attempts from TAPMessages_table")));
+                Assert.Equal("4,1", string.Join(",", service.Rows("select attempts from TAPMessages_table order by toext desc").Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
             }
         }
 
