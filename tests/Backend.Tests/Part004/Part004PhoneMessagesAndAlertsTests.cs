@@ -144,9 +144,10 @@ namespace Backend.Tests
             service.Execute("insert into registeredphones_table(ext, name, ipaddr, httpd, reg) values ('" + ext + "', '" + sep + "', '" + phone.Address + "', 'Yes', 'Registered')");
         }
 
-        // A desktop client's message (a BOCFORWARD row, as <MESSAGEPHONE> writes it) goes to the phone of its extension as an
-        // Execute of the service's newmessage.htm page (NewParkScreen); that page gives the phone the text; the row is
-        // taken off the queue and kept in the history.
+        // A desktop client's message (a BOCFORWARD row, as <MESSAGEPHONE> writes it) and the notice of a forward set for the
+        // extension (<SETFORWARD>) go to its phone as Executes of the service's pages (NewParkScreen): newmessage.htm gives
+        // the text (PMSendText), forward.htm the notice with its Undo key (PMSendForward). The rows leave the queue, and the
+        // message is kept in the history.
         [Fact]
         public void PhoneMessageRowReachesItsPhoneAndIsMarkedSent()
         {
@@ -159,16 +160,23 @@ namespace Backend.Tests
                 service.Execute("insert into phonemessages_table(toext, toname, fromext, fromname, phoneip, title, message, prompt, directoryname, directorynumber, soundfile, messagetype) " +
                     "values ('1002', 'Bob Roe', '1001', 'Ann Lee', '', 'Message From Ann Lee', 'Lunch at noon', 'From: Ann Lee(1001)', '', '', '', 'BOCFORWARD')");
                 string guid = service.Scalar("select rowguid from phonemessages_table").ToString();
+                Assert.Equal("DONE", service.Send("<BOC><SETFORWARD><FROMEXT>1002</FROMEXT><TOEXT>1003</TOEXT><TIME>17:00</TIME><EXT>1001</EXT><NAME>Ann Lee</NAME></BOC>"));
 
                 service.Run("PhoneMessageTimer_Elapsed", null, null);
 
-                string execute = phone.Push("newmessage.htm");
-                string url = WebUtility.HtmlDecode(execute.Split('"')[1]);
-                Assert.Equal(MPF.SocketHttpAddress + "newmessage.htm?a=1&rowguid=" + guid + "&b=1", url);
-                string page = service.Send("GET /" + url.Substring(MPF.SocketHttpAddress.Length) + " HTTP/1.1\r\n\r\n");
-                Assert.Contains("<Title>Message From Ann Lee</Title><Prompt>From: Ann Lee(1001)</Prompt><Text>Lunch at noon</Text>", page);
+                Func<string, string> page = name =>
+                {
+                    string url = WebUtility.HtmlDecode(phone.Push(name).Split('"')[1]);
+                    Assert.StartsWith(MPF.SocketHttpAddress + name + "?a=1&rowguid=", url);
+                    return service.Send("GET /" + url.Substring(MPF.SocketHttpAddress.Length) + " HTTP/1.1\r\n\r\n");
+                };
+                Assert.Contains("<Title>Message From Ann Lee</Title><Prompt>From: Ann Lee(1001)</Prompt><Text>Lunch at noon</Text>", page("newmessage.htm"));
+                string notice = page("forward.htm");
+                Assert.Contains("<Text>Ann Lee(1001) Forwarded Your Phone to 1003 Until 17:00</Text>", notice);
+                Assert.Contains("<Name>Undo FW</Name>", notice);
+                Assert.Contains("rowguid=" + guid + "&", phone.Push("newmessage.htm"));
                 Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from phonemessages_table")));
-                Assert.Equal("Lunch at noon", service.Scalar("select message from phonemessageshistory_table where toext = '1002'"));
+                Assert.Equal("Lunch at noon", service.Scalar("select message from phonemessageshistory_table"));
                 Assert.False(MPF.PMessagesRunning);
             }
         }
