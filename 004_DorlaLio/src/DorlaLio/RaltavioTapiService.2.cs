@@ -45,20 +45,6 @@ namespace DorlaLio
                 catch
                     {
                     }
-                string toext = "";
-                string togroup = "";
-                string fromext = "";
-                string fromname = "";
-                string rowguid = "";
-                string phoneip = "";
-                string directoryname = "";
-                string directorynumber = "";
-                string soundfile = "";
-                string messagetype = "";
-                string messagetime = "";
-                string title = "";
-                string message = "";
-                string prompt = "";
                 string debug = "";
                 List<string> guid = new List<string>();
                 List<string> ipaddress = new List<string>();
@@ -73,6 +59,20 @@ namespace DorlaLio
                     sqlReader = cmd.ExecuteReader();
                     while (sqlReader.Read())
                         {
+                        string toext = "";
+                        string togroup = "";
+                        string fromext = "";
+                        string fromname = "";
+                        string rowguid = "";
+                        string phoneip = "";
+                        string directoryname = "";
+                        string directorynumber = "";
+                        string soundfile = "";
+                        string messagetype = "";
+                        string messagetime = "";
+                        string title = "";
+                        string message = "";
+                        string prompt = "";
                         try
                             {
                             ipaddress.Clear();

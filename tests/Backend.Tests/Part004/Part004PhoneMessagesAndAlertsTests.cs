@@ -145,7 +145,7 @@ namespace Backend.Tests
         }
 
         // A desktop client's message (a BOCFORWARD row, as <MESSAGEPHONE> writes it) and the notice of a forward set for the
-        // extension (<SETFORWARD>) go to its phone as Executes of the service's pages (NewParkScreen): newmessage.htm gives
+        // extension (<SETFORWARD>) go in one run to its phone, each as an Execute of its own page (NewParkScreen): newmessage.htm gives
         // the text (PMSendText), forward.htm the notice with its Undo key (PMSendForward). The rows leave the queue, and the
         // message is kept in the history.
         [Fact]
