@@ -856,21 +856,12 @@ namespace DorlaLio
                     catch { }
 
 
-                    string messageid = "";
                     int attempts = 0;
 
-                    string unit = "";
-                    string room = "";
-                    string bed = "";
-                    string eval = "";
-                    string title = "";
-                    string prompt = "";
 
                     List<string> msgs = new List<string>();
                     List<string> sipAddresses = new List<string>();
 
-                    string webserver = "";
-                    string webserverport = "";
 
                     //database version
                     SqlConnection cn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
@@ -901,6 +892,15 @@ namespace DorlaLio
                         rdr = cmd.ExecuteReader();
                         while (rdr.Read())
                         {
+                            string messageid = "";
+                            string unit = "";
+                            string room = "";
+                            string bed = "";
+                            string eval = "";
+                            string title = "";
+                            string prompt = "";
+                            string webserver = "";
+                            string webserverport = "";
                             try
                             {
                                 sipAddresses.Clear();

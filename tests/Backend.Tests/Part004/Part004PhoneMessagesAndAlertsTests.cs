@@ -246,7 +246,7 @@ namespace Backend.Tests
             }
         }
 
-        // The TAP timer (started when TAPMessages_table exists) pushes a nurse call to the phone of its extension, with an
+        // The TAP timer (started when TAPMessages_table exists) pushes each nurse call to the phone of its extension, with an
         // Accept key back to the web server that queued it, and counts each message's own attempt.
         [Fact]
         public void TapMessageReachesItsPhone()
@@ -254,21 +254,23 @@ namespace Backend.Tests
             using (var phone = new Phone())
             using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1"))
             {
+                PhoneFor(service, "1001", "SEP001122334455", phone);
                 PhoneFor(service, "1002", "SEP001122334466", phone);
                 service.Execute("insert into TAPMessages_table(messagetime, toext, message, attempts, messagetype, unit, room, bed, event, webserverip, webserverport) " +
-                    "values (dateadd(minute, -2, getdate()), '1999', 'Bed exit', 3, 'NURSE CALL', '4 West', '11', 'A', 'Bed Exit Alarm', '127.0.0.1', '8080')");
-                service.Execute("insert into TAPMessages_table(messagetime, toext, message, messagetype, unit, room, bed, event, webserverip, webserverport) " +
-                    "values (dateadd(minute, -1, getdate()), '1002', 'Bed exit', 'NURSE CALL', '4 West', '12', 'B', 'Bed Exit Alarm', '127.0.0.1', '8080')");
-                string id = service.Scalar("select messageid from TAPMessages_table where toext = '1002'").ToString();
+                    "values (dateadd(minute, -2, getdate()), '1001', 'Bed exit', 3, 'NURSE CALL', '4 West', '11', 'A', 'Bed Exit Alarm', '127.0.0.1', '8080')");
+                service.Execute("insert into TAPMessages_table(messagetime, toext, message, attempts, messagetype, unit, room, bed, event, webserverip, webserverport) " +
+                    "values (dateadd(minute, -1, getdate()), '1002', 'Bed exit', 0, 'NURSE CALL', '4 West', '12', 'B', 'Bed Exit Alarm', '127.0.0.1', '8080')");
                 Assert.True((bool)service.Run("TAPMessagesExists"));
 
                 service.Run("TAPMessageTimer_Elapsed", null, null);
 
-                string push = phone.Push("CiscoIPPhoneText");
-                Assert.Contains("<Title>Bed Exit Alarm</Title>", push);
-                Assert.Contains("<Text>Unit:4 West\r\nRoom:12\r\nBed:B</Text>", push);
-                Assert.Contains("<URL>http://127.0.0.1:8080/ackmessage.htm?messageid=" + id + "</URL>", push);
-                Assert.Equal("4,1", string.Join(",", service.Rows("select attempts from TAPMessages_table order by toext desc").Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
+                foreach (System.Data.DataRow row in service.Rows("select room, bed, messageid, attempts from TAPMessages_table").Rows)
+                {
+                    string push = phone.Push("Room:" + row[0]);
+                    Assert.Contains("<Title>Bed Exit Alarm</Title><Prompt></Prompt><Text>Unit:4 West\r\nRoom:" + row[0] + "\r\nBed:" + row[1] + "</Text>", push);
+                    Assert.Contains("<URL>http://127.0.0.1:8080/ackmessage.htm?messageid=" + row[2] + "</URL>", push);
+                    Assert.Equal(row[0].Equals("11") ? 4 : 1, Convert.ToInt32(row[3]));
+                }
             }
         }
 
