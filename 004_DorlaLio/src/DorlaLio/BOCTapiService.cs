@@ -1100,6 +1100,7 @@ namespace DorlaLio
                 }
             }
             catch { }
+            MyRegKey.Flush();
 
 
             #endregion

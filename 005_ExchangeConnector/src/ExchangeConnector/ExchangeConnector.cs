@@ -668,6 +668,7 @@ namespace ExchangeConnector
                 MyRegKey.SetValue("ExchActData", MPF.base64Encode("Not Entered"));
 
             }
+            MyRegKey.Flush();
             if (MPF.base64Decode(MyRegKey.GetValue("ExchActData").ToString()) != MyRegKey.GetValue("ProductKey").ToString())
             {
                 string ret = checkUnlock();

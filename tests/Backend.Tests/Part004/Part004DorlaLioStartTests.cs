@@ -1,8 +1,10 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Xml.Linq;
 using DorlaLio;
 using Microsoft.Win32;
 using Xunit;
@@ -66,6 +68,11 @@ namespace Backend.Tests
                         Assert.Equal(0, Convert.ToInt32(new SqlCommand("select count(*) from " + table, conn).ExecuteScalar()));
                     }
                 }
+                // the defaults are in the registry's files at once, not only in this process (Mono writes a changed key seconds later)
+                var onDisk = XDocument.Load(Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine/software/ixterex/bocserver/values.xml"))
+                    .Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);
+                Assert.Equal(sql.ServerIP, onDisk["ServerIP"]);
+                Assert.Equal("10", onDisk["AXLPollTimer"]);
             }
             Directory.Delete(dir, true);
         }
