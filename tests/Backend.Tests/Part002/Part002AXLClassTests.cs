@@ -69,6 +69,9 @@ namespace Backend.Tests
             Assert.Equal("0A000000-0000-0000-0000-000000000001", ax.GetPart(uuid));
             Assert.Equal(uuid, ax.GetUUID("SEP001122334401"), ignoreCase: true);
             Assert.Equal("1001", ax.GetPrimaryLineForSEP("SEP001122334401"));
+            // 004 asks for the phones of each SEP0...SEPF prefix: their names with line 1
+            Assert.Equal("<row><name>SEP001122334401</name><dnorpattern>1001</dnorpattern></row><row><name>SEP001122334402</name><dnorpattern>1002</dnorpattern></row>" +
+                "<row><name>SEP001122334404</name><dnorpattern>1001</dnorpattern></row>", ax.GetPrimaryLineForGroup("SEP0"));
             AXLClass ax85 = cucm.Axl("8.5");
             Assert.Equal("1001", ax85.GetPhone85("SEP001122334401"));
             Assert.Equal("+14155550103", ax85.GetPhone85("CSFALEE"));
