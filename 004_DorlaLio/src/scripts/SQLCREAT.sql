@@ -103,7 +103,7 @@ CREATE TABLE RALTAVIO.dbo.cidblockvisible_table (
 );
 
 CREATE TABLE RALTAVIO.dbo.cidlookup_table (
-    cid nvarchar(255),
+    cid nvarchar(255) PRIMARY KEY,
     cidname nvarchar(255)
 );
 
@@ -535,7 +535,7 @@ CREATE TABLE RALTAVIO.dbo.tapilocations_table (
 );
 
 CREATE TABLE RALTAVIO.dbo.tapinames_table (
-    ext nvarchar(255),
+    ext nvarchar(255) PRIMARY KEY,
     name nvarchar(255)
 );
 
