@@ -855,6 +855,32 @@ namespace BriveRia
             return ignores;
         }
         #endregion
+        #region "Registered Phones"
+        // the phones of the registered-phones grid, as the messaging window's test-device list names them
+        public static void loadSEPSlist()
+        {
+            List<string> seps = new List<string>();
+            SqlConnection cn = new SqlConnection(ConnString);
+            try
+            {
+                cn.Open();
+                SqlDataReader MyReader = new SqlCommand("select name from registeredphones_table where ext is not null order by name", cn).ExecuteReader();
+                while (MyReader.Read())
+                {
+                    seps.Add("Cisco Phone: [" + MyReader.GetString(0) + "]");
+                }
+            }
+            catch (Exception c)
+            {
+                report_error("loadSEPSlist: An Error was trapped in BOC Phone System Settings GUI.\r\n" + c.Message.ToString());
+            }
+            finally
+            {
+                cn.Dispose();
+            }
+            SEPSlist = seps;
+        }
+        #endregion
         
         #region "New Serial Getter"
         public static string GetBoardSerNo()

@@ -85,5 +85,21 @@ namespace Backend.Tests
                 Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, pics[0]);
             }
         }
+
+        [Fact]
+        public void MessagingTestDevicesAreThePhonesOfTheRegisteredPhonesGrid()
+        {
+            using (var sql = new SqlServerStandIn())
+            {
+                StartAsTheApp(sql);
+                // as 004's phone scan leaves them; the grid shows the phones with an extension
+                MPF.RunSQLScript(MPF.ConnString, "insert into registeredphones_table(ext,name,ipaddr,httpd,reg) values ('1002','SEP001122334402','127.0.0.1','Yes','Registered')," +
+                    "('1001','SEP001122334401','127.0.0.1','Yes','Registered'),(null,'SEP001122334409','','No','UnRegistered')");
+
+                MPF.loadSEPSlist();
+
+                Assert.Equal(new[] { "Cisco Phone: [SEP001122334401]", "Cisco Phone: [SEP001122334402]" }, MPF.SEPSlist);
+            }
+        }
     }
 }

@@ -41,6 +41,7 @@ namespace BriveRia
         {
             try
             {
+                MPF.loadSEPSlist();
                 setPhonesComboBox.Items.Clear();
                 foreach (String a in MPF.SEPSlist)
                 {
