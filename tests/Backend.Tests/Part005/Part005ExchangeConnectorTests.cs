@@ -18,7 +18,7 @@ namespace Backend.Tests
         readonly SqlServerStandIn sql;
         readonly SlapdStandIn ldap;
         readonly RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\IxteRex\\RALTAVIOServer");
-        ExchangeStandIn exchange;
+        DataFileStandIn exchange;
         RALTAVIOExchange service;
 
         public Part005ExchangeConnectorTests()
@@ -56,8 +56,8 @@ namespace Backend.Tests
         // the Exchange stand-in with these mailboxes (JSON members) beside the service account's, then the service as OnStart leaves it
         void Start(string mailboxes)
         {
-            exchange = new ExchangeStandIn(Mailboxes(mailboxes));
-            key.SetValue("ExchPath", exchange.Url);
+            exchange = new DataFileStandIn("Exchange", Mailboxes(mailboxes));
+            key.SetValue("ExchPath", exchange.Url + "EWS/Exchange.asmx");
             service = new RALTAVIOExchange();
         }
 
@@ -116,7 +116,7 @@ namespace Backend.Tests
             Elapsed("StatusUpdateTimer_Elapsed");
             Assert.Equal(new[] { "EXCDND" }, Rows("select status from status_table where exten='1001'"));
 
-            File.WriteAllText(exchange.MailboxFile, Mailboxes(Calendar("alice@example.com")));
+            File.WriteAllText(exchange.DataFile, Mailboxes(Calendar("alice@example.com")));
             Elapsed("StatusUpdateTimer_Elapsed");
             Assert.Equal(new[] { "IN||" }, Rows("select status, notes, returndate from status_table where exten='1001'"));
             Assert.Empty(Rows("select event from calendar_table where ext='1001'"));
