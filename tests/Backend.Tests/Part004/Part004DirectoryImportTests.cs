@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Text;
 using DorlaLio;
@@ -50,6 +51,26 @@ namespace Backend.Tests
                 service.Settings.SetValue("ADPassword", Convert.ToBase64String(Encoding.UTF8.GetBytes("wrong")));
                 service.Run("updateADTableforExt", "1001");
                 Assert.Equal("1002,Best, Bob", Dump(service.Rows("select ext,name from ad_table")));
+            }
+        }
+
+        // ProcessChannel names a caller that the network sends without a name from the CID table (ArrayThread loads it for GetCIDLookup),
+        // and SetCIDLookup keeps the name that the network gives for another caller
+        [Fact]
+        public void OutsideCallersGetTheirNamesInCallsTable()
+        {
+            using (var service = new DorlaLioBehindGate(Lines, "CIDHistoryLevel", "ALL"))
+            {
+                service.RegisterLines();
+                service.LoadArrays();
+                service.Execute("insert into cidlookup_table(cid,cidname) values ('5550101','Amy Alder')");
+                service.Run("ArrayThread");
+                DorlaLioBehindGate.Poll(() => MPF.GetCIDLookup("5550101") == "Amy Alder", "the CID array");
+
+                File.AppendAllText(service.LinesFile + ".calls", "5550101||1001\n5550102|Bo Brand|1002\n");
+                DorlaLioBehindGate.Poll(() => Dump(service.Rows("select callerid,calleridname,extension from calls_table order by callerid")) ==
+                    "5550101,Amy Alder,1001;5550102,Bo Brand,1002", "the ringing calls");
+                DorlaLioBehindGate.Poll(() => "Bo Brand".Equals(service.Scalar("select cidname from cidlookup_table where cid='5550102'")), "the kept name");
             }
         }
 
