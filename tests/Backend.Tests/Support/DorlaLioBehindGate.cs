@@ -25,8 +25,9 @@ namespace Backend.Tests
         Thread listenThread;
 
         public SqlServerStandIn Sql { get; } = new SqlServerStandIn();
-        public RALTAVIOTapiService Service { get; } = new RALTAVIOTapiService();
+        // the key first: the service opens it when it is made (on a fresh registry, before anything else made it)
         public RegistryKey Settings { get; } = Registry.LocalMachine.CreateSubKey(@"Software\IxteRex\BOCServer");
+        public RALTAVIOTapiService Service { get; } = new RALTAVIOTapiService();
         public string Dir { get; } = Path.Combine(Path.GetTempPath(), "dorlalio-" + Guid.NewGuid().ToString("N"));
         public string LinesFile => Path.Combine(Dir, "tapilines.txt");
         public TapiManager Tapi => (TapiManager)Field("tapiManager");
