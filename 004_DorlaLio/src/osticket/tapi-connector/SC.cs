@@ -2049,7 +2049,7 @@ namespace DorlaLio
 
                 try
                 {
-                    PMInsertMessage(fromext, "", "", "", "", "BOC Forwarded Your Phone", setbyname + "(" + setbyext + ") Forwarded Your Phone to " + toext + " Until " + forwardtime, "Phone Forwarded to " + toext, "", "", "", "BOCFORWARD");
+                    PMInsertMessage(fromext, "", "", "", "", "RALTAVIO Forwarded Your Phone", setbyname + "(" + setbyext + ") Forwarded Your Phone to " + toext + " Until " + forwardtime, "Phone Forwarded to " + toext, "", "", "", "BOCFORWARD");
                 }
                 catch
                 {
