@@ -129,7 +129,7 @@ namespace DorlaLio
                     if (data.Contains("<LISTLOCATIONOBJECTSSEARCH>"))
                     {
                         string search = GetStringInBetween("<SEARCH>", "</SEARCH>", data, false, false)[0];
-                        response = SC.ListLocationObjects(search);
+                        response = SC.ListLocationObjectsSearch(search);
                     }
                     if (data.Contains("<LISTEXTENSIONS>"))
                     {
