@@ -21,12 +21,12 @@ namespace Backend.Tests
             public Service()
             {
                 S.RegisterLines();
-                S.LoadArrays();
-                S.Listen();
                 // what the AXL and AD imports would have written for the two lines
                 S.Execute("update devices_table set name = case number when '1001' then 'Ann Lee' else 'Bob Ray' end");
                 S.Execute("update sharedlines_table set primaryext = ext");
                 S.Execute("update ad_table set name = (select name from devices_table where number = ext), department = 'Sales', title = case ext when '1001' then 'Boss' else 'Clerk' end");
+                S.LoadArrays();
+                S.Listen();
             }
 
             public void Dispose() => S.Dispose();
@@ -82,7 +82,7 @@ namespace Backend.Tests
             Assert.Equal("1001||Ann Lee^1002||Bob Ray", Ask("LISTALLEXTNAME"));
             Assert.Equal("1005", Ask("LISTMYOTHEREXT", "<EXT>1001</EXT><SEP>SEP001122334455</SEP>"));
             Assert.Equal("SEP001122334455", Ask("LISTSEPSFOREXT", "<EXT>1001</EXT>"));
-            Assert.Equal(MPF.DeviceName("1001"), Ask("LISTNAMEFOREXT", "<EXT>1001</EXT>"));
+            Assert.Equal("Ann Lee", Ask("LISTNAMEFOREXT", "<EXT>1001</EXT>"));
             Assert.Equal("Review||Room 2||2030-01-01 09:00||2030-01-01 10:00||Busy", Ask("LISTEXTPROPCAL", "<EXT>1001</EXT>"));
             Assert.EndsWith("||Ann||1001||1002||30||ANSWERED", Ask("LISTCALLHISTORY", "<EXT>1002</EXT><NUM>5</NUM>"));
             Assert.Equal("7100", Ask("LISTCONFERENCES"));
@@ -167,7 +167,7 @@ namespace Backend.Tests
         {
             s.Execute("insert into forwards_table values ('1002', '1001', '2030-01-01')");
             Assert.Equal("DONE", Ask("SETEXTSTATUS", "<EXT>1001</EXT><STATUS>LUNCH</STATUS><NOTES>back at 1</NOTES>"));
-            Assert.Contains("1001||" + MPF.DeviceName("1001") + "||LUNCH||back at 1", Ask("LISTSTATUS").Split('^'));
+            Assert.Equal("1001||No Name||LUNCH||back at 1^1002||No Name||IN|| ", Ask("LISTSTATUS"));
             Assert.Equal("1002||1001^", Ask("LISTFORWARDS"));
         }
 
