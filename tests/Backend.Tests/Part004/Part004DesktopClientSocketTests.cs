@@ -256,10 +256,12 @@ namespace Backend.Tests
             }
         }
 
-        // A harmless mistake: a search that finds nothing answers an empty list, and the listener serves the next client.
+        // A harmless mistake: a search that finds nothing answers an empty list, a message that is no <BOC> message is
+        // closed unanswered, and the listener serves the next client.
         [Fact]
         public void SearchFindingNothingAnswersEmptyAndTheNextClientIsServed()
         {
+            Assert.Equal("", s.Send("HELLO"));
             Assert.Equal("", Ask("LISTADFORSEARCH", "<SEARCH>nobody</SEARCH>"));
             Assert.Equal("", Ask("LISTEXTENSIONSFORSEARCH", "<SEARCH>nobody</SEARCH>"));
             Assert.Equal("1001,1002", Ask("LISTEXTENSIONS"));
