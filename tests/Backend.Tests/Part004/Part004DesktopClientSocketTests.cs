@@ -214,6 +214,10 @@ namespace Backend.Tests
                 Deliver();
                 ann.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPRx:" + bob.Address + ":");
                 bob.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPTx:" + ann.Address + ":");
+                Ask("PAGEPHONEEND", "<TOIP>" + ann.Address + "</TOIP><FROMIP>" + bob.Address + "</FROMIP>");
+                Deliver();
+                ann.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPRx:Stop\"/>");
+                bob.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPTx:Stop\"/>");
 
                 Ask("MESSAGEPHONE", "<TOEXT>1001</TOEXT><TONAME>Ann</TONAME><FROMEXT>1002</FROMEXT><FROMNAME>Bob</FROMNAME><MESSAGE>Lunch at 12</MESSAGE>");
                 Deliver();
