@@ -46,17 +46,22 @@ namespace Backend.Tests
             using (DorlaLioBehindGate service = Service())
             {
                 service.Run("SetPrimaryExt");
-                MPF.loadCurrentPrimaryLines();
                 service.Run("AXLTimer_Elapsed", null, null);
                 DorlaLioBehindGate.Poll(() => Status(service, "1002") == "DND|" && Status(service, "1001") == "PHONE FWD|5551234", "DND and forward in status_table");
                 try
                 {
+                    // the poll maps phones to numbers without partitions: the lobby phone, 1001 in PT_Lobby, has DND on too
                     cucm.Axl().SetForward("1001", "");
+                    OnCucm("update dnddynamic set dndstatus = 'f' where pkid = '0f000000-0000-0000-0000-000000000024'");
                     service.Run("AXLTimer_Elapsed", null, null);
                     DorlaLioBehindGate.Poll(() => Status(service, "1001") == "IN|", "the cleared forward");
                     Assert.Equal("DND|", Status(service, "1002"));
                 }
-                finally { OnCucm("update callforwarddynamic set cfadestination = '5551234' where pkid = '0f000000-0000-0000-0000-000000000014'"); }
+                finally
+                {
+                    OnCucm("update callforwarddynamic set cfadestination = '5551234' where pkid = '0f000000-0000-0000-0000-000000000014'; " +
+                        "update dnddynamic set dndstatus = 't' where pkid = '0f000000-0000-0000-0000-000000000024'");
+                }
             }
         }
 
@@ -129,6 +134,7 @@ namespace Backend.Tests
                 {
                     OnCucm("delete from devicenumplanmap where pkid = '0f000000-0000-0000-0000-0000000000f1'; " +
                         "update devicenumplanmap set numplanindex = 1 where pkid = '0f000000-0000-0000-0000-000000000001'");
+                    service.Run("SetPrimaryExt");
                 }
             }
         }
