@@ -143,6 +143,7 @@ namespace Backend.Tests
             Column(service, "select primaryext from sharedlines_table where address = 'SEP001122334401' order by ext");
 
         // a line added queues its phone for an IP (SetPrimaryExtforSEP); SEPIPTimer asks RisPort; the devices go to the AD table
+        // (with LDAPExcludeNonAD the lines make no AD rows of their own)
         [Fact]
         public void APhonesIpFromRisPortReachesTheRegisteredPhonesAndTheDevicesTheAdTable()
         {
@@ -199,6 +200,7 @@ namespace Backend.Tests
             File.WriteAllText(Path.Combine(folder, "SEP001122334401.cnf.xml"), "<device><deviceProtocol>SIP</deviceProtocol></device>");
             File.WriteAllText(Path.Combine(folder, "SEP001122334402.cnf.xml"), "<device><deviceProtocol>SCCP</deviceProtocol></device>");
             int port = StandIn.FreePort();
+            // no address given: tftpd-hpa cannot resolve 127.0.0.1 where loopback is the only interface (a test's network namespace)
             Process tftpd = Process.Start("/usr/sbin/in.tftpd", "-l -L -a :" + port + " -s " + folder);
             try
             {
