@@ -99,7 +99,9 @@ namespace agsXMPP
         public string Password { get; set; }
         public string Server { get; set; }
         public int Port { get; set; } = 5222;
-        public bool AutoResolveConnectServer { get; set; }   // no SRV lookup here: connects to Server:Port
+        // agsXMPP looks up the SRV record _xmpp-client._tcp.<Server>; here XMPP_CLIENT_SRV ("host:port") is that record's answer,
+        // and without it the connection goes to Server:Port
+        public bool AutoResolveConnectServer { get; set; }
         public bool KeepAlive { get; set; }
         public bool AutoPresence { get; set; }
         public bool AutoRoster { get; set; }
@@ -159,7 +161,8 @@ namespace agsXMPP
             try
             {
                 closing = false;
-                socket = new Net.ClientSocket(Server, Port);
+                string[] srv = (AutoResolveConnectServer ? Environment.GetEnvironmentVariable("XMPP_CLIENT_SRV") ?? "" : "").Split(':');
+                socket = srv.Length == 2 ? new Net.ClientSocket(srv[0], int.Parse(srv[1])) : new Net.ClientSocket(Server, Port);
                 XmppConnectionState = XmppConnectionState.Connected;
                 XElement features = StartStream();
                 if (features.Element(XName.Get("starttls", Tls)) != null)
