@@ -15,6 +15,7 @@ namespace Backend.Tests
         {
             var service = new DorlaLioBehindGate(Lines, settings);
             service.RegisterLines();
+            service.Run("getRegSettings");   // ArrayTimer's first tick (1.5 s after the start): the dial settings into MPF
             service.Listen();
             return service;
         }
@@ -40,6 +41,82 @@ namespace Backend.Tests
                 Call(service, "1002", CallState.Connected);
                 service.Send(Command("HANGUPCALL", "1001", "<CHANNEL>" + caller.Id + "</CHANNEL>"));
                 DorlaLioBehindGate.Poll(() => service.Tapi.Lines.All(l => l.TotalCallCount == 0), "both ends gone");
+            }
+        }
+
+        // 1001 calls 1002 and 1002 answers, all through the socket; the two ends
+        static (TapiCall caller, TapiCall called) Connect(DorlaLioBehindGate service)
+        {
+            service.Send(Command("MAKECALL", "1001", "<DIAL>1002</DIAL>"));
+            TapiCall offered = Call(service, "1002", CallState.Offering);
+            service.Send(Command("ANSWERCALL", "1002", "<CHANNEL>" + offered.Id + "</CHANNEL>"));
+            return (Call(service, "1001", CallState.Connected), Call(service, "1002", CallState.Connected));
+        }
+
+        [Fact]
+        public void HoldUnholdAndDigits()
+        {
+            using (var service = Start())
+            {
+                TapiCall called = Connect(service).called;
+                service.Send(Command("HOLDCALL", "1002", "<CHANNEL>" + called.Id + "</CHANNEL>"));
+                Call(service, "1002", CallState.OnHold);
+                service.Send(Command("UNHOLDCALL", "1002", "<CHANNEL>" + called.Id + "</CHANNEL>"));
+                Call(service, "1002", CallState.Connected);
+            }
+        }
+
+        [Fact]
+        public void BlindTransferRedirectAndVoicemail()
+        {
+            using (var service = Start())
+            {
+                TapiCall called = Connect(service).called;
+                service.Send(Command("TRANSFERCALL", "1002", "<CHANNEL>" + called.Id + "</CHANNEL><DIAL>1003</DIAL>"));
+                TapiCall offered = Call(service, "1003", CallState.Offering);
+                Assert.Equal("1001", offered.CallerId);
+                Assert.Equal(0, service.Tapi.Lines[1].TotalCallCount);
+
+                service.Send(Command("REDIRECTCALL", "1003", "<CHANNEL>" + offered.Id + "</CHANNEL><DIAL>1002</DIAL><NOSEP>"));
+                Assert.Equal("1001", Call(service, "1002", CallState.Offering).CallerId);
+                DorlaLioBehindGate.Poll(() => service.Tapi.Lines[2].TotalCallCount == 0, "1003 free after the redirect");
+            }
+        }
+
+        [Fact]
+        public void SupervisedTransferBegunAndEnded()
+        {
+            using (var service = Start())
+            {
+                var (caller, called) = Connect(service);
+                string consult = service.Send(Command("STARTSUPERVISEDTRANSFER", "1002", "<CHANNEL>" + called.Id + "</CHANNEL><DIAL>1003</DIAL>"));
+                Assert.Equal(CallState.OnHoldPendingTransfer, called.CallState);
+                TapiCall offered = Call(service, "1003", CallState.Offering);
+                Assert.Equal(consult, service.Tapi.Lines[1].GetCalls().Single(c => c != called).Id.ToString());
+                service.Send(Command("ANSWERCALL", "1003", "<CHANNEL>" + offered.Id + "</CHANNEL>"));
+                Call(service, "1003", CallState.Connected);
+                service.Send(Command("ENDSUPERVISEDTRANSFER", "1002", "<CHANNEL>" + called.Id + "</CHANNEL><DIAL>1003</DIAL>"));
+                DorlaLioBehindGate.Poll(() => service.Tapi.Lines[1].TotalCallCount == 0, "1002 out of the call");
+                service.Send(Command("HANGUPCALL", "1001", "<CHANNEL>" + caller.Id + "</CHANNEL>"));
+                DorlaLioBehindGate.Poll(() => service.Tapi.Lines[2].TotalCallCount == 0, "1001 and 1003 joined");
+            }
+        }
+
+        // a web client's rows: CALL makes the call, TRANSFER sends it on; OperationsThread carries each out and deletes it
+        [Fact]
+        public void OperationsRowsCallAndTransfer()
+        {
+            using (var service = Start())
+            {
+                service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('CALL', 'TAPI', '1001', '1002', '')");
+                service.Run("OperationsThread");
+                TapiCall offered = Call(service, "1002", CallState.Offering);
+                Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from operations_table")));
+                offered.Answer();
+                service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('TRANSFER', '1002', '" + offered.Id + "', '1003', 'SEP000000001002')");
+                service.Run("OperationsThread");
+                Assert.Equal("1001", Call(service, "1003", CallState.Offering).CallerId);
+                Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from operations_table")));
             }
         }
     }
