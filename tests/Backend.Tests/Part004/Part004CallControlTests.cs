@@ -119,5 +119,38 @@ namespace Backend.Tests
                 Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from operations_table")));
             }
         }
+
+        // SETFORWARD keeps the service's own forward (forwards_table, and a message to the phone); SETPHONEFORWARD forwards the
+        // CUCM line through AXL (a BEGINFORWARD row that OperationsThread carries out); a CANCELFORWARD row clears it
+        [Fact]
+        public void ForwardSetAndCleared()
+        {
+            using (var service = Start("CMServer", "127.0.0.1", "CMUser", CucmStandIn.User, "CMPassword", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(CucmStandIn.Password))))
+            using (var cucm = new CucmStandIn())
+            {
+                Assert.Equal("DONE", service.Send("<BOC><SETFORWARD><FROMEXT>1003</FROMEXT><TOEXT>1001</TOEXT><TIME>2030-01-01 08:00</TIME><EXT>1002</EXT><NAME>Mary Jones</NAME></SETFORWARD></BOC>"));
+                Assert.Equal("1001", service.Scalar("select forwardto from forwards_table where forwardfrom = '1003'"));
+                Assert.Equal("BOCFORWARD", service.Scalar("select messagetype from phonemessages_table where toext = '1003'"));
+
+                Assert.Equal("DONE", service.Send("<BOC><SETPHONEFORWARD><FROMEXT>1003</FROMEXT><TOEXT>5557777</TOEXT></SETPHONEFORWARD></BOC>"));
+                service.Run("OperationsThread");
+                Assert.Equal("5557777", cucm.Axl().GetFWD("1003"));
+                service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('CANCELFORWARD', 'TAPI', '1003', '', '')");
+                service.Run("OperationsThread");
+                Assert.Equal("", cucm.Axl().GetFWD("1003"));
+                Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from operations_table")));
+            }
+        }
+
+        [Fact]
+        public void CommandForAGoneChannelLeavesTheListenerAnswering()
+        {
+            using (var service = Start())
+            {
+                Assert.Equal("", service.Send(Command("STARTSUPERVISEDTRANSFER", "1002", "<CHANNEL>999999</CHANNEL><DIAL>1003</DIAL>")));
+                service.Send(Command("HANGUPCALL", "1002", "<CHANNEL>999999</CHANNEL>"));
+                Connect(service);
+            }
+        }
     }
 }
