@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using JulMar.Atapi;
 using Xunit;
@@ -9,7 +10,8 @@ namespace Backend.Tests
     // (OperationsThread) act on the TAPI stand-in's lines through the call functions.
     public class Part004CallControlTests
     {
-        const string Lines = "Cisco Line: [SEP000000001001] (1001)|1|1001\nCisco Line: [SEP000000001002] (1002)|2|1002\nCisco Line: [SEP000000001003] (1003)|3|1003\n";
+        const string Lines = "Cisco Line: [SEP000000001001] (1001)|1|1001\nCisco Line: [SEP000000001002] (1002)|2|1002\nCisco Line: [SEP000000001003] (1003)|3|1003\n"
+            + "Cisco Line: [CtiParkDevice] (5555)|4|5555\n";
 
         static DorlaLioBehindGate Start(params string[] settings)
         {
@@ -35,7 +37,7 @@ namespace Backend.Tests
             using (var service = Start())
             {
                 service.Send(Command("MAKECALL", "1001", "<DIAL>1002</DIAL>"));
-                TapiCall offered = Call(service, "1002", CallState.Offering);
+                TapiCall offered = Call(service, "1002", CallState.Accepted);
                 service.Send(Command("ANSWERCALL", "1002", "<CHANNEL>" + offered.Id + "</CHANNEL>"));
                 TapiCall caller = Call(service, "1001", CallState.Connected);
                 Call(service, "1002", CallState.Connected);
@@ -48,7 +50,7 @@ namespace Backend.Tests
         static (TapiCall caller, TapiCall called) Connect(DorlaLioBehindGate service)
         {
             service.Send(Command("MAKECALL", "1001", "<DIAL>1002</DIAL>"));
-            TapiCall offered = Call(service, "1002", CallState.Offering);
+            TapiCall offered = Call(service, "1002", CallState.Accepted);
             service.Send(Command("ANSWERCALL", "1002", "<CHANNEL>" + offered.Id + "</CHANNEL>"));
             return (Call(service, "1001", CallState.Connected), Call(service, "1002", CallState.Connected));
         }
@@ -63,6 +65,10 @@ namespace Backend.Tests
                 Call(service, "1002", CallState.OnHold);
                 service.Send(Command("UNHOLDCALL", "1002", "<CHANNEL>" + called.Id + "</CHANNEL>"));
                 Call(service, "1002", CallState.Connected);
+                service.Send(Command("DTMFCALL", "1002", "<CHANNEL>" + called.Id + "</CHANNEL><DIGIT>42#</DIGIT>"));
+                string digits = service.LinesFile + ".digits";
+                DorlaLioBehindGate.Poll(() => File.Exists(digits), "the digits");
+                Assert.Equal(called.Id + "|1002|1001|42#", File.ReadAllText(digits).Trim());
             }
         }
 
@@ -73,13 +79,19 @@ namespace Backend.Tests
             {
                 TapiCall called = Connect(service).called;
                 service.Send(Command("TRANSFERCALL", "1002", "<CHANNEL>" + called.Id + "</CHANNEL><DIAL>1003</DIAL>"));
-                TapiCall offered = Call(service, "1003", CallState.Offering);
+                TapiCall offered = Call(service, "1003", CallState.Accepted);
                 Assert.Equal("1001", offered.CallerId);
                 Assert.Equal(0, service.Tapi.Lines[1].TotalCallCount);
 
                 service.Send(Command("REDIRECTCALL", "1003", "<CHANNEL>" + offered.Id + "</CHANNEL><DIAL>1002</DIAL><NOSEP>"));
-                Assert.Equal("1001", Call(service, "1002", CallState.Offering).CallerId);
+                Assert.Equal("1001", Call(service, "1002", CallState.Accepted).CallerId);
                 DorlaLioBehindGate.Poll(() => service.Tapi.Lines[2].TotalCallCount == 0, "1003 free after the redirect");
+
+                TapiCall again = Call(service, "1002", CallState.Accepted);
+                again.Answer();
+                service.Send(Command("TRANSFERCALL", "1002", "<CHANNEL>" + again.Id + "</CHANNEL><DIAL>1002</DIAL><VM>"));
+                Assert.Equal("*1002", Call(service, "1001", CallState.Connected).ConnectedId);   // VMPrepend's default, then the mailbox
+                Assert.Equal(0, service.Tapi.Lines[1].TotalCallCount);
             }
         }
 
@@ -91,7 +103,7 @@ namespace Backend.Tests
                 var (caller, called) = Connect(service);
                 string consult = service.Send(Command("STARTSUPERVISEDTRANSFER", "1002", "<CHANNEL>" + called.Id + "</CHANNEL><DIAL>1003</DIAL>"));
                 Assert.Equal(CallState.OnHoldPendingTransfer, called.CallState);
-                TapiCall offered = Call(service, "1003", CallState.Offering);
+                TapiCall offered = Call(service, "1003", CallState.Accepted);
                 Assert.Equal(consult, service.Tapi.Lines[1].GetCalls().Single(c => c != called).Id.ToString());
                 service.Send(Command("ANSWERCALL", "1003", "<CHANNEL>" + offered.Id + "</CHANNEL>"));
                 Call(service, "1003", CallState.Connected);
@@ -110,12 +122,12 @@ namespace Backend.Tests
             {
                 service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('CALL', 'TAPI', '1001', '1002', '')");
                 service.Run("OperationsThread");
-                TapiCall offered = Call(service, "1002", CallState.Offering);
+                TapiCall offered = Call(service, "1002", CallState.Accepted);
                 Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from operations_table")));
                 offered.Answer();
                 service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('TRANSFER', '1002', '" + offered.Id + "', '1003', 'SEP000000001002')");
                 service.Run("OperationsThread");
-                Assert.Equal("1001", Call(service, "1003", CallState.Offering).CallerId);
+                Assert.Equal("1001", Call(service, "1003", CallState.Accepted).CallerId);
                 Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from operations_table")));
             }
         }
@@ -150,6 +162,44 @@ namespace Backend.Tests
                 Assert.Equal("", service.Send(Command("STARTSUPERVISEDTRANSFER", "1002", "<CHANNEL>999999</CHANNEL><DIAL>1003</DIAL>")));
                 service.Send(Command("HANGUPCALL", "1002", "<CHANNEL>999999</CHANNEL>"));
                 Connect(service);
+            }
+        }
+
+        // PARKCALL parks the far end at a free park number (line monitoring shows it in parked_table); PARKFOR and PARKFORGROUP
+        // keep it for another extension (parkedfor_table) and send that phone a message with the park number
+        [Fact]
+        public void ParkAndParkFor()
+        {
+            using (var service = Start())
+            {
+                TapiCall called = Connect(service).called;
+                service.Send(Command("PARKCALL", "1002", "<CHANNEL>" + called.Id + "</CHANNEL>"));
+                string channel = null;
+                DorlaLioBehindGate.Poll(() => (channel = (string)service.Scalar("select channel from parked_table where exten = '5555'")) != null, "the parked call");
+                Assert.Equal(0, service.Tapi.Lines[1].TotalCallCount);
+                foreach (string command in new[] { "PARKFOR", "PARKFORGROUP" })
+                {
+                    service.Send("<BOC><" + command + "><CID>1001</CID><CIDNAME>John Smith</CIDNAME><MYEXT>1002</MYEXT><MYNAME>Mary Jones</MYNAME><NAME>Front Desk</NAME>"
+                        + "<EXT>1003</EXT><CHANNEL>" + channel + "</CHANNEL></" + command + "></BOC>");
+                    DorlaLioBehindGate.Poll(() => service.Scalar("select directorynumber from phonemessages_table where toext = '1003' and messagetype = '" + command + "'") as string == "5555", command + " message");
+                }
+                Assert.Equal(2, Convert.ToInt32(service.Scalar("select count(*) from parkedfor_table where parkedforext = '1003' and parkedby = '1002' and channel = '" + channel + "'")));
+            }
+        }
+
+        // ADDTOCONFERENCE: 1002 calls 1003 from its call with 1001 and, once 1003 answers, joins the three
+        [Fact]
+        public void ConferenceOfThree()
+        {
+            using (var service = Start())
+            {
+                var (caller, called) = Connect(service);
+                service.Send("<BOC><ADDTOCONFERENCE><SEP>SEP000000001002</SEP><DIAL>1003</DIAL><CHANNEL>" + called.Id + "</CHANNEL></ADDTOCONFERENCE></BOC>");
+                Call(service, "1003", CallState.Accepted).Answer();
+                Call(service, "1002", CallState.Conferenced);
+                DorlaLioBehindGate.Poll(() => service.Tapi.Lines[1].GetCalls().Count(c => c.CallState == CallState.Conferenced) == 2, "both calls of 1002 in the conference");
+                Assert.Equal(CallState.Connected, caller.CallState);
+                Assert.Equal(CallState.Connected, service.Tapi.Lines[2].GetCalls().Single().CallState);
             }
         }
     }
