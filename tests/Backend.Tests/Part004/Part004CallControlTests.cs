@@ -114,18 +114,22 @@ namespace Backend.Tests
             }
         }
 
-        // a web client's rows: CALL makes the call, TRANSFER sends it on; OperationsThread carries each out and deletes it
+        // a web client's rows, without a phone (sep ''): CALL for an extension treated as shared dials from its control phone
+        // (makecallshared), TRANSFER sends the call on (blindtransfer); OperationsThread carries each out and deletes it
         [Fact]
         public void OperationsRowsCallAndTransfer()
         {
             using (var service = Start())
             {
-                service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('CALL', 'TAPI', '1001', '1002', '')");
+                service.Execute("insert into treatasshared_table(ext, controlphone) values ('1009', 'SEP000000001001')");
+                service.Run("loadTreatAstoArray", new object[] { null });
+                service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('CALL', 'TAPI', '1009', '1002', '')");
                 service.Run("OperationsThread");
                 TapiCall offered = Call(service, "1002", CallState.Accepted);
+                Assert.Equal("1001", offered.CallerId);
                 Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from operations_table")));
                 offered.Answer();
-                service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('TRANSFER', '1002', '" + offered.Id + "', '1003', 'SEP000000001002')");
+                service.Execute("insert into operations_table(operation, server, exten, destination, sep) values ('TRANSFER', '1002', '" + offered.Id + "', '1003', '')");
                 service.Run("OperationsThread");
                 Assert.Equal("1001", Call(service, "1003", CallState.Accepted).CallerId);
                 Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from operations_table")));
