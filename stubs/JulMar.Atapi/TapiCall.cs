@@ -1,7 +1,8 @@
 // Stand-in for JulMar.Atapi calls, as the Cisco TSP gives them (lines and the network input: see TapiManager.cs).
 // Each call is one party's end; ends on lines raise NewCall and CallStateChanged, outside parties are ends without a line.
-// A call to a line: caller Dialtone, Proceeding, Ringback; called Offering, Accepted; Answer connects both, Drop ends both
-// (Disconnected, Idle). A call to a number no line holds goes out: Ringback, then Connected when the network answers.
+// A call to a line: caller Dialtone, Proceeding, then (the switch takes half a second) Ringback while the called end is
+// Offering, Accepted; Answer connects both, Drop ends both (Disconnected, Idle). A call to a number no line holds goes
+// out: Proceeding, Ringback, then Connected when the network answers (half a second later).
 // Hold/Unhold; Redirect and BlindTransfer send the far end on (Redirecting = who sent it, Redirection = where);
 // SetupTransfer/CompleteTransfer join the far ends of the two calls; SetupConference, CompleteTransferToConference and
 // AddToConference make a conference call whose members are Conferenced; Park (directed, or non-directed returning a
@@ -95,7 +96,7 @@ namespace JulMar.Atapi
         private TapiCall peer;                  // the far end
         private TapiCall conference;            // the conference call this call belongs to (or is)
         private TapiCall parkShown;             // the call on the park line that shows this parked end
-        private Timer answer;
+        private Timer timer;
         private bool ended;
 
         private TapiCall(TapiManager manager, TapiAddress address, string number, string name, CallOrigin origin, CallReason reason)
@@ -210,7 +211,7 @@ namespace JulMar.Atapi
                 parkedThere.parkShown?.Set(CallState.Idle);
                 parkedThere.parkShown = null;
                 Set(CallState.Idle);
-                var back = new TapiCall(Address, CallOrigin.Internal, CallReason.Redirect);
+                var back = new TapiCall(Address, parkedThere.Address == null ? CallOrigin.External : CallOrigin.Internal, CallReason.Redirect);
                 back.CallerId = number; back.CallerName = name;
                 back.CalledId = to; back.CalledName = back.RedirectingName = "Park Number";
                 back.RedirectingId = to;
@@ -236,8 +237,13 @@ namespace JulMar.Atapi
             var outside = new TapiCall(manager, null, to, "", CallOrigin.External, reason);
             peer = outside; outside.peer = this;
             Set(CallState.Ringback);
-            answer = new Timer(_ => { lock (Switch) if (peer == outside && CallState == CallState.Ringback) { Link(this, outside); Set(CallState.Connected); } },
-                null, 500, Timeout.Infinite);
+            After(() => { if (peer == outside && CallState == CallState.Ringback) { Link(this, outside); Set(CallState.Connected); } });
+        }
+
+        // The switch and the network take their time (half a second) to set up or answer a call.
+        private void After(Action step)
+        {
+            timer = new Timer(_ => { lock (Switch) step(); }, null, 500, Timeout.Infinite);
         }
 
         public void Dial(string number, int countryCode)
@@ -248,7 +254,7 @@ namespace JulMar.Atapi
                 CalledId = number;
                 CalledName = manager.NameOf(number);
                 Set(CallState.Proceeding);
-                Reach(number, CallReason.Direct, number);
+                After(() => { if (CallState == CallState.Proceeding) Reach(number, CallReason.Direct, number); });
             }
         }
 
