@@ -104,7 +104,7 @@ namespace DorlaLio
                 MyReader1 = nCommand.ExecuteReader();
                 while (MyReader1.Read())
                 {
-                    if (!string.IsNullOrEmpty(MyReader1.GetString(0).ToString()) && !string.IsNullOrEmpty(MyReader1.GetString(0).ToString()))
+                    if (!string.IsNullOrEmpty(MyReader1.GetString(0).ToString()) && !MyReader1.IsDBNull(1))
                     {
                         MPF.delPrimaryLine(MyReader1.GetString(0).ToString());
                         MPF.addPrimaryLine(MyReader1.GetString(0).ToString(), MyReader1.GetString(1).ToString());

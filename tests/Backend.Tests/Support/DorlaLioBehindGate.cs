@@ -45,6 +45,7 @@ namespace Backend.Tests
             for (int i = 0; i + 1 < settings.Length; i += 2) Settings.SetValue(settings[i], settings[i + 1]);
             Environment.SetEnvironmentVariable("TAPI_STANDIN_LINES", LinesFile);
             Environment.CurrentDirectory = Dir;
+            typeof(MPF).TypeInitializer.Invoke(null, null);   // MPF's in-memory state (devicesArray...) as a new process starts it
             Exception stop = null;
             try { Run("OnStart", new object[] { new string[0] }); }
             catch (TargetInvocationException e) { stop = e.InnerException; }
