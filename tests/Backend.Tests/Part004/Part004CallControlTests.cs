@@ -84,10 +84,10 @@ namespace Backend.Tests
                 Assert.Equal(0, service.Tapi.Lines[1].TotalCallCount);
 
                 service.Send(Command("REDIRECTCALL", "1003", "<CHANNEL>" + offered.Id + "</CHANNEL><DIAL>1002</DIAL><NOSEP>"));
-                Assert.Equal("1001", Call(service, "1002", CallState.Accepted).CallerId);
+                TapiCall again = Call(service, "1002", CallState.Accepted);
+                Assert.Equal("1001", again.CallerId);
                 DorlaLioBehindGate.Poll(() => service.Tapi.Lines[2].TotalCallCount == 0, "1003 free after the redirect");
 
-                TapiCall again = Call(service, "1002", CallState.Accepted);
                 again.Answer();
                 service.Send(Command("TRANSFERCALL", "1002", "<CHANNEL>" + again.Id + "</CHANNEL><DIAL>1002</DIAL><VM>"));
                 Assert.Equal("*1002", Call(service, "1001", CallState.Connected).ConnectedId);   // VMPrepend's default, then the mailbox
