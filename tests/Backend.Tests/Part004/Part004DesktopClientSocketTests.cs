@@ -201,8 +201,8 @@ namespace Backend.Tests
         [Fact]
         public void PageAndTextMessageReachThePhones()
         {
-            using (var ann = new PhoneListener())
-            using (var bob = new PhoneListener())
+            using (var ann = new PhoneStandIn())
+            using (var bob = new PhoneStandIn())
             {
                 s.Execute("delete from registeredphones_table");
                 s.Execute("insert into registeredphones_table values ('1001','SEP001122334455','" + ann.Address + "','Yes','Registered'),('1002','SEP001122334466','" + bob.Address + "','Yes','Registered')");
@@ -212,26 +212,26 @@ namespace Backend.Tests
 
                 Ask("PAGEPHONE", "<TOIP>" + ann.Address + "</TOIP><FROMIP>" + bob.Address + "</FROMIP>");
                 Deliver();
-                ann.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPRx:" + bob.Address + ":");
-                bob.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPTx:" + ann.Address + ":");
+                ann.Push("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPRx:" + bob.Address + ":");
+                bob.Push("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPTx:" + ann.Address + ":");
                 Ask("PAGEPHONEEND", "<TOIP>" + ann.Address + "</TOIP><FROMIP>" + bob.Address + "</FROMIP>");
                 Deliver();
-                ann.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPRx:Stop\"/>");
-                bob.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPTx:Stop\"/>");
+                ann.Push("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPRx:Stop\"/>");
+                bob.Push("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPTx:Stop\"/>");
 
                 Ask("MESSAGEPHONE", "<TOEXT>1001</TOEXT><TONAME>Ann</TONAME><FROMEXT>1002</FROMEXT><FROMNAME>Bob</FROMNAME><MESSAGE>Lunch at 12</MESSAGE>");
                 Deliver();
-                ann.WaitFor("<CiscoIPPhoneText><Title>Message From Bob</Title><Prompt>From: Bob(1002)</Prompt><Text>Lunch at 12</Text></CiscoIPPhoneText>");
+                ann.Push("<CiscoIPPhoneText><Title>Message From Bob</Title><Prompt>From: Bob(1002)</Prompt><Text>Lunch at 12</Text></CiscoIPPhoneText>");
 
                 s.Execute("insert into customphonebook_table values ('1002', '1001', 'Pals', 'LOCAL')");
                 Ask("PAGEPHONE", "<GROUP>Pals</GROUP><EXTGROUP>1</EXTGROUP><TOIP>Pals</TOIP><FROMIP>" + bob.Address + "</FROMIP><EXT>1002</EXT><EGTYPE>LOCAL</EGTYPE>");
                 Deliver();
-                ann.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPMRx:224.8.6.75:");
-                bob.WaitFor("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPMTx:224.8.6.75:");
+                ann.Push("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPMRx:224.8.6.75:");
+                bob.Push("<CiscoIPPhoneExecute><ExecuteItem URL=\"RTPMTx:224.8.6.75:");
 
                 Ask("MESSAGEPHONE", "<GROUP>1</GROUP><TOEXT>Desk</TOEXT><FROMEXT>1001</FROMEXT><FROMNAME>Ann</FROMNAME><MESSAGE>Fire drill</MESSAGE><TIME>2020-01-01 09:00:00</TIME>");
                 Deliver();
-                bob.WaitFor("<CiscoIPPhoneText><Title>Message From Ann</Title><Prompt>From: Ann(1001)</Prompt><Text>Fire drill</Text></CiscoIPPhoneText>");
+                bob.Push("<CiscoIPPhoneText><Title>Message From Ann</Title><Prompt>From: Ann(1001)</Prompt><Text>Fire drill</Text></CiscoIPPhoneText>");
             }
         }
 
@@ -269,36 +269,6 @@ namespace Backend.Tests
             Assert.Equal("", Ask("LISTADFORSEARCH", "<SEARCH>nobody</SEARCH>"));
             Assert.Equal("", Ask("LISTEXTENSIONSFORSEARCH", "<SEARCH>nobody</SEARCH>"));
             Assert.Equal("1001,1002", Ask("LISTEXTENSIONS"));
-        }
-
-        // a phone's web server: records what is posted to /CGI/Execute and answers as a phone does
-        sealed class PhoneListener : IDisposable
-        {
-            readonly HttpListener listener = new HttpListener();
-            readonly ConcurrentQueue<string> posted = new ConcurrentQueue<string>();
-            public readonly string Address = "127.0.0.1:" + StandIn.FreePort();
-
-            public PhoneListener()
-            {
-                listener.Prefixes.Add("http://" + Address + "/CGI/Execute/");
-                listener.Start();
-                listener.BeginGetContext(Serve, null);
-            }
-
-            void Serve(IAsyncResult result)
-            {
-                HttpListenerContext c;
-                try { c = listener.EndGetContext(result); listener.BeginGetContext(Serve, null); }
-                catch (Exception) { return; }
-                posted.Enqueue(Uri.UnescapeDataString(new StreamReader(c.Request.InputStream).ReadToEnd()));
-                byte[] reply = Encoding.UTF8.GetBytes("<CiscoIPPhoneResponse><ResponseItem Status=\"0\" Data=\"Success\" URL=\"\"/></CiscoIPPhoneResponse>");
-                c.Response.OutputStream.Write(reply, 0, reply.Length);
-                c.Response.Close();
-            }
-
-            public void WaitFor(string xml) => DorlaLioBehindGate.Poll(() => posted.Any(p => p.StartsWith("XML=" + xml)), xml + " at " + Address);
-
-            public void Dispose() => listener.Close();
         }
     }
 }

@@ -17,45 +17,6 @@ namespace Backend.Tests
     {
         const string Lines = "Cisco Line: [SEP001122334455] (1001)|1|1001||Ann Lee\nCisco Line: [SEP001122334466] (1002)|2|1002||Bob Roe\n";
 
-        // a phone: its /CGI/Execute takes CiscoIPPhone XML pushes (the decoded XML= of each POST) and answers with success
-        sealed class Phone : IDisposable
-        {
-            readonly HttpListener http = new HttpListener();
-            public readonly ConcurrentQueue<string> Pushes = new ConcurrentQueue<string>();
-            public readonly string Address = "127.0.0.1:" + StandIn.FreePort();
-
-            public Phone()
-            {
-                http.Prefixes.Add("http://" + Address + "/CGI/Execute/");
-                http.Start();
-                new Thread(() =>
-                {
-                    try
-                    {
-                        while (true)
-                        {
-                            HttpListenerContext c = http.GetContext();
-                            string body = new StreamReader(c.Request.InputStream).ReadToEnd();
-                            Pushes.Enqueue(Uri.UnescapeDataString(body.Substring(4)));
-                            byte[] reply = Encoding.UTF8.GetBytes("<CiscoIPPhoneResponse><ResponseItem Status=\"0\" Data=\"Success\" URL=\"\"/></CiscoIPPhoneResponse>");
-                            c.Response.OutputStream.Write(reply, 0, reply.Length);
-                            c.Response.Close();
-                        }
-                    }
-                    catch (Exception) { }
-                }) { IsBackground = true }.Start();
-            }
-
-            // the first push that contains a text, waiting for it up to 20 s
-            public string Push(string containing)
-            {
-                DorlaLioBehindGate.Poll(() => Pushes.Any(p => p.Contains(containing)), "a push with " + containing + " at the phone");
-                return Pushes.First(p => p.Contains(containing));
-            }
-
-            public void Dispose() { http.Close(); }
-        }
-
         // an SMTP server speaking just enough SMTP to take mail (no STARTTLS): each mail as its RCPT lines and its DATA
         sealed class SmtpServer : IDisposable
         {
@@ -138,7 +99,7 @@ namespace Backend.Tests
         }
 
         // a phone for an extension, as the phone scan leaves it in the tables: its line's device and the device's address
-        static void PhoneFor(DorlaLioBehindGate service, string ext, string sep, Phone phone)
+        static void PhoneFor(DorlaLioBehindGate service, string ext, string sep, PhoneStandIn phone)
         {
             service.Execute("insert into sharedlines_table(name, address, ext, primaryext) values ('Cisco Line: [" + sep + "] (" + ext + ")', '" + sep + "', '" + ext + "', '" + ext + "')");
             service.Execute("insert into registeredphones_table(ext, name, ipaddr, httpd, reg) values ('" + ext + "', '" + sep + "', '" + phone.Address + "', 'Yes', 'Registered')");
@@ -151,7 +112,7 @@ namespace Backend.Tests
         [Fact]
         public void PhoneMessageRowReachesItsPhoneAndIsMarkedSent()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1", "NewParkScreen", "1"))
             {
                 service.Listen();
@@ -203,7 +164,7 @@ namespace Backend.Tests
         [Fact]
         public void ParkedForMessageReachesThePhoneAndTheLyncClient()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var lync = new Client(18888))
             using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1", "LyncSendIM", "1", "LyncConnIP", "127.0.0.1"))
             {
@@ -228,7 +189,7 @@ namespace Backend.Tests
         [Fact]
         public void MessageForAnExtensionWithoutPhoneIsLeftUnsentAndTheTimerGoesOn()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1"))
             {
                 PhoneFor(service, "1002", "SEP001122334466", phone);
@@ -251,7 +212,7 @@ namespace Backend.Tests
         [Fact]
         public void TapMessageReachesItsPhone()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1"))
             {
                 PhoneFor(service, "1001", "SEP001122334455", phone);
@@ -280,7 +241,7 @@ namespace Backend.Tests
         public void EmergencyCallSendsTheMailAndThePhoneAlert()
         {
             using (var smtp = new SmtpServer())
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1", "Email911", "security@example.com",
                 "SMTPServer", "127.0.0.1", "SMTPPort", smtp.Port.ToString(), "SMTPSSL", "1"))
             {
@@ -308,7 +269,7 @@ namespace Backend.Tests
         public void DialMatchCallSendsItsMail()
         {
             using (var smtp = new SmtpServer())
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var service = new DorlaLioBehindGate(Lines, "SMTPServer", "127.0.0.1", "SMTPPort", smtp.Port.ToString(), "SMTPSSL", "1"))
             {
                 service.Execute("insert into dialmatchvlan_table(dialmatch, alerttype, ipstart, alertuser, message) values ('5550199', 'EMAIL', '127.0.0.', 'watch@example.com', 'Watched number dialled')");

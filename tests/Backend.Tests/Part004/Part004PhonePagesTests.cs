@@ -18,54 +18,13 @@ namespace Backend.Tests
     {
         const string Sep = "SEP001122334455";
 
-        sealed class Phone : IDisposable
-        {
-            readonly HttpListener listener = new HttpListener();
-            public readonly BlockingCollection<string> Pushed = new BlockingCollection<string>();
-            public readonly int Port = StandIn.FreePort();
-
-            public Phone()
-            {
-                listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-                listener.Start();
-                new Thread(() =>
-                {
-                    try
-                    {
-                        while (true)
-                        {
-                            HttpListenerContext c = listener.GetContext();
-                            string xml = Uri.UnescapeDataString(new StreamReader(c.Request.InputStream).ReadToEnd().Substring(4));
-                            Pushed.Add((string)XElement.Parse(xml).Element("ExecuteItem").Attribute("URL"));
-                            byte[] reply = Encoding.ASCII.GetBytes("<CiscoIPPhoneResponse><ResponseItem Status=\"0\" Data=\"Success\" URL=\"\"/></CiscoIPPhoneResponse>");
-                            c.Response.OutputStream.Write(reply, 0, reply.Length);
-                            c.Response.Close();
-                        }
-                    }
-                    catch (HttpListenerException) { }
-                    catch (ObjectDisposedException) { }
-                }) { IsBackground = true }.Start();
-            }
-
-            // the next page pushed to the phone (the service pushes from threads of its own, sounds too)
-            public string Next()
-            {
-                string url;
-                do Assert.True(Pushed.TryTake(out url, 20000), "no page was pushed to the phone");
-                while (!url.StartsWith("http"));
-                return url;
-            }
-
-            public void Dispose() => listener.Close();
-        }
-
         // the service behind its gate with the socket listener and OnStart's address for the pages; phone 1001 (Sep) is registered
-        static DorlaLioBehindGate Start(Phone phone)
+        static DorlaLioBehindGate Start(PhoneStandIn phone)
         {
             var s = new DorlaLioBehindGate("Cisco Line: [" + Sep + "] (1001)|1|1001\n", "EnablePhoneMessages", "1", "NewParkScreen", "1");
             s.Listen();
             MPF.SocketHttpAddress = "http://127.0.0.1:" + s.SocketPort + "/";
-            s.Execute("insert into registeredphones_table(ext,name,ipaddr,httpd,reg) values ('1001','" + Sep + "','127.0.0.1:" + phone.Port + "','Yes','Registered')");
+            s.Execute("insert into registeredphones_table(ext,name,ipaddr,httpd,reg) values ('1001','" + Sep + "','" + phone.Address + "','Yes','Registered')");
             s.Execute("insert into sharedlines_table(name,address,ext,primaryext) values ('Ann','" + Sep + "','1001','1001')");
             return s;
         }
@@ -93,7 +52,7 @@ namespace Backend.Tests
         [Fact]
         public void MainMenuForTheDeviceOrItsExtensionAndAPageWithoutExtension()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var s = Start(phone))
             {
                 XElement menu = Get(s, "/mainmenu.htm?name=" + Sep);
@@ -112,14 +71,14 @@ namespace Backend.Tests
         [Fact]
         public void MessageShownWithItsHistoryAcknowledgedAndRepliedTo()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var s = Start(phone))
             {
                 s.Execute("insert into phonemessages_table(toext,toname,fromext,fromname,phoneip,title,message,prompt,directoryname,directorynumber,soundfile,messagetype,messagetime)" +
                     " values ('1001','Ann','1002','Bob','','Message From Bob','Lunch at 12','From: Bob(1002)','','','','BOCFORWARD','2020-01-01 10:00:00')");
                 s.Run("PhoneMessageTimer_Elapsed", null, null);
 
-                XElement text = Get(s, phone.Next());
+                XElement text = Get(s, phone.NextPage());
                 Assert.Equal("Lunch at 12", (string)text.Element("Text"));
                 Assert.Equal("Message From Bob", (string)text.Element("Title"));
 
@@ -139,7 +98,7 @@ namespace Backend.Tests
         [Fact]
         public void ForwardShownOnThePhoneAndClearedFromIt()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var s = Start(phone))
             {
                 // the desktop client forwards 1001 to 1002; the service tells the phone
@@ -147,7 +106,7 @@ namespace Backend.Tests
                 Assert.Equal("1002", MPF.ForwardExt("1001"));
                 s.Run("PhoneMessageTimer_Elapsed", null, null);
 
-                string pushed = phone.Next();
+                string pushed = phone.NextPage();
                 Assert.Contains("/forward.htm?", pushed);
                 XElement text = Get(s, pushed);
                 Assert.Equal("Carl(1003) Forwarded Your Phone to 1002 Until 2099-01-01 18:00", (string)text.Element("Text"));
@@ -161,7 +120,7 @@ namespace Backend.Tests
         [Fact]
         public void CallParkedForTheExtensionIsDeclinedViewedAndUnparked()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var s = Start(phone))
             {
                 // the call sits at park position 7001 (line monitoring's row); Bob's client parks it for Ann
@@ -171,7 +130,7 @@ namespace Backend.Tests
                 string rowguid = s.Scalar("select rowguid from phonemessages_table").ToString();
                 s.Run("PhoneMessageTimer_Elapsed", null, null);
 
-                XElement pull = Get(s, phone.Next());
+                XElement pull = Get(s, phone.NextPage());
                 Assert.Equal(new[] { "Eve Caller-5551234 7001", "Bob 1002" },
                     pull.Elements("DirectoryEntry").Select(e => (string)e.Element("Name") + " " + (string)e.Element("Telephone")));
                 Assert.Equal("Decline Message Sent", (string)Get(s, Url(pull, "Decline")).Element("Text"));
@@ -194,7 +153,7 @@ namespace Backend.Tests
         [Fact]
         public void StatusMenuShownAndAStatusSet()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var s = Start(phone))
             {
                 s.Execute("insert into status_table(exten,name,status) values ('1001','Ann','IN')");
@@ -208,7 +167,7 @@ namespace Backend.Tests
         [Fact]
         public void DirectorySearchesInADAndTheAddressBook()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var s = Start(phone))
             {
                 s.Execute("insert into ad_table(ext,name,telephone,mobile) values ('1003','Carl Smith','5550100','5550199')");
@@ -233,7 +192,7 @@ namespace Backend.Tests
         [Fact]
         public void AlertPagesWaitForTheirPurchase()
         {
-            using (var phone = new Phone())
+            using (var phone = new PhoneStandIn())
             using (var s = Start(phone))
             {
                 s.Execute("insert into status_table(exten,name,status) values ('1001','Ann','IN')");

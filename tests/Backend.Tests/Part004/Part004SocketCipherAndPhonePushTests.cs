@@ -12,15 +12,6 @@ namespace Backend.Tests
 {
     public class Part004SocketCipherAndPhonePushTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         // A desktop client asks the secure socket for the database settings: the request goes out encrypted
         // (MPF.Encrypt), the service's HandleClientComm decrypts it, answers, and encrypts the answer.
         [Fact]
@@ -75,7 +66,7 @@ namespace Backend.Tests
         [Fact]
         public void TextPushReachesThePhoneAsCiscoIPPhoneText()
         {
-            int port = FreePort();
+            int port = StandIn.FreePort();
             var phone = new HttpListener();
             phone.Prefixes.Add("http://127.0.0.1:" + port + "/");
             phone.Start();
