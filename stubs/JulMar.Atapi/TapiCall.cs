@@ -1,8 +1,8 @@
 // Stand-in for JulMar.Atapi calls, as the Cisco TSP gives them (lines and the network input: see TapiManager.cs).
 // Each call is one party's end; ends on lines raise NewCall and CallStateChanged, outside parties are ends without a line.
-// A call to a line: caller Dialtone, Proceeding, then (the switch takes half a second) Ringback while the called end is
-// Offering, Accepted; Answer connects both, Drop ends both (Disconnected, Idle). A call to a number no line holds goes
-// out: Proceeding, Ringback, then Connected when the network answers (half a second later).
+// A call to a line: caller Dialtone, Proceeding, then (the switch takes half a second for each step) Ringback while the
+// called end is Offering, then Accepted; Answer connects both, Drop ends both (Disconnected, Idle). A call to a number no
+// line holds goes out: Proceeding, Ringback, then Connected when the network answers (half a second later).
 // Hold/Unhold; Redirect and BlindTransfer send the far end on (Redirecting = who sent it, Redirection = where);
 // SetupTransfer/CompleteTransfer join the far ends of the two calls; SetupConference, CompleteTransferToConference and
 // AddToConference make a conference call whose members are Conferenced; Park (directed, or non-directed returning a
@@ -230,7 +230,7 @@ namespace JulMar.Atapi
                 called.RedirectionId = RedirectionId; called.RedirectionName = RedirectionName;
                 peer = called; called.peer = this;
                 called.Start(CallState.Offering);
-                called.Set(CallState.Accepted);
+                called.After(() => { if (called.CallState == CallState.Offering) called.Set(CallState.Accepted); });
                 Set(CallState.Ringback);
                 return;
             }

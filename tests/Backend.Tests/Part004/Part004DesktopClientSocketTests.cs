@@ -97,7 +97,8 @@ namespace Backend.Tests
             s.Execute("insert into parked_table(server,exten,channel,timeout,callerid,calleridname) values ('TAPI','8001','77','45','5551234','Carl Doe')");
             s.Execute("insert into meetme_table values ('88', '1001', 'Ann', 'u1', '7100', '1', 'Talking')");
             s.Execute("insert into calls_table(channel,callerid,calleridname,state,seconds) values ('88', '1001', 'Ann Lee', 'Up', '12')");
-            s.Tapi.Lines[0].MakeCall("1002");
+            JulMar.Atapi.TapiCall up = s.Tapi.Lines[0].MakeCall("1002");
+            DorlaLioBehindGate.Poll(() => up.CallState == JulMar.Atapi.CallState.Ringback, "1001 calling 1002");
             try
             {
                 string mine = Ask("LISTMYCALLS", "<EXT>1001</EXT><SEP>SEP001122334455</SEP>");

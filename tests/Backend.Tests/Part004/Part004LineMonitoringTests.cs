@@ -101,7 +101,7 @@ namespace Backend.Tests
             using (DorlaLioBehindGate gate = Registered())
             {
                 TapiCall caller = gate.Tapi.Lines[0].MakeCall("1002"), called = null;
-                DorlaLioBehindGate.Poll(() => (called = gate.Tapi.Lines[1].GetCalls().SingleOrDefault()) != null, "1002 ringing");
+                DorlaLioBehindGate.Poll(() => (called = gate.Tapi.Lines[1].GetCalls().SingleOrDefault()) != null && Row(gate, called) != null, "1002 ringing");
                 called.Answer();
                 DorlaLioBehindGate.Poll(() => Row(gate, caller) == "Talking||1001|1002" && Row(gate, called) == "Talking||1001|1002", "both ends talking");
                 foreach (TapiLine line in gate.Tapi.Lines) line.Close();   // the lines give the service no more events
