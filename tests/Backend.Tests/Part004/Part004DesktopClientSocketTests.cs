@@ -101,8 +101,8 @@ namespace Backend.Tests
             DorlaLioBehindGate.Poll(() => up.CallState == JulMar.Atapi.CallState.Ringback, "1001 calling 1002");
             try
             {
-                string mine = "";
-                DorlaLioBehindGate.Poll(() => (mine = Ask("LISTMYCALLS", "<EXT>1001</EXT><SEP>SEP001122334455</SEP>")).Contains("||1002||"), "the call dialed on 1001");
+                string mine = Ask("LISTMYCALLS", "<EXT>1001</EXT><SEP>SEP001122334455</SEP>");
+                Assert.Contains("||1002||", mine);
                 Assert.EndsWith("||Cisco Line: [SEP001122334455] (1001)", mine);
                 Assert.Contains("\"callerid\":\"1002\"", Ask("LISTMYCALLSJSON", "<EXT>1001</EXT><SEP>SEP001122334455</SEP>"));
                 Assert.Equal("", Ask("LISTMYCALLS", "<EXT>1002</EXT><SEP>SEP00112233FFFF</SEP>"));
