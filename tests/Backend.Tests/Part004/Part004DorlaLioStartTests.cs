@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Xml.Linq;
 using DorlaLio;
 using Microsoft.Win32;
 using Xunit;
@@ -29,8 +28,7 @@ namespace Backend.Tests
                     Assert.Equal(0, Convert.ToInt32(service.Scalar("select count(*) from " + table)));
                 }
                 // the defaults are in the registry's files at once, not only in this process (Mono writes a changed key seconds later)
-                var onDisk = XDocument.Load(Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine/software/ixterex/bocserver/values.xml"))
-                    .Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);
+                var onDisk = StandIn.RegistryOnDisk("BOCServer");
                 Assert.Equal(service.Sql.ServerIP, onDisk["ServerIP"]);
                 Assert.Equal("10", onDisk["AXLPollTimer"]);
             }

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Xml.Linq;
 using ExchangeConnector;
 using Microsoft.Win32;
 using Xunit;
@@ -36,8 +35,7 @@ namespace Backend.Tests
                 Assert.IsType<FormatException>(e.InnerException);
 
                 // the defaults are in the registry's files at once, not only in this process (Mono writes a changed key seconds later)
-                var onDisk = XDocument.Load(Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine/software/ixterex/raltavioserver/values.xml"))
-                    .Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);
+                var onDisk = StandIn.RegistryOnDisk("RALTAVIOServer");
                 Assert.Equal(sql.ServerIP, onDisk["ServerIP"]);
                 Assert.Equal("60000", onDisk["ExchCalInterval"]);
                 Assert.Equal("Not Entered", onDisk["ProductKey"]);

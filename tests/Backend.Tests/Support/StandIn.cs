@@ -1,8 +1,14 @@
 // What the stand-in fixtures share: a free port on 127.0.0.1, and waiting until a started stand-in answers there.
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Xml;
+using System.Xml.Linq;
 
 namespace Backend.Tests
 {
@@ -33,6 +39,18 @@ namespace Backend.Tests
                 Thread.Sleep(100);
             }
             return false;
+        }
+
+        // the values of a key under HKLM\Software\IxteRex as Mono's registry files hold them (not this process's view),
+        // read again while Mono is rewriting the file
+        public static Dictionary<string, string> RegistryOnDisk(string key)
+        {
+            string file = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine/software/ixterex", key.ToLower(), "values.xml");
+            for (int i = 0; ; i++)
+            {
+                try { return XDocument.Load(file).Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value); }
+                catch (Exception e) when ((e is XmlException || e is IOException) && i < 50) { Thread.Sleep(100); }
+            }
         }
     }
 }
