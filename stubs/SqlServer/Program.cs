@@ -136,7 +136,8 @@ namespace SqlServerStandIn
             string db = Str(68);
             var w = new Tokens();
             string err;
-            lock (Session.Gate) { session = new Session(); err = session.Login(db); }
+            byte[] pw = d.Skip(BitConverter.ToUInt16(d, 44)).Take(BitConverter.ToUInt16(d, 46) * 2).Select(b => (byte)((b ^ 0xA5) << 4 | (b ^ 0xA5) >> 4)).ToArray();
+            lock (Session.Gate) { session = new Session { User = Str(40), Password = Encoding.Unicode.GetString(pw) }; err = session.Login(db); }
             if (err != null) { w.Error(4060, err, 11); w.Done(0xFD, 0x02, 0, 0); session = null; return w.ToArray(); }
             if (size >= 512 && size <= 32767) packetSize = size;
             w.EnvChange(1, session.Db, "master");

@@ -25,7 +25,8 @@ namespace SqlServerStandIn
     {
         public static string Dir;
         public static readonly object Gate = new object();
-        public string Db, LoginDb;
+        public string Db, LoginDb, User, Password;
+        static readonly HashSet<string> Linked = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // sp_addlinkedserver's servers
         SqliteConnection conn;
         readonly HashSet<string> attached = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, object> prms;
@@ -172,6 +173,9 @@ namespace SqlServerStandIn
             {
                 case "USE": Use(t[1].S); return;
                 case "SET": case "PRINT": case "GRANT": case "DECLARE": return;
+                case "EXEC" or "EXECUTE" when w1 == "SP_ADDLINKEDSERVER" && t.Count > 2:
+                    if (!Linked.Add(t[2].S)) throw new TsqlError("The server '" + t[2].S + "' already exists.", 15028);
+                    return;
                 case "EXEC": case "EXECUTE": throw new TsqlError("Could not find stored procedure '" + (w1 == "" ? "" : t[1].S) + "'.", 2812);
                 case "CREATE" when w1 == "DATABASE":
                     if (Find(t[2].S) != null) throw new TsqlError("Database '" + t[2].S + "' already exists. Choose a different database name.", 1801);
@@ -201,13 +205,41 @@ namespace SqlServerStandIn
                     Query(Translate(t), 0xC1); return;
                 case "INSERT":
                     if (w1 != "INTO") t.Insert(1, new Tok('w', "INTO"));
+                    if (t.Count > 9 && t[3].S == "." && t[5].S == "." && t[7].S == "." && t[9].S == "(") { InsertLinked(t); return; }
                     Query(Translate(t), 0xC3); return;
                 case "DELETE":
                     if (w1 != "FROM") t.Insert(1, new Tok('w', "FROM"));
                     Query(Translate(t), 0xC4); return;
                 case "UPDATE": Query(Translate(t), 0xC5); return;
+                case "CHECKPOINT": return; // SQLite has written each commit to its file: nothing is left to write
+                case "DBCC" when (w1 == "SHRINKFILE" || w1 == "SHRINKDATABASE") && t.Count > 3:
+                    // the database's files are <db> and <db>_log, as CREATE DATABASE names them
+                    if (!t[3].S.Equals(Db, StringComparison.OrdinalIgnoreCase) && !(w1 == "SHRINKFILE" && t[3].S.Equals(Db + "_log", StringComparison.OrdinalIgnoreCase)))
+                        throw new TsqlError(w1 == "SHRINKFILE" ? "Could not locate file '" + t[3].S + "' for database '" + Db + "' in sys.database_files. The file either does not exist or was dropped."
+                            : "Could not find database '" + t[3].S + "'. The database either does not exist, or was dropped before a statement tried to use it.", w1 == "SHRINKFILE" ? 8985 : 2520);
+                    Exec("VACUUM");
+                    return;
                 default: Query(Translate(t), 0); return;
             }
+        }
+
+        /// <summary>INSERT INTO [server].db.dbo.table (cols) SELECT ...: the rows selected here go to the linked server, with this login.</summary>
+        void InsertLinked(List<Tok> t)
+        {
+            if (!Linked.Contains(t[2].S)) throw new TsqlError("Could not find server '" + t[2].S + "' in sys.servers. Verify that the correct server name was specified.", 7202);
+            int close = Sql.Match(t, 9);
+            string cols = Sql.Emit(t.GetRange(10, close - 10));
+            var rows = Query(Translate(t.Skip(close + 1).ToList()), 0, false).Rows;
+            using var remote = new System.Data.SqlClient.SqlConnection("Server=" + t[2].S + ";Database=" + t[4].S + ";User ID=" + User + ";Password=" + Password + ";Pooling=false");
+            remote.Open();
+            foreach (var row in rows)
+            {
+                using var c = remote.CreateCommand();
+                c.CommandText = "INSERT INTO " + Sql.Emit(t.GetRange(6, 3)) + " (" + cols + ") VALUES (" + string.Join(",", row.Select((v, i) => "@p" + i)) + ")";
+                for (int i = 0; i < row.Length; i++) c.Parameters.AddWithValue("@p" + i, row[i] ?? DBNull.Value);
+                c.ExecuteNonQuery();
+            }
+            output.Add(new Result { Cmd = 0xC3, Count = rows.Count });
         }
 
         Result Query(string sql, int cmd, bool keep = true)

@@ -92,6 +92,7 @@ namespace Backend.Tests
             MPF.SocketPort = SocketPort.ToString();
             typeof(RALTAVIOTapiService).GetField("tcpListener", Members).SetValue(Service, new TcpListener(IPAddress.Any, SocketPort));
             listenThread = new Thread(() => Run("ListenForClients")) { IsBackground = true };
+            typeof(RALTAVIOTapiService).GetField("listenThread", Members).SetValue(Service, listenThread);   // as OnStart keeps it, for OnStop
             listenThread.Start();
             Poll(() => StandIn.Answers(SocketPort), "the socket listener");
             return SocketPort;

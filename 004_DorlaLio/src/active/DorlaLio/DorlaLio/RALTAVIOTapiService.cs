@@ -494,7 +494,7 @@ namespace DorlaLio
                     try
                     {
                         stopWatch11 = Stopwatch.StartNew();
-                        result = SendSocketMC(ip, port, "<RALTAVIO><LISTALLCALLSSC>");
+                        result = SendSocketMC(ip, port, "<BOC><LISTALLCALLSSC>");
                         stopWatch11.Stop();
                         ts = stopWatch11.Elapsed;
                         try
