@@ -52,8 +52,8 @@ namespace Backend.Tests
                 service.Execute("insert into lyncusers_table(uri, ccotherphone) values ('sip:desk@example.com', 'desk@example.com')");
                 service.RegisterLines();
                 service.LoadArrays();
-                service.Run("loadCIDBlocks");
                 service.Run("RedirectTimer_Elapsed", null, null);
+                service.Run("loadCIDBlocks");   // as the hourly reload comes between two redirect ticks: the rules stay
                 try
                 {
                     File.AppendAllText(service.LinesFile + ".calls", "5559876|Bob Caller|1003\n5551234|Ann Caller|1001\n");
@@ -199,16 +199,17 @@ namespace Backend.Tests
             }
         }
 
-        // PFORTimer_Elapsed clears usage rows older than two minutes and chat rows to nobody; ArrayTimer_Elapsed marks each line's
-        // voicemail (no message waiting: a row with vmnew 0) and clears expired forwards; the hourly timer's CID
-        // block reload (loadCIDBlocks) takes the rows as they are now. Hourlytimer_Elapsed itself is not run: on every tick it
-        // fetches the watchdog from the vendor, and by the hour it kills processes, reboots and asks the vendor's pages.
+        // The lines' voicemail marks (lineworker, as regallphone2 registers them: no message waiting, vmnew 0); PFORTimer_Elapsed
+        // clears usage rows older than two minutes and chat rows to nobody; ArrayTimer_Elapsed clears expired forwards; the hourly
+        // timer's CID block reload (loadCIDBlocks) takes the rows as they are now. Hourlytimer_Elapsed itself is not run: on every
+        // tick it fetches the watchdog from the vendor, and by the hour it kills processes, reboots and asks the vendor's pages.
         [Fact]
-        public void HousekeepingTimersClearOldRowsAndMarkVoicemail()
+        public void VoicemailMarksAndHousekeepingTimersClearOldRows()
         {
             using (var service = new DorlaLioBehindGate(Lines))
             {
                 service.RegisterLines();
+                DorlaLioBehindGate.Poll(() => Rows(service.Sql, "select extension, vmnew from voicemail_table order by extension") == "1001|0;1002|0;1003|0", "the voicemail marks");
                 service.Execute("insert into usage_table(ext, pcname, lastdate) values ('1001', 'pc1', dateadd(minute, -5, getdate()))");
                 service.Execute("insert into usage_table(ext, pcname) values ('1002', 'pc2')");
                 service.Execute("insert into pforusage_table(lastdate) values (dateadd(minute, -5, getdate()))");
@@ -221,7 +222,6 @@ namespace Backend.Tests
 
                 service.Execute("insert into forwards_table(forwardfrom, forwardto, expires) values ('1003', '1001', dateadd(day, -1, getdate()))");
                 service.Run("ArrayTimer_Elapsed", null, null);
-                DorlaLioBehindGate.Poll(() => Rows(service.Sql, "select extension, vmnew from voicemail_table order by extension") == "1001|0;1002|0;1003|0", "the voicemail marks");
                 DorlaLioBehindGate.Poll(() => "".Equals(service.Scalar("select forwardto from forwards_table")), "the expired forward cleared");
 
                 service.Execute("insert into cidblockvisible_table(ext, name) values ('1002', 'Bob')");
@@ -230,7 +230,7 @@ namespace Backend.Tests
             }
         }
 
-        // OnStop after a start behind the gate closes the lines and the socket listener and logs the stop. OnStop also starts
+        // OnStop after a start behind the gate stops the timers, closes the lines and the socket listener and logs the stop. OnStop also starts
         // dieNoStop, which throws 3 s later whatever happens (the service's way to end its process): the stop runs in an
         // AppDomain of its own, unloaded before then, so that the throw cannot end the test host.
         [Fact]
@@ -250,7 +250,10 @@ namespace Backend.Tests
                 TapiLine[] lines = service.Tapi.Lines;
                 Assert.True(lines.All(l => l.IsOpen));
                 int port = service.Listen();
+                var redirectTimer = (System.Timers.Timer)service.Field("RedirectTimer");
+                redirectTimer.Enabled = true;   // as OnStart leaves it
                 service.Run("OnStop");
+                Assert.False(redirectTimer.Enabled);
                 DorlaLioBehindGate.Poll(() => lines.All(l => !l.IsOpen) && service.Tapi.Lines.Length == 0, "the lines closed");
                 Assert.False(StandIn.Answers(port));
                 Assert.Contains("RALTAVIO TAPI Connector Service has stopped.", log.Text);
