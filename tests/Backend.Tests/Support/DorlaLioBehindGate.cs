@@ -25,8 +25,9 @@ namespace Backend.Tests
         Thread listenThread;
 
         public SqlServerStandIn Sql { get; } = new SqlServerStandIn();
-        public RALTAVIOTapiService Service { get; } = new RALTAVIOTapiService();
+        // the key first: the service opens it when it is made (on a fresh registry, before anything else made it)
         public RegistryKey Settings { get; } = Registry.LocalMachine.CreateSubKey(@"Software\IxteRex\BOCServer");
+        public RALTAVIOTapiService Service { get; } = new RALTAVIOTapiService();
         public string Dir { get; } = Path.Combine(Path.GetTempPath(), "dorlalio-" + Guid.NewGuid().ToString("N"));
         public string LinesFile => Path.Combine(Dir, "tapilines.txt");
         public TapiManager Tapi => (TapiManager)Field("tapiManager");
@@ -45,6 +46,7 @@ namespace Backend.Tests
             for (int i = 0; i + 1 < settings.Length; i += 2) Settings.SetValue(settings[i], settings[i + 1]);
             Environment.SetEnvironmentVariable("TAPI_STANDIN_LINES", LinesFile);
             Environment.CurrentDirectory = Dir;
+            typeof(MPF).TypeInitializer.Invoke(null, null);   // MPF's in-memory state (devicesArray...) as a new process starts it
             Exception stop = null;
             try { Run("OnStart", new object[] { new string[0] }); }
             catch (TargetInvocationException e) { stop = e.InnerException; }
