@@ -175,9 +175,9 @@ namespace Backend.Tests
                 }
                 finally
                 {
-                    MPF.isStopping = true;   // ends the server's thread
+                    MPF.isStopping = true;   // ends the server's thread, after at most one more cycle
+                    DorlaLioBehindGate.Poll(() => MPF.AllClusterList.All(c => DateTime.Now - c.Lastdate > TimeSpan.FromSeconds(1.5)), "the server's thread ended");
                     MPF.EnableMultiCluser = false;
-                    MPF.AllClusterList.Clear();
                 }
             }
         }
@@ -230,30 +230,43 @@ namespace Backend.Tests
             }
         }
 
-        // OnStop after a start behind the gate stops the timers, closes the lines and the socket listener and logs the stop. OnStop also starts
-        // dieNoStop, which throws 3 s later whatever happens (the service's way to end its process): the stop runs in an
-        // AppDomain of its own, unloaded before then, so that the throw cannot end the test host.
+        // OnStop after a start behind the gate (with its XMPP login to Debian's prosody) stops the timers, logs out of XMPP, closes
+        // the lines and the socket listener and logs the stop. OnStop also starts dieNoStop, which throws 3 s later whatever happens
+        // (the service's way to end its process): the stop runs in an AppDomain of its own, unloaded before then, so that the throw
+        // cannot end the test host.
         [Fact]
         public void StopClosesTheLinesAndTheListenerAndLogsIt()
         {
             AppDomain domain = AppDomain.CreateDomain("OnStop", null, AppDomain.CurrentDomain.SetupInformation);
             try { domain.DoCallBack(StopBehindTheGate); }
-            finally { AppDomain.Unload(domain); }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("XMPP_CLIENT_SRV", null);
+            }
         }
 
         static void StopBehindTheGate()
         {
+            using (var prosody = new ProsodyStandIn("example.com", "raltavio", "Tapi123"))
             using (var log = new Log())
-            using (var service = new DorlaLioBehindGate(Lines))
+            using (var service = new DorlaLioBehindGate(Lines, "UseCUPS", "1", "CUPSJid", "raltavio@example.com", "CUPSPassword", B64("Tapi123")))
             {
+                Environment.SetEnvironmentVariable("XMPP_CLIENT_SRV", "127.0.0.1:" + prosody.Port);   // example.com's SRV answer (stubs/agsXMPP)
+                MPF.gTalkSetup();
+                MPF.gTalkLogin(MPF.CUPSJid, MPF.CUPSPassword, "");
+                DorlaLioBehindGate.Poll(() => MPF.xmppCon.XmppConnectionState == agsXMPP.XmppConnectionState.SessionStarted, "the XMPP login");
                 service.RegisterLines();
                 TapiLine[] lines = service.Tapi.Lines;
                 Assert.True(lines.All(l => l.IsOpen));
                 int port = service.Listen();
                 var redirectTimer = (System.Timers.Timer)service.Field("RedirectTimer");
                 redirectTimer.Enabled = true;   // as OnStart leaves it
+                // idle pool threads for OnStop's tasks: Mono adds one only every second or so while its threads are busy
+                System.Threading.Tasks.Task.WaitAll(Enumerable.Range(0, 4).Select(i => System.Threading.Tasks.Task.Factory.StartNew(() => Thread.Sleep(200))).ToArray());
                 service.Run("OnStop");
                 Assert.False(redirectTimer.Enabled);
+                DorlaLioBehindGate.Poll(() => MPF.xmppCon.XmppConnectionState == agsXMPP.XmppConnectionState.Disconnected, "the XMPP logout");
                 DorlaLioBehindGate.Poll(() => lines.All(l => !l.IsOpen) && service.Tapi.Lines.Length == 0, "the lines closed");
                 Assert.False(StandIn.Answers(port));
                 Assert.Contains("RALTAVIO TAPI Connector Service has stopped.", log.Text);
