@@ -856,21 +856,12 @@ namespace DorlaLio
                     catch { }
 
 
-                    string messageid = "";
                     int attempts = 0;
 
-                    string unit = "";
-                    string room = "";
-                    string bed = "";
-                    string eval = "";
-                    string title = "";
-                    string prompt = "";
 
                     List<string> msgs = new List<string>();
                     List<string> sipAddresses = new List<string>();
 
-                    string webserver = "";
-                    string webserverport = "";
 
                     //database version
                     SqlConnection cn = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
@@ -901,6 +892,15 @@ namespace DorlaLio
                         rdr = cmd.ExecuteReader();
                         while (rdr.Read())
                         {
+                            string messageid = "";
+                            string unit = "";
+                            string room = "";
+                            string bed = "";
+                            string eval = "";
+                            string title = "";
+                            string prompt = "";
+                            string webserver = "";
+                            string webserverport = "";
                             try
                             {
                                 sipAddresses.Clear();
@@ -929,7 +929,7 @@ namespace DorlaLio
                                 title = eval;
                                 prompt = "";
 
-                                msgs.Add(messageid.Trim());
+                                msgs.Add(messageid.Trim() + "|" + attempts + "|" + tm);
 
                                 switch (mtype.ToUpper())
                                 {
@@ -993,7 +993,8 @@ namespace DorlaLio
 
                         foreach (string msgid in msgs)
                         {
-                            DorlaLio.MPF.MarkMessageSendAttempt(msgid, attempts + 1, MPF.AddMinuteToDateTime(Convert.ToDateTime(tm), 1));
+                            string[] sent = msgid.Split('|');
+                            DorlaLio.MPF.MarkMessageSendAttempt(sent[0], Convert.ToInt32(sent[1]) + 1, MPF.AddMinuteToDateTime(Convert.ToDateTime(sent[2]), 1));
                         }
 
                     }

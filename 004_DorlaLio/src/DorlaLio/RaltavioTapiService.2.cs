@@ -45,20 +45,6 @@ namespace DorlaLio
                 catch
                     {
                     }
-                string toext = "";
-                string togroup = "";
-                string fromext = "";
-                string fromname = "";
-                string rowguid = "";
-                string phoneip = "";
-                string directoryname = "";
-                string directorynumber = "";
-                string soundfile = "";
-                string messagetype = "";
-                string messagetime = "";
-                string title = "";
-                string message = "";
-                string prompt = "";
                 string debug = "";
                 List<string> guid = new List<string>();
                 List<string> ipaddress = new List<string>();
@@ -73,6 +59,20 @@ namespace DorlaLio
                     sqlReader = cmd.ExecuteReader();
                     while (sqlReader.Read())
                         {
+                        string toext = "";
+                        string togroup = "";
+                        string fromext = "";
+                        string fromname = "";
+                        string rowguid = "";
+                        string phoneip = "";
+                        string directoryname = "";
+                        string directorynumber = "";
+                        string soundfile = "";
+                        string messagetype = "";
+                        string messagetime = "";
+                        string title = "";
+                        string message = "";
+                        string prompt = "";
                         try
                             {
                             ipaddress.Clear();
@@ -188,7 +188,7 @@ namespace DorlaLio
                                         {
                                             if (!string.IsNullOrEmpty(myuri))
                                                 {
-                                                SendSocketToLync("<RALTAVIO><BOCLYNC><TO>" + myuri + "</TO><MSG>" + fromname + "(" + fromext + ") has parked a call for you from " + directoryname + " at park position " + directorynumber + ". Click Here to Dial tel:" + directorynumber + "</MSG>");                                                
+                                                SendSocketToLync("<BOC><BOCLYNC><TO>" + myuri + "</TO><MSG>" + fromname + "(" + fromext + ") has parked a call for you from " + directoryname + " at park position " + directorynumber + ". Click Here to Dial tel:" + directorynumber + "</MSG>");                                                
                                                 }
                                         });
                                         newthread.Start();
