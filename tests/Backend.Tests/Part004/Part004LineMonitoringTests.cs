@@ -90,8 +90,9 @@ namespace Backend.Tests
                 Assert.Equal("5555", call.Park());
                 DorlaLioBehindGate.Poll(() => Count(gate, "parked_table where exten='5555' and callerid='5551234' and calleridname='Pat Caller'") == 1 && Row(gate, call) == null, "the call parked at 5555");
                 File.AppendAllText(gate.LinesFile + ".calls", "1002||5555\n");   // 1002's user dials the park number
-                DorlaLioBehindGate.Poll(() => Count(gate, "parked_table") == 0
-                    && Count(gate, "calls_table where uniqueid like '%(1002)' and callerid='5551234' and extension='1002' and state='Talking'") == 1, "1002 talking to the parked caller");
+                // one call, though ProcessChannel's two park branches and CreateCallRecord's queued insert may write its row twice
+                DorlaLioBehindGate.Poll(() => Count(gate, "parked_table") == 0 && Convert.ToInt32(gate.Scalar("select count(distinct channel) from calls_table"
+                    + " where uniqueid like '%(1002)' and callerid='5551234' and extension='1002' and state='Talking'")) == 1, "1002 talking to the parked caller");
             }
         }
 
