@@ -142,6 +142,25 @@ namespace Backend.Tests
             }
         }
 
+        // A desktop client's <MESSAGEPHONE> with an apostrophe: the row keeps the text as typed, and so does the phone's page.
+        [Fact]
+        public void MessagePhoneTextWithAnApostropheReachesThePhoneAsTyped()
+        {
+            using (var phone = new PhoneStandIn())
+            using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1"))
+            {
+                service.Listen();
+                PhoneFor(service, "1002", "SEP001122334466", phone);
+                service.Send("<BOC><MESSAGEPHONE><TOEXT>1002</TOEXT><TONAME>Bob Roe</TONAME><FROMEXT>1001</FROMEXT><FROMNAME>Ann Lee</FROMNAME><MESSAGE>Don't park at dock 4 & use gate B</MESSAGE></MESSAGEPHONE></BOC>");
+                DorlaLioBehindGate.Poll(() => service.Scalar("select message from phonemessages_table") != null, "the message in phonemessages_table");
+                Assert.Equal("Don't park at dock 4 & use gate B", service.Scalar("select message from phonemessages_table"));
+
+                service.Run("PhoneMessageTimer_Elapsed", null, null);
+
+                phone.Push("<Text>Don&apos;t park at dock 4 &amp; use gate B</Text>");
+            }
+        }
+
         // The phone scan (scanForNewMessagePhones, hourly and on PHONEIPSCAN) asks CUCM's RisPort for the address of each
         // line's phone not yet known and keeps it in registeredphones_table, where the pushes look for it.
         [Fact]
