@@ -24,7 +24,7 @@ namespace AXLLibrary
 
         public AXLClass(string Username, string Password, string ServerNameOrIPAddress, string DBver, string APIver, bool le)
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
             this.Username = Username;
             this.Password = Password;
             this.ServerNameOrIPAddress = ServerNameOrIPAddress;
@@ -734,7 +734,7 @@ namespace AXLLibrary
                 StreamReader sr = new StreamReader(myResponse.GetResponseStream());
                 string result = sr.ReadToEnd();
 
-                WebHeaderCollection myWHC = webrequest.Headers;
+                WebHeaderCollection myWHC = myResponse.Headers;
 
                 try
                 {
