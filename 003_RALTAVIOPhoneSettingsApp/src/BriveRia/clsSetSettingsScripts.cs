@@ -52,7 +52,10 @@ namespace BriveRia
                 }
                 loadScripts();
             }
-            catch{ }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Unable to add the script: " + ex.Message);
+            }
         }
 
         private void removeVButton_Click(object sender, RoutedEventArgs e)
