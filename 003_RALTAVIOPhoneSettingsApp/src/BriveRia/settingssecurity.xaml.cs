@@ -94,9 +94,11 @@ namespace BriveRia
                 myCommand.ExecuteNonQuery();
                 myConn.Close();
             }
-            catch
+            catch (Exception ex)
             {
                 myConn.Close();
+                MessageBox.Show(ex.Message, "Database Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                throw;
             }
             finally
             {
