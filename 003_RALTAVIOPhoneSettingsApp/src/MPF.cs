@@ -217,7 +217,7 @@ namespace BriveRia
 
                 try
                 {
-                    if (GetKey("SMTPSSL") != "1")
+                    if (GetKey("SMTPSSL") == "1")
                     {
                         smtpMail.EnableSsl = true;
                     }
@@ -708,6 +708,8 @@ namespace BriveRia
                 cn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = cn;
+                SqlTransaction tran = cn.BeginTransaction();
+                cmd.Transaction = tran;
                 try
                 {
                     cmd.CommandText = "delete from pictures_table where ext=@ext";
@@ -723,9 +725,12 @@ namespace BriveRia
                     cmd.CommandText = "insert into pictures_table(ext,pic) values (@ext,@pic)";
                     cmd.Parameters.Add(objUploadFileSizeParam);
                     cmd.ExecuteNonQuery();
+                    tran.Commit();
                 }
                 catch
                 {
+                    tran.Rollback();
+                    throw;
                 }
                 cmd.Dispose();                
                 cn.Close();
@@ -935,8 +940,8 @@ namespace BriveRia
                 int iEnd = strSource.IndexOf(strEnd);
                 if (iEnd != -1)
                 {
-                    if(includeEnd) iEnd += strEnd.Length;
-                    result[0] = strSource.Substring(0, iEnd);
+                    int iLen = includeEnd ? iEnd + strEnd.Length : iEnd;
+                    result[0] = strSource.Substring(0, iLen);
                     if (iEnd + strEnd.Length < strSource.Length)
                         result[1] = strSource.Substring(iEnd + strEnd.Length);
                 }
@@ -999,7 +1004,7 @@ namespace BriveRia
                 {
                     return;
                 }
-                int vvv = Convert.ToInt32(tVersion.Substring(0, 3).Replace(".", ""));
+                int vvv = Convert.ToInt32(tVersion.Split('.')[0]) * 10 + Convert.ToInt32(tVersion.Split('.')[1].Substring(0, 1));
 
                 if (vvv > 69)
                 {

@@ -1,4 +1,5 @@
-// SQL Server stand-in for the back end's tests: the TDS side (PRELOGIN, LOGIN7, SQL batch, RPC sp_executesql, ATTENTION).
+// SQL Server stand-in for the back end's tests: the TDS side (PRELOGIN, LOGIN7, SQL batch, RPC sp_executesql, ATTENTION,
+// transaction manager requests).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -57,6 +58,7 @@ namespace SqlServerStandIn
                         case 0x10: Send(Login(data)); break;
                         case 0x01: Send(Batch(data)); break;
                         case 0x03: Send(Rpc(data)); break;
+                        case 0x0E: Send(Transaction(data)); break;
                         case 0x06: var w = new Tokens(); w.Done(0xFD, 0x20, 0, 0); Send(w.ToArray()); break;
                         default: var e = new Tokens(); e.Error(50000, "Request type " + type + " is not supported by the SQL Server stand-in.", 16); e.Done(0xFD, 0x02, 0, 0); Send(e.ToArray()); break;
                     }
@@ -163,6 +165,21 @@ namespace SqlServerStandIn
             var w = new Tokens();
             for (int i = 0; i < results.Count; i++) w.Result(results[i], 0xFD, i < results.Count - 1);
             if (results.Count == 0) w.Done(0xFD, 0, 0, 0);
+            return w.ToArray();
+        }
+
+        // SqlConnection.BeginTransaction (5), SqlTransaction.Commit (7) and Rollback (8) on the session's SQLite connection;
+        // the ENVCHANGE gives the transaction's descriptor (begin) or takes it back (commit, rollback)
+        byte[] Transaction(byte[] d)
+        {
+            ushort request = BitConverter.ToUInt16(d, BitConverter.ToInt32(d, 0));
+            lock (Session.Gate) session.Exec(request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK");
+            var w = new Tokens();
+            w.B(0xE3); w.U16(11); w.B((byte)(request == 5 ? 8 : request == 7 ? 9 : 10));
+            if (request != 5) w.B(0);
+            w.B(8); w.I64(1);
+            if (request == 5) w.B(0);
+            w.Done(0xFD, 0, 0, 0);
             return w.ToArray();
         }
 

@@ -70,7 +70,7 @@ namespace SqlServerStandIn
                  "LEFT JOIN systypes t ON t.name = lower(trim(substr(p.type, 1, instr(p.type || '(', '(') - 1))) WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite%'");
         }
 
-        void Exec(string sql)
+        public void Exec(string sql)
         {
             using var c = conn.CreateCommand();
             c.CommandText = sql;
