@@ -24,7 +24,8 @@ namespace DorlaLio
                 if (File.Exists(fname)) { File.Delete(fname); }
                 WebClient client = new WebClient();
                 if (MPF.ProxyEnabled == "1") { if (client.Proxy != null) { } WebProxy proxy = new WebProxy(); Uri newUri = new Uri("http://" + MPF.ProxyServer + ":" + MPF.ProxyPort); proxy.Address = newUri; if (!String.IsNullOrEmpty(MPF.ProxyUser)) { proxy.Credentials = new NetworkCredential(MPF.ProxyUser, MPF.ProxyPassword, MPF.ProxyDomain); } else { proxy.Credentials = CredentialCache.DefaultCredentials; } client.Proxy = proxy; }
-                client.DownloadFile("http://vendor.example/BOC/BEC3/" + fname, fname);
+                try { client.DownloadFile("http://vendor.example/BOC/BEC3/" + fname, fname); }
+                catch { }
                 Thread.Sleep(90000);//1.5 mins 90 seconds
                 if (!File.Exists(fname))//Try backup server
                 {
@@ -583,7 +584,7 @@ namespace DorlaLio
                     // check if it contains anything
                     if (thumbnail != null)
                     {
-                        using (System.IO.MemoryStream stream = new System.IO.MemoryStream(thumbnail))
+                        System.IO.MemoryStream stream = new System.IO.MemoryStream(thumbnail);
                         {
                             // pass it into an Image constructor
                             return System.Drawing.Image.FromStream(stream);
@@ -604,7 +605,7 @@ namespace DorlaLio
                 // check if it contains anything
                 if (data != null)
                 {
-                    using (System.IO.MemoryStream stream = new System.IO.MemoryStream(data))
+                    System.IO.MemoryStream stream = new System.IO.MemoryStream(data);
                     {
                         // pass it into an Image constructor
                         return System.Drawing.Image.FromStream(stream);
