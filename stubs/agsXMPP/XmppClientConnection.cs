@@ -100,8 +100,9 @@ namespace agsXMPP
         public string Server { get; set; }
         public int Port { get; set; } = 5222;
         // agsXMPP looks up the SRV record _xmpp-client._tcp.<Server>; here XMPP_CLIENT_SRV ("host:port") is that record's answer,
-        // and without it the connection goes to Server:Port
+        // and without it the connection goes to ConnectServer (when set, else Server):Port
         public bool AutoResolveConnectServer { get; set; }
+        public string ConnectServer { get; set; }
         public bool KeepAlive { get; set; }
         public bool AutoPresence { get; set; }
         public bool AutoRoster { get; set; }
@@ -162,7 +163,7 @@ namespace agsXMPP
             {
                 closing = false;
                 string[] srv = (AutoResolveConnectServer ? Environment.GetEnvironmentVariable("XMPP_CLIENT_SRV") ?? "" : "").Split(':');
-                socket = srv.Length == 2 ? new Net.ClientSocket(srv[0], int.Parse(srv[1])) : new Net.ClientSocket(Server, Port);
+                socket = srv.Length == 2 ? new Net.ClientSocket(srv[0], int.Parse(srv[1])) : new Net.ClientSocket(ConnectServer ?? Server, Port);
                 XmppConnectionState = XmppConnectionState.Connected;
                 XElement features = StartStream();
                 if (features.Element(XName.Get("starttls", Tls)) != null)

@@ -115,8 +115,8 @@ namespace Backend.Tests
                 alice.Send("<iq type='set' id='v1'><vCard xmlns='vcard-temp'><FN>Alice Adams</FN><PHOTO><TYPE>image/png</TYPE><BINVAL>" + Convert.ToBase64String(photo) + "</BINVAL></PHOTO></vCard></iq>");
                 alice.Next(x => (string)x.Attribute("id") == "v1");
                 alice.Send("<presence><x xmlns='vcard-temp:x:update'><photo>4a1e</photo></x></presence>");
-                DorlaLioBehindGate.Poll(() => service.Scalar("select pic from pictures_table where ext = '1001'") is byte[], "alice's photo in pictures_table");
-                Assert.Equal(photo, (byte[])service.Scalar("select pic from pictures_table where ext = '1001'"));
+                // her presence without a photo hash asks for the vCard too, so the photo may be saved twice (a delete, then an insert)
+                DorlaLioBehindGate.Poll(() => photo.SequenceEqual(service.Scalar("select pic from pictures_table where ext = '1001'") as byte[] ?? new byte[0]), "alice's photo in pictures_table");
             }
         }
 

@@ -165,7 +165,7 @@ namespace DorlaLio
                     if (CUPSJidType == "LDAP EMAIL" | CUPSJidType == "USER PRINCIPAL NAME")
                         tempExt = getExtFromEmail(from.Bare.Split('/')[0]);
                     else if (!String.IsNullOrEmpty(JidPrepend))
-                        tempExt = JidPrepend + JidUser(from.Server);
+                        tempExt = JidPrepend + JidUser(from.Bare.ToString());
                     else
                         tempExt = JidUser(from.Bare);
                     report_info("Saving image for " + tempExt);
@@ -193,7 +193,8 @@ namespace DorlaLio
                 {
                     try
                     {
-                        string photoHash = ((VcardUpdate)pres.SelectSingleElement(typeof(VcardUpdate))).Photo;
+                        VcardUpdate vcardUpdate = pres.SelectSingleElement(typeof(VcardUpdate)) as VcardUpdate;
+                        string photoHash = vcardUpdate != null ? vcardUpdate.Photo : null;
 
                         if (!String.IsNullOrEmpty(photoHash))
                             GetPhoto(pres.From, xmppCon, photoHash);
@@ -446,7 +447,10 @@ namespace DorlaLio
                 xmppCon.Server = jid.Server;
                 xmppCon.Password = password;
                 if (!String.IsNullOrEmpty(server))
-                    xmppCon.Server = server;
+                {
+                    xmppCon.ConnectServer = server;
+                    xmppCon.AutoResolveConnectServer = false;
+                }
                 else
                     xmppCon.AutoResolveConnectServer = true;
 
