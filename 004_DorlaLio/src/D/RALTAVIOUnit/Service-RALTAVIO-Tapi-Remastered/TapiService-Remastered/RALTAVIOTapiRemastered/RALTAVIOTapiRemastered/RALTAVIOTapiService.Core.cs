@@ -80,12 +80,12 @@ namespace DorlaLio
 
                     if (MyRegKey.GetValue("AutoAssignPhonesCSF").ToString() == "1")
                     {
-                        missingPhones += missingCSFPhones;
+                        missingPhones += (missingPhones.Length > 0 && missingCSFPhones.Length > 0 ? "\r\n" : "") + missingCSFPhones;
                     }
 
                     if (MyRegKey.GetValue("AutoAssignPhonesANA").ToString() == "1")
                     {
-                        missingPhones += missingANAPhones;
+                        missingPhones += (missingPhones.Length > 0 && missingANAPhones.Length > 0 ? "\r\n" : "") + missingANAPhones;
                     }
 
                     if (String.IsNullOrEmpty(missingPhones) == false)
@@ -175,7 +175,7 @@ namespace DorlaLio
                                     {
                                         name = ax.GetASCIINameFromPhone(MPF.getSEPFromPrimartEXT(ext));
                                         Thread.Sleep(1000);
-                                        if (String.IsNullOrEmpty(name) | (name.ToUpper() == "NO NAME"))
+                                        if (String.IsNullOrEmpty(name) || (name.ToUpper() == "NO NAME"))
                                         {
                                             if (MyRegKey.GetValue("E164ASCII").ToString() == "1")
                                             {
@@ -296,7 +296,7 @@ namespace DorlaLio
                                             }
                                             try
                                             {
-                                                if (String.IsNullOrEmpty(name) | (name.ToUpper() == "NO NAME"))
+                                                if (String.IsNullOrEmpty(name) || (name.ToUpper() == "NO NAME"))
                                                 {
                                                     name = ax.GetName2(ext);
                                                 }
@@ -492,7 +492,7 @@ namespace DorlaLio
                                     {
                                         name = ax.GetASCIINameFromPhone(MPF.getSEPFromPrimartEXT(ext));
                                         Thread.Sleep(1000);
-                                        if (String.IsNullOrEmpty(name) | (name.ToUpper() == "NO NAME"))
+                                        if (String.IsNullOrEmpty(name) || (name.ToUpper() == "NO NAME"))
                                         {
                                             if (MyRegKey.GetValue("E164ASCII").ToString() == "1")
                                             {
@@ -613,7 +613,7 @@ namespace DorlaLio
                                             }
                                             try
                                             {
-                                                if (String.IsNullOrEmpty(name) | (name.ToUpper() == "NO NAME"))
+                                                if (String.IsNullOrEmpty(name) || (name.ToUpper() == "NO NAME"))
                                                 {
                                                     name = ax.GetName2(ext);
                                                 }
@@ -949,10 +949,10 @@ namespace DorlaLio
                                     }
                                     else
                                     {
+                                        extfromSEP = MPF.getPrimaryLineForSep(line) ?? "";
                                         if (extfromSEP.Contains("+"))
                                         {
-                                            extfromSEP = extfromSEP.Substring(extfromSEP.IndexOf('+'),
-                                                                              extfromSEP.Length);
+                                            extfromSEP = extfromSEP.Substring(extfromSEP.IndexOf('+'));
                                         }
                                         if (MPF.ArCurLine(extfromSEP, line, sep) == false)
                                         {
