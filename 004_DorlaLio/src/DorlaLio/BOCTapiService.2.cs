@@ -511,7 +511,6 @@ namespace DorlaLio
         }
 
         private void loadCIDBlocks() {
-            redirectRules.Clear();
 
             SqlConnection objConnection8 = new SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" +
                         MPF.PServerIP

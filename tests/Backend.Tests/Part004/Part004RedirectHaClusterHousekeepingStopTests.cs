@@ -52,8 +52,8 @@ namespace Backend.Tests
                 service.Execute("insert into lyncusers_table(uri, ccotherphone) values ('sip:desk@example.com', 'desk@example.com')");
                 service.RegisterLines();
                 service.LoadArrays();
-                service.Run("loadCIDBlocks");   // OnStart's, then the redirect timer's first tick
                 service.Run("RedirectTimer_Elapsed", null, null);
+                service.Run("loadCIDBlocks");   // as the hourly reload comes between two redirect ticks: the rules stay
                 try
                 {
                     File.AppendAllText(service.LinesFile + ".calls", "5559876|Bob Caller|1003\n5551234|Ann Caller|1001\n");
