@@ -386,6 +386,13 @@ namespace DorlaLio
 
                             foreach (string sep in x)
                             {
+                                Pri = "";
+                                try
+                                {
+                                    Pri = GetDeviceExtFromAddressSQL(sep);
+                                }
+                                catch { }
+
                                 string[] riputil = axl2.GetRisPortFromSEP(sep).Split(',');
                                 ripaddr = riputil[0].ToString();
                                 curipaddr = riputil[1].ToString();
