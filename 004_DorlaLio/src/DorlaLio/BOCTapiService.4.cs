@@ -481,7 +481,7 @@ namespace DorlaLio
                             {
                                 MPF.report_info(data);
                                 data = data.Replace("+", "");
-                                blindtransfer(GetStringInBetween("<CHANNEL>", "</CHANNEL>", data, false, false)[0], MyRegKey.GetValue("VMPrepend").ToString() + MPF.fixphone(GetStringInBetween("<DIAL>", "</DIAL>", data, false, false)[0]), GetStringInBetween("<EXT>", "</EXT>", data, false, false)[0], GetStringInBetween("<SEP>", "</SEP>", data, false, false)[0]);
+                                blindtransfer(GetStringInBetween("<CHANNEL>", "</CHANNEL>", data, false, false)[0], Convert.ToString(MyRegKey.GetValue("VMPrepend")) + MPF.fixphone(GetStringInBetween("<DIAL>", "</DIAL>", data, false, false)[0]), GetStringInBetween("<EXT>", "</EXT>", data, false, false)[0], GetStringInBetween("<SEP>", "</SEP>", data, false, false)[0]);
                             }
                             else
                             {
