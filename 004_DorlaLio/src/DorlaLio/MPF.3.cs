@@ -479,10 +479,10 @@ namespace DorlaLio
 
 
                 string category = "Dynamics CRM Contacts";
-                RunSQLScript("delete from globalab_table where category = 'Dynamics CRM Contacts' and name like '" + SqlText(letter) + "%'",true);
 
                 InitCRM();
                 List<Contact> contacts = myCrm.getContactsBySearch(letter);
+                RunSQLScript("delete from globalab_table where category = 'Dynamics CRM Contacts' and name like '" + SqlText(letter) + "%'",true);
                 report_info("CRM Contacts to add (" + letter + "): " + contacts.Count.ToString());
                 string primaryphone = "";
                 string name = "";
@@ -602,9 +602,9 @@ namespace DorlaLio
                 }
 
             }
-            catch
+            catch (Exception e)
             {
-
+                report_error("getCRMtoGAB: An Error was trapped in BOC LICC Service.\r\n" + e.Message.ToString());
             }
         }
 
@@ -620,10 +620,10 @@ namespace DorlaLio
 
 
                 string category = "Dynamics CRM Accounts";
-                RunSQLScript("delete from globalab_table where category = 'Dynamics CRM Accounts' and name like '" + SqlText(letter) + "%'",true);
 
                 InitCRM();
                 List<Account> accounts = myCrm.getAccountsBySearch(letter);
+                RunSQLScript("delete from globalab_table where category = 'Dynamics CRM Accounts' and name like '" + SqlText(letter) + "%'",true);
                 report_info("CRM Accounts to add (" + letter + "): " + accounts.Count.ToString());
                 string primaryphone = "";
                 string name = "";
@@ -742,9 +742,9 @@ namespace DorlaLio
                 }
 
             }
-            catch
+            catch (Exception e)
             {
-
+                report_error("getCRMtoGAB: An Error was trapped in BOC LICC Service.\r\n" + e.Message.ToString());
             }
         }
 

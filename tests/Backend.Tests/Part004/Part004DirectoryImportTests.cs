@@ -91,6 +91,11 @@ namespace Backend.Tests
                 MPF.getCRMtoGABAccounts("A");
                 Assert.Equal("Dynamics CRM Accounts,Acme,5550200,Zed Zane;Dynamics CRM Contacts,Abe Ash,5550102,;Dynamics CRM Contacts,Amy Alder,5550101,Amy",
                     Dump(service.Rows("select category,name,primaryphone,firstname from globalab_table order by category,name")));
+
+                server.Dispose();   // with the CRM server gone, an import keeps the entries it would replace
+                MPF.getCRMtoGABContacts("A");
+                MPF.getCRMtoGABAccounts("A");
+                Assert.Equal(3, Convert.ToInt32(service.Scalar("select count(*) from globalab_table")));
             }
         }
     }
