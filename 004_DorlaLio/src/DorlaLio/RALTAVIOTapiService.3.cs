@@ -52,6 +52,7 @@ namespace DorlaLio
                 string RedirectionName = "";
                 string RedirectionNumber = "";
                 bool isHuntLine = false;
+                bool forwardHandled = false;
                 try
                 {
                     channel = c.Id.ToString();
@@ -305,6 +306,7 @@ namespace DorlaLio
 
                     if (c.CallState == CallState.Accepted)
                     {
+                        forwardHandled = true;
                         if ((MPF.DeviceExists(CalledIDNumber) & MPF.DeviceExists(CallerIDNumber)))
                         {
 
@@ -812,7 +814,7 @@ namespace DorlaLio
                                     MPF.UpdateCallsRecord(channel, CallerIDNumber, MPF.GetName(CalledIDNumber) + " - " + MPF.GetName(CallerIDNumber), CalledIDNumber, "Ringing");
                                 }
                             }
-                            if (MPF.ForwardInternal && !string.IsNullOrEmpty(MPF.ForwardExt(CalledIDNumber)))
+                            if (!forwardHandled && MPF.ForwardInternal && !string.IsNullOrEmpty(MPF.ForwardExt(CalledIDNumber)))
                             {
                                 MPF.report_info("Forwarding call from " + CalledIDNumber + " to " + MPF.ForwardExt(CalledIDNumber));
                                 if (MPF.UseAXLForward)
@@ -856,7 +858,7 @@ namespace DorlaLio
                                 }
                             }
                             MPF.SetCIDLookup(CallerIDNumber, CallerID);
-                            if (!string.IsNullOrEmpty(MPF.ForwardExt(CalledIDNumber)))
+                            if (!forwardHandled && !string.IsNullOrEmpty(MPF.ForwardExt(CalledIDNumber)))
                             {
                                 MPF.report_info("Forwarding call from " + CalledIDNumber + " to " + MPF.ForwardExt(CalledIDNumber));
                                 if (MPF.UseAXLForward)
