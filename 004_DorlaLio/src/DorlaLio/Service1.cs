@@ -70,7 +70,8 @@ namespace DorlaLio
                                     if (mCall.Id.ToString() == reader.GetString(0).ToString() && mCall.CallState == CallState.Connected)
                                     {
                                         ret = mCall;
-                                        break;
+                                        connection0.Close();
+                                        return ret;
                                     }
                                 }
                                 catch { }
@@ -201,6 +202,10 @@ namespace DorlaLio
                 StackTrace st = new StackTrace(e, true);
                 MPF.report_error("GetPendingTransfer: An Error was trapped in RALTAVIO Tapi Service.\r\n" + st.GetFrame(0).GetMethod().Name + "\r\n" + e.Message.ToString() + "Line: " + st.GetFrame(0).GetFileLineNumber() + "Column: " + st.GetFrame(0).GetFileColumnNumber());
                 return ret;
+            }
+            finally
+            {
+                connection0.Dispose();
             }
             return ret;
         }
