@@ -388,6 +388,7 @@ namespace DorlaLio
 
         public static void UpdateCallsRecord(string channel, string callerid, string calleridname, string extension, string state)
         {
+            calleridname = calleridname ?? "";
             try
             {
                 if (calleridname.Length > 35)
