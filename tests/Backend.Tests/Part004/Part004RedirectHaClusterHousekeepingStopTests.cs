@@ -72,6 +72,26 @@ namespace Backend.Tests
             }
         }
 
+        // A default rule (empty redfrom) only takes the calls that no pattern matches
+        [Fact]
+        public void AMatchingRuleWinsOverTheDefaultRule()
+        {
+            using (var service = new DorlaLioBehindGate(Lines, "CIDHistoryLevel", "ALL", "EnableRedirect", "1"))
+            {
+                service.Execute("insert into redirectrules_table(redtype, redfrom, redto) values ('1', '10_1', '1002')");
+                service.Execute("insert into redirectrules_table(redtype, redfrom, redto) values ('1', '', '1003')");
+                service.RegisterLines();
+                service.LoadArrays();
+                service.Run("RedirectTimer_Elapsed", null, null);
+                try
+                {
+                    File.AppendAllText(service.LinesFile + ".calls", "5551234|Ann Caller|1001\n");
+                    Assert.Equal("5551234", Call(service, "1002", CallState.Accepted).CallerId);
+                }
+                finally { MPF.EnableRedirect = false; }
+            }
+        }
+
         static void CreateDatabase(SqlServerStandIn sql)
         {
             using (var conn = new SqlConnection(sql.ConnectionString("master")))

@@ -40,7 +40,7 @@ namespace DorlaLio
 
             try
             {
-                foreach (cacheRedirect re in redirectRules.Where(q => String.IsNullOrEmpty(q.Regexp)).OrderBy(q => q.Devpin))
+                foreach (cacheRedirect re in redirectRules.Where(q => String.IsNullOrEmpty(newtar) && String.IsNullOrEmpty(q.Regexp)).OrderBy(q => q.Devpin))
                 {
                     newtar = re.To;
                     break;
