@@ -518,14 +518,10 @@ namespace DorlaLio
                 }
                 catch { }
                 SqlParameter parameter = new SqlParameter("@pic", SqlDbType.Image, b.Length, ParameterDirection.Input, false, 0x00, 0x00, null, DataRowVersion.Current, b);
-                try
-                {
-                    cmd.CommandText = "insert into deployment_table(filename,filever,filedata) values (@name,@ver,@pic)";
-                    cmd.Parameters.AddWithValue("@ver", ver ?? "");
-                    cmd.Parameters.Add(parameter);
-                    cmd.ExecuteNonQuery();
-                }
-                catch { }
+                cmd.CommandText = "insert into deployment_table(filename,filever,filedata) values (@name,@ver,@pic)";
+                cmd.Parameters.AddWithValue("@ver", ver ?? "");
+                cmd.Parameters.Add(parameter);
+                cmd.ExecuteNonQuery();
                 cmd.Dispose();
                 conn.Close();
                 conn.Dispose();
