@@ -465,6 +465,7 @@ namespace DorlaLio
                     {
                         MPF.OperationPending = false;
                     }
+                    return;
                 }
                 MPF.OperationPending = false;
 
@@ -578,6 +579,8 @@ namespace DorlaLio
                 //end of get calls on hold;
 
                 //start of process call loop
+                try
+                {
                 foreach (TapiLine line in tapiManager.Lines)
                 {
                     if (line.TotalCallCount > 0)
@@ -598,6 +601,10 @@ namespace DorlaLio
                         } //end foreach loop
 
                     } //end if        
+                }
+                }
+                catch
+                {
                 }
                 //end of process call loop
                 TimeSpan duration = DateTime.Now - started;
