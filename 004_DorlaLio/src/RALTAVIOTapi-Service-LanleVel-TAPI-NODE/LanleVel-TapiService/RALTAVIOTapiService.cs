@@ -462,7 +462,11 @@ namespace DorlaLio
                     wc.DownloadFile(node32install, @"c:\bocdata\node\nodeinstall.msi");
                 }
                 Thread.Sleep(60000);
-                Process.Start(@"c:\bocdata\node\nodeinstall.msi", "/qn");
+                Process installer = Process.Start(@"c:\bocdata\node\nodeinstall.msi", "/qn");
+                if (installer != null)
+                {
+                    installer.WaitForExit();
+                }
             }
             catch { }
         }
