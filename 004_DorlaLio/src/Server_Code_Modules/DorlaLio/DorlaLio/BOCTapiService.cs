@@ -593,6 +593,8 @@ namespace DorlaLio
 
             if (linetosearch.Contains(devicefilter) == true)
             {
+                              try
+                              {
                                 if (newline.Status.MessageWaitingLampState == true)
                                 {
 
@@ -626,6 +628,11 @@ namespace DorlaLio
 
                                     }
                                 }
+                              }
+                              catch
+                              {
+
+                              }
                     
                   
             }
