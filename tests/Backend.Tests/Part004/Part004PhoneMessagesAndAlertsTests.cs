@@ -262,7 +262,7 @@ namespace Backend.Tests
             using (var smtp = new SmtpServer())
             using (var phone = new PhoneStandIn())
             using (var service = new DorlaLioBehindGate(Lines, "EnablePhoneMessages", "1", "Email911", "security@example.com",
-                "SMTPServer", "127.0.0.1", "SMTPPort", smtp.Port.ToString(), "SMTPSSL", "1"))
+                "SMTPServer", "127.0.0.1", "SMTPPort", smtp.Port.ToString(), "SMTPSSL", "0"))
             {
                 service.Execute("insert into ad_table(ext, name, department) values ('1001', 'Ann Lee', 'Shipping')");
                 service.Execute("insert into phonemessage911_table(ext, name) values ('1002', '911 Phone')");
@@ -289,7 +289,7 @@ namespace Backend.Tests
         {
             using (var smtp = new SmtpServer())
             using (var phone = new PhoneStandIn())
-            using (var service = new DorlaLioBehindGate(Lines, "SMTPServer", "127.0.0.1", "SMTPPort", smtp.Port.ToString(), "SMTPSSL", "1"))
+            using (var service = new DorlaLioBehindGate(Lines, "SMTPServer", "127.0.0.1", "SMTPPort", smtp.Port.ToString(), "SMTPSSL", "0"))
             {
                 service.Execute("insert into dialmatchvlan_table(dialmatch, alerttype, ipstart, alertuser, message) values ('5550199', 'EMAIL', '127.0.0.', 'watch@example.com', 'Watched number dialled')");
                 service.Execute("insert into ad_table(ext, name) values ('1001', 'Ann Lee')");

@@ -117,7 +117,7 @@ namespace DorlaLio
                 SMTPregistry = Registry.LocalMachine.CreateSubKey(@"Software\IxteRex\BOCServer");
                 if (!msg.Contains("SMTP"))
                 {
-                    string.IsNullOrEmpty(SMTPregistry.GetValue("SMTPFrom").ToString());
+                    string.IsNullOrEmpty(Convert.ToString(SMTPregistry.GetValue("SMTPFrom")));
                 }
             }
         }
@@ -237,8 +237,8 @@ namespace DorlaLio
         {
             try
             {
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "insert into callhistory_table select newid() as rowguid,DATEADD(SECOND,0-calls_table.seconds,GETDATE()) as calldate, calleridname as clid, callerid as src, extension as dst, context as dcontext, channel as channel, channel as dstchannel, '' as lastapp, '' as lastdata, seconds as duration, seconds as billsec, 'ANSWERED' as disposition,  0 as amaflags, '' as accountcode, callerid+extension+channel as uniqueid, '' as userfield, 'TAPI' as server from calls_table where account='delete' and state like '%Talk%'");
-                RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", "insert into callhistory_table select newid() as rowguid,DATEADD(SECOND,0-calls_table.seconds,GETDATE()) as calldate, calleridname as clid, callerid as src, extension as dst, context as dcontext, channel as channel, channel as dstchannel, '' as lastapp, '' as lastdata, seconds as duration, seconds as billsec, 'NO ANSWER' as disposition,  0 as amaflags, '' as accountcode, callerid+extension+channel as uniqueid, '' as userfield, 'TAPI' as server from calls_table where account='delete' and state like '%Ring%'");
+                RunSQLScript(serverip, username, secret, "RALTAVIO", "insert into callhistory_table select newid() as rowguid,DATEADD(SECOND,0-calls_table.seconds,GETDATE()) as calldate, calleridname as clid, callerid as src, extension as dst, context as dcontext, channel as channel, channel as dstchannel, '' as lastapp, '' as lastdata, seconds as duration, seconds as billsec, 'ANSWERED' as disposition,  0 as amaflags, '' as accountcode, callerid+extension+channel as uniqueid, '' as userfield, 'TAPI' as server from calls_table where account='delete' and server='" + (server ?? "").Replace("'", "''") + "' and state like '%Talk%'");
+                RunSQLScript(serverip, username, secret, "RALTAVIO", "insert into callhistory_table select newid() as rowguid,DATEADD(SECOND,0-calls_table.seconds,GETDATE()) as calldate, calleridname as clid, callerid as src, extension as dst, context as dcontext, channel as channel, channel as dstchannel, '' as lastapp, '' as lastdata, seconds as duration, seconds as billsec, 'NO ANSWER' as disposition,  0 as amaflags, '' as accountcode, callerid+extension+channel as uniqueid, '' as userfield, 'TAPI' as server from calls_table where account='delete' and server='" + (server ?? "").Replace("'", "''") + "' and state like '%Ring%'");
             }
             catch{}
             SqlConnection BOCODBCConn = new SqlConnection("DATABASE=RALTAVIO;SERVER=" + serverip + ";user id=" + username + ";" + "password=" + secret + "");
@@ -388,7 +388,7 @@ namespace DorlaLio
                 catch { }
                 try
                 {
-                    if (GetKey("SMTPSSL") != "1") { cSMTP.EnableSsl = true; }
+                    if (GetKey("SMTPSSL") == "1") { cSMTP.EnableSsl = true; }
                 }
                 catch { }
                 cSMTP.Send(msgMail);
