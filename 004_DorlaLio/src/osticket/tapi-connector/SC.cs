@@ -2750,6 +2750,10 @@ namespace DorlaLio
                     }catch
                     {
                     }
+                    finally
+                    {
+                        dsArrCons.Dispose();
+                    }
 
                     
                 }
