@@ -104,8 +104,7 @@ namespace ExchangeConnector
 
         public RALTAVIOExchange()
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 |
-             System.Net.SecurityProtocolType.Tls |
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls |
              System.Net.SecurityProtocolType.Tls11 |
              System.Net.SecurityProtocolType.Tls12;
 
@@ -353,6 +352,7 @@ namespace ExchangeConnector
                                 List<List<UserStatus>> chunkMasterList = new List<List<UserStatus>>();
                                 int i = 0;
                                 List<UserStatus> workingchunk = new List<UserStatus>();
+                                List<Thread> workers = new List<Thread>();
 
                                 foreach (UserStatus user in MyStatus){
                                     try
@@ -380,13 +380,17 @@ namespace ExchangeConnector
                                         temp2.AddRange(chunk);
                                         Thread workerThread = new Thread(() => getCALStatus(ref temp2));
                                         workerThread.Start();
+                                        workers.Add(workerThread);
                                     }
                                     catch
                                     {
 
                                     }
                                 }
-                                Thread.Sleep(Math.Min((int)300000, MyStatus.Count * 100));
+                                foreach (Thread worker in workers)
+                                {
+                                    worker.Join();
+                                }
                             }
                             catch (Exception errb)
                             {
@@ -846,9 +850,13 @@ namespace ExchangeConnector
 
         void getADStatus(ref List<UserStatus> MyStatus, string ext)
         {
+            DirectoryEntry entry = null;
+            DirectorySearcher search = null;
+            SearchResultCollection allusers = null;
             try
             {
-                DirectorySearcher search = new DirectorySearcher(createDirectoryEntry());
+                entry = createDirectoryEntry();
+                search = new DirectorySearcher(entry);
                 search.PageSize = 1000;
                 search.SearchScope = SearchScope.Subtree;
                 search.Filter = "(&(objectCategory=*)(|(objectClass=user)(objectClass=userProxy))(" + MPF.IpPhoneField + "=*" + ext + "))";
@@ -857,7 +865,7 @@ namespace ExchangeConnector
                 search.PropertiesToLoad.Add("mail");
                 search.PropertiesToLoad.Add(MPF.IpPhoneField);
 
-                SearchResultCollection allusers = search.FindAll();
+                allusers = search.FindAll();
 
                 string myExt = "";
                 string cn = "";
@@ -927,6 +935,12 @@ namespace ExchangeConnector
                 string msg = "getADStatus: An Error was trapped in RALTAVIO Exchange Connector." + "\r\n" + bt.GetFrame(0).GetMethod().Name + "\r\n" + er.Message.ToString() + "Line: " + bt.GetFrame(0).GetFileLineNumber() + "Column: " + bt.GetFrame(0).GetFileColumnNumber();
                 MPF.report_error(msg);
                 MPF.SaveTextToFile(msg, "RALTAVIOExchMessage.txt");
+            }
+            finally
+            {
+                if (allusers != null) { allusers.Dispose(); }
+                if (search != null) { search.Dispose(); }
+                if (entry != null) { entry.Dispose(); }
             }
 
         }
