@@ -226,28 +226,28 @@ namespace DorlaLio
 
         public static SocketMessages getPM(string myguid)
         {
-            SocketMessages foo = null;
+            SocketMessages result = null;
             try
             {
-                foo = allPM.FirstOrDefault(r => r.Rowguid == myguid);
+                result = allPM.FirstOrDefault(r => r.Rowguid == myguid);
             }catch
             {
 
             }
-            return foo;
+            return result;
         }//end getPM
         public static SocketMessages getPMForChannel(string myguid)
         {
-            SocketMessages foo = null;
+            SocketMessages result = null;
             try
             {
-                foo = allPM.FirstOrDefault(r => r.Soundfile == myguid);
+                result = allPM.FirstOrDefault(r => r.Soundfile == myguid);
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end getPMForChannel
 
         //User Functions called through CTI Commands------------------------------
@@ -258,7 +258,7 @@ namespace DorlaLio
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
 
-            bool foo = false;
+            bool result = false;
 
             try
             {
@@ -271,7 +271,7 @@ namespace DorlaLio
                 datRead.Read();
                 if (datRead.GetString(0).ToString().Trim() == pw.Trim())
                 {
-                    foo = true;
+                    result = true;
                 }
 
                 dsArrCons.Close();
@@ -289,7 +289,7 @@ namespace DorlaLio
                     dsArrCons.Dispose();
                 }
             }
-            return foo;
+            return result;
         }//END Login
 
         public static string SendHeartBeat(string ext, string name, string notes, string version, string platform)
@@ -696,11 +696,11 @@ namespace DorlaLio
                 catch (Exception myEx)
                 {
                     System.Diagnostics.StackTrace myt = new System.Diagnostics.StackTrace(myEx, true);
-                    string foo = "IsCustomLocal: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
-                    foo = foo + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
-                    foo = foo + "Line: " + myt.GetFrame(0).GetFileLineNumber();
-                    foo = foo + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
-                    MPF.report_error(foo);
+                    string errorText = "IsCustomLocal: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
+                    errorText = errorText + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
+                    errorText = errorText + "Line: " + myt.GetFrame(0).GetFileLineNumber();
+                    errorText = errorText + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
+                    MPF.report_error(errorText);
                     return false;
                 }
                 finally
@@ -747,11 +747,11 @@ namespace DorlaLio
                 catch (Exception myEx)
                 {
                     System.Diagnostics.StackTrace myt = new System.Diagnostics.StackTrace(myEx, true);
-                    string foo = "IsCustomGlobal: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
-                    foo = foo + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
-                    foo = foo + "Line: " + myt.GetFrame(0).GetFileLineNumber();
-                    foo = foo + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
-                    MPF.report_error(foo);
+                    string errorText = "IsCustomGlobal: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
+                    errorText = errorText + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
+                    errorText = errorText + "Line: " + myt.GetFrame(0).GetFileLineNumber();
+                    errorText = errorText + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
+                    MPF.report_error(errorText);
                     return false;
                 }
                 finally
@@ -869,7 +869,7 @@ namespace DorlaLio
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             System.Data.SqlClient.SqlDataReader datRead;
 
-            string foo = "";
+            string result = "";
             try
             {
                 dsArrCons.Open();
@@ -878,7 +878,7 @@ namespace DorlaLio
                 datRead = null;
                 datRead = cmd.ExecuteReader();
                 datRead.Read();
-                foo = datRead.GetString(0).ToString();
+                result = datRead.GetString(0).ToString();
                 dsArrCons.Close();
                 dsArrCons.Dispose();
             }
@@ -895,7 +895,7 @@ namespace DorlaLio
                     dsArrCons.Dispose();
                 }
             }
-            return foo;
+            return result;
         }//END getDeploymentInfo
 
 
@@ -1141,11 +1141,11 @@ namespace DorlaLio
             catch (Exception myEx)
             {
                 System.Diagnostics.StackTrace myt = new System.Diagnostics.StackTrace(myEx, true);
-                string foo = "AddParkFor: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
-                foo = foo + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
-                foo = foo + "Line: " + myt.GetFrame(0).GetFileLineNumber();
-                foo = foo + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
-                MPF.report_error(foo);
+                string errorText = "AddParkFor: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
+                errorText = errorText + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
+                errorText = errorText + "Line: " + myt.GetFrame(0).GetFileLineNumber();
+                errorText = errorText + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
+                MPF.report_error(errorText);
             }
             finally
             {
@@ -1231,11 +1231,11 @@ namespace DorlaLio
             catch (Exception myEx)
             {
                 System.Diagnostics.StackTrace myt = new System.Diagnostics.StackTrace(myEx, true);
-                string foo = "AddParkForGroup: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
-                foo = foo + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
-                foo = foo + "Line: " + myt.GetFrame(0).GetFileLineNumber();
-                foo = foo + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
-                MPF.report_error(foo);
+                string errorText = "AddParkForGroup: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
+                errorText = errorText + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
+                errorText = errorText + "Line: " + myt.GetFrame(0).GetFileLineNumber();
+                errorText = errorText + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
+                MPF.report_error(errorText);
             }
             finally
             {
@@ -1313,7 +1313,7 @@ namespace DorlaLio
 
         public static string GetParkPositionForChannel(string channel)
         {
-            string foo = "";
+            string result = "";
             System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             try
             {
@@ -1329,7 +1329,7 @@ namespace DorlaLio
                 {
                     while (datRead.Read() == true)
                     {
-                        foo = datRead.GetString(0).ToString();
+                        result = datRead.GetString(0).ToString();
                     }
 
                 }
@@ -1344,11 +1344,11 @@ namespace DorlaLio
             {
                 dsArrCons.Dispose();
             }
-            return foo;
+            return result;
         }//END GetParkPositionForChannel
         public static string GetAnotherPhonesIP(string ext)
         {
-            string foo = "";
+            string result = "";
             System.Data.SqlClient.SqlConnection dsArrCons = new System.Data.SqlClient.SqlConnection("DATABASE=RALTAVIO;MAX POOL SIZE=100000;SERVER=" + MPF.PServerIP + ";user id=" + MPF.PServerUser + ";password=" + MPF.PServerPassword);
             System.Data.SqlClient.SqlCommand cmd;
             System.Data.SqlClient.SqlDataReader datRead;
@@ -1363,7 +1363,7 @@ namespace DorlaLio
                 datRead = null;
                 datRead = cmd.ExecuteReader();
                 datRead.Read();
-                foo = datRead.GetString(0).ToString();
+                result = datRead.GetString(0).ToString();
                 dsArrCons.Close(); ;
                 dsArrCons.Dispose();
             }
@@ -1380,7 +1380,7 @@ namespace DorlaLio
                     dsArrCons.Dispose();
                 }
             }
-            return foo;
+            return result;
         }//End GetAnotherPhonesIP
 
 
@@ -1575,11 +1575,11 @@ namespace DorlaLio
             catch (Exception myEx)
             {
                 System.Diagnostics.StackTrace myt = new System.Diagnostics.StackTrace(myEx, true);
-                string foo = "SC.DeleteMyABRecord: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
-                foo = foo + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
-                foo = foo + "Line: " + myt.GetFrame(0).GetFileLineNumber();
-                foo = foo + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
-                MPF.report_error(foo);
+                string errorText = "SC.DeleteMyABRecord: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
+                errorText = errorText + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
+                errorText = errorText + "Line: " + myt.GetFrame(0).GetFileLineNumber();
+                errorText = errorText + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
+                MPF.report_error(errorText);
             }
         }//END DeleteMyABRecord
 
@@ -1603,11 +1603,11 @@ namespace DorlaLio
             catch (Exception myEx)
             {
                 System.Diagnostics.StackTrace myt = new System.Diagnostics.StackTrace(myEx, true);
-                string foo = "SC.DeleteMyABCategory: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
-                foo = foo + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
-                foo = foo + "Line: " + myt.GetFrame(0).GetFileLineNumber();
-                foo = foo + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
-                MPF.report_error(foo);
+                string errorText = "SC.DeleteMyABCategory: An Error was trapped in BOC Tapi Service.\r\n" + myEx.Source.ToString() + "\r\n";
+                errorText = errorText + myt.GetFrame(0).GetMethod().Name + "\r\n" + myEx.Message.ToString() + "\r\n";
+                errorText = errorText + "Line: " + myt.GetFrame(0).GetFileLineNumber();
+                errorText = errorText + "Column: " + myt.GetFrame(0).GetFileColumnNumber();
+                MPF.report_error(errorText);
             }
         }//END DeleteMyABCategory
 
@@ -2665,7 +2665,7 @@ namespace DorlaLio
 
         public static string PMSendText(string rowguid, string message, string prompt, string title, string fromext, string fromname, string toext)
         {
-            string foo = "";
+            string result = "";
 
             //shorten the prompt
             try
@@ -2699,17 +2699,17 @@ namespace DorlaLio
                 string PViewdial = XMLURL(MPF.SocketHttpAddress + "messagehistory.htm?a=1&rowguid=" + rowguid + "&b=1");
                 string Exitdial = "Init:Services";
                 string PSoftkeys = "<SoftKeyItem><Name>Send OK</Name><URL>" + PSenddial + "</URL><Position>1</Position></SoftKeyItem><SoftKeyItem><Name>Reply</Name><URL>" + PReplydial + "</URL><Position>2</Position></SoftKeyItem><SoftKeyItem><Name>History</Name><URL>" + PViewdial + "</URL><Position>3</Position></SoftKeyItem><SoftKeyItem><Name>Exit</Name><URL>" + Exitdial + "</URL><Position>4</Position></SoftKeyItem>";
-                foo = "<CiscoIPPhoneText><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt><Text>" + XMLText(message) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
+                result = "<CiscoIPPhoneText><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt><Text>" + XMLText(message) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
 
             }catch
             {
 
             }
-            return foo;
+            return result;
         }//end PMSendText
         public static string PMSendTextHist(string rowguid, string message, string prompt, string title, string fromext, string fromname, string toext)
         {
-            string foo = "";
+            string result = "";
 
             //load the message from history
             try
@@ -2796,7 +2796,7 @@ namespace DorlaLio
                 string PViewdial = XMLURL(MPF.SocketHttpAddress + "messagehistory.htm?a=1&rowguid=" + rowguid + "&b=1");
                 string Exitdial = "Init:Services";
                 string PSoftkeys = "<SoftKeyItem><Name>Send OK</Name><URL>" + PSenddial + "</URL><Position>1</Position></SoftKeyItem><SoftKeyItem><Name>Reply</Name><URL>" + PReplydial + "</URL><Position>2</Position></SoftKeyItem><SoftKeyItem><Name>History</Name><URL>" + PViewdial + "</URL><Position>3</Position></SoftKeyItem><SoftKeyItem><Name>Exit</Name><URL>" + Exitdial + "</URL><Position>4</Position></SoftKeyItem>";
-                foo = "<CiscoIPPhoneText><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt><Text>" + XMLText(message) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
+                result = "<CiscoIPPhoneText><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt><Text>" + XMLText(message) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
 
             }
             catch
@@ -2804,13 +2804,13 @@ namespace DorlaLio
 
             }
             
-            return foo;
+            return result;
         }//end PMSendTextHist
 
         public static string AckText(string rowguid, string message, string fromext, string toext)
         {
             //acknowledge from user
-            string foo = "";
+            string result = "";
 
             //update the title
             string Title = "Message Sent";
@@ -2831,20 +2831,20 @@ namespace DorlaLio
             {
                 string Exitdial = "Init:Services";
                 string PSoftkeys = "<SoftKeyItem><Name>Exit</Name><URL>" + Exitdial + "</URL><Position>4</Position></SoftKeyItem>";
-                foo = "<CiscoIPPhoneText><Title>" + Prompt + "</Title><Prompt>" + Title + "</Prompt><Text>Acknowledgement Sent to " + XMLText(fromext) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
+                result = "<CiscoIPPhoneText><Title>" + Prompt + "</Title><Prompt>" + Title + "</Prompt><Text>Acknowledgement Sent to " + XMLText(fromext) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
 
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end AckText
 
         public static string AckAlert(string rowguid, string message, string fromext, string toext)
         {
             //acknowledge from user
-            string foo = "";
+            string result = "";
 
             //update the title
             string Title = "Alert Toggled";
@@ -2855,27 +2855,27 @@ namespace DorlaLio
             {
                 string Exitdial = "Init:Services";
                 string PSoftkeys = "<SoftKeyItem><Name>Exit</Name><URL>" + Exitdial + "</URL><Position>4</Position></SoftKeyItem>";
-                foo = "<CiscoIPPhoneText><Title>" + XMLText(Prompt) + "</Title><Prompt>" + Title + "</Prompt><Text>Acknowledgement Sent to " + XMLText(fromext) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
+                result = "<CiscoIPPhoneText><Title>" + XMLText(Prompt) + "</Title><Prompt>" + Title + "</Prompt><Text>Acknowledgement Sent to " + XMLText(fromext) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
 
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end AckAlert
 
 
         public static string PullPark(string rowguid, string title, string name, string number, string name2, string number2, string prompt, string fromext, string toext)
         {
-            string foo = "";
+            string result = "";
 
             try
             {
                 string decpark = XMLURL(MPF.SocketHttpAddress + "decline.htm?a=1&rowguid=" + rowguid + "&b=1");
 
                 //CiscoIPPhoneDirectory format - allows for a Prompt and for a title
-                foo = ("<CiscoIPPhoneDirectory>"
+                result = ("<CiscoIPPhoneDirectory>"
                     + "<Title>" + XMLText(title) + "</Title>" + "<Prompt>" + XMLText(prompt) + "</Prompt>"
                     + "<DirectoryEntry>" + "<Name>" + XMLText(name) + "</Name>" + "<Telephone>" + XMLText(number) + "</Telephone>" + "</DirectoryEntry>"
                     + "<DirectoryEntry>" + "<Name>" + XMLText(name2) + "</Name>" + "<Telephone>" + XMLText(number2) + "</Telephone>" + "</DirectoryEntry>"
@@ -2888,13 +2888,13 @@ namespace DorlaLio
             {
 
             }
-            return foo;
+            return result;
         }//end PullPark
 
         public static string DeclinePark(string rowguid, string message, string fromext, string toext)
         {
             //unpark the call for the user
-            string foo = "";
+            string result = "";
 
             //update the title
             string Title = "Message Sent";
@@ -2920,37 +2920,37 @@ namespace DorlaLio
             {
                 string Exitdial = "Init:Services";
                 string PSoftkeys = "<SoftKeyItem><Name>Exit</Name><URL>" + Exitdial + "</URL><Position>4</Position></SoftKeyItem>";
-                foo = "<CiscoIPPhoneText><Title>" + Prompt + "</Title><Prompt>" + Title + "</Prompt><Text>Decline Message Sent</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
+                result = "<CiscoIPPhoneText><Title>" + Prompt + "</Title><Prompt>" + Title + "</Prompt><Text>Decline Message Sent</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
 
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end DeclinePark
 
         public static string ReplyForm(string rowguid, string message, string fromext, string toext)
         {
             //form for the user to fill out to submit a reply
-            string foo = "";
+            string result = "";
 
             try
             {
-                foo = "<CiscoIPPhoneInput><Title>Reply to " + XMLText(fromext) + "</Title><Prompt>Reply Message</Prompt><URL>" + XMLURL(MPF.SocketHttpAddress + "/sendreply.htm?p=1&rowguid=" + rowguid + "&toext=" + toext + "&fromext=" + fromext + "&b1") + "</URL><InputItem><DisplayName>Reply</DisplayName><QueryStringParam>message</QueryStringParam><DefaultValue></DefaultValue><InputFlags>A</InputFlags></InputItem></CiscoIPPhoneInput>";
+                result = "<CiscoIPPhoneInput><Title>Reply to " + XMLText(fromext) + "</Title><Prompt>Reply Message</Prompt><URL>" + XMLURL(MPF.SocketHttpAddress + "/sendreply.htm?p=1&rowguid=" + rowguid + "&toext=" + toext + "&fromext=" + fromext + "&b1") + "</URL><InputItem><DisplayName>Reply</DisplayName><QueryStringParam>message</QueryStringParam><DefaultValue></DefaultValue><InputFlags>A</InputFlags></InputItem></CiscoIPPhoneInput>";
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end ReplyForm
 
         public static string ReplyText(string rowguid, string message, string fromext, string toext)
         {
 
             //send chat to the original sender with the reply text
-            string foo = "";
+            string result = "";
 
             //update the title
             string Title = "Message Sent";
@@ -2971,19 +2971,19 @@ namespace DorlaLio
             {
                 string Exitdial = "Init:Services";
                 string PSoftkeys = "<SoftKeyItem><Name>Exit</Name><URL>" + Exitdial + "</URL><Position>4</Position></SoftKeyItem>";
-                foo = "<CiscoIPPhoneText><Title>" + Prompt + "</Title><Prompt>" + Title + "</Prompt><Text>Message Sent to " + XMLText(fromext) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
+                result = "<CiscoIPPhoneText><Title>" + Prompt + "</Title><Prompt>" + Title + "</Prompt><Text>Message Sent to " + XMLText(fromext) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
 
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end ReplyText
 
         public static string PMSendForward(string rowguid, string message, string prompt, string title, string fromext, string fromname, string toext)
         {
-            string foo = "";
+            string result = "";
 
             //build the xml with the Undo Forward and Call softkeys
             try
@@ -3003,19 +3003,19 @@ namespace DorlaLio
                     PSoftkeys = "<SoftKeyItem><Name>Undo FW</Name><URL>" + FWDUNDOdial + "</URL><Position>1</Position></SoftKeyItem><SoftKeyItem><Name>Exit</Name><URL>" + Exitdial + "</URL><Position>4</Position></SoftKeyItem>";
                 }
 
-                foo = "<CiscoIPPhoneText><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt><Text>" + XMLText(message) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
+                result = "<CiscoIPPhoneText><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt><Text>" + XMLText(message) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end PMSendForward
 
         public static string AckForward(string rowguid, string message, string fromext, string toext, string title, string prompt)
         {
             //acknowledge from user
-            string foo = "";
+            string result = "";
 
             //update the message and the title
             message = "The forward was removed from your phone.";
@@ -3034,19 +3034,19 @@ namespace DorlaLio
             {
                 string Exitdial = "Init:Services";
                 string PSoftkeys = "<SoftKeyItem><Name>Exit</Name><URL>" + Exitdial + "</URL><Position>4</Position></SoftKeyItem>";
-                foo = "<CiscoIPPhoneText><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt><Text>" + XMLText(message) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
+                result = "<CiscoIPPhoneText><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt><Text>" + XMLText(message) + "</Text>" + PSoftkeys + "</CiscoIPPhoneText>";
 
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end AckForward
 
         public static string PFSend(string rowguid, string message, string prompt, string title, string fromext, string fromname, string toext, string toname)
         {
-            string foo = "";
+            string result = "";
 
             //build the menu xml
             try
@@ -3056,30 +3056,30 @@ namespace DorlaLio
                 string PViewdial = XMLURL(MPF.SocketHttpAddress + "viewparkedcalls.htm?a=1&rowguid=" + rowguid + "&name=#DEVICENAME#&b=1");
 
                 string PSoftkeys = "<MenuItem><Name>(" + XMLText(fromext) + ") " + XMLText(fromname) + "</Name><URL>" + PSenddial + "</URL></MenuItem><MenuItem><Name>(" + XMLText(toext) + ") " + XMLText(toname) + "</Name><URL>" + PReplydial + "</URL></MenuItem><MenuItem><Name>Show All Parked Calls</Name><URL>" + PViewdial + "</URL></MenuItem>";
-                foo = "<CiscoIPPhoneMenu><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt>" + PSoftkeys + "</CiscoIPPhoneMenu>";
+                result = "<CiscoIPPhoneMenu><Title>" + XMLText(title) + "</Title><Prompt>" + XMLText(prompt) + "</Prompt>" + PSoftkeys + "</CiscoIPPhoneMenu>";
 
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end PFSend
 
         public static string SendDial(string dial)
         {
-            string foo = "";
+            string result = "";
 
             try
             {
-                foo = "<CiscoIPPhoneExecute><ExecuteItem URL=\"Dial:" + XMLURL(dial) + "\"/></CiscoIPPhoneExecute>";
+                result = "<CiscoIPPhoneExecute><ExecuteItem URL=\"Dial:" + XMLURL(dial) + "\"/></CiscoIPPhoneExecute>";
 
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end SendDial
         public static string DisplayParkedCalls(string ext)
         {      
@@ -3142,7 +3142,7 @@ namespace DorlaLio
             string retVal = "";
 
             string entries = "";
-            string foo = "";
+            string result = "";
 
             try
             {
@@ -3156,8 +3156,8 @@ namespace DorlaLio
 
                 while (datRead.Read() == true)
                 {
-                    foo = XMLURL(MPF.SocketHttpAddress + "newmessagehist.htm?a=1&rowguid=" + datRead.GetGuid(0).ToString() + "&b=1");
-                    entries = entries + "<MenuItem><Name>(" + XMLText(datRead.GetString(2).ToString()) + ") " + XMLText(datRead.GetDateTime(1).ToString()) + "</Name><URL>" + foo + "</URL></MenuItem>";
+                    result = XMLURL(MPF.SocketHttpAddress + "newmessagehist.htm?a=1&rowguid=" + datRead.GetGuid(0).ToString() + "&b=1");
+                    entries = entries + "<MenuItem><Name>(" + XMLText(datRead.GetString(2).ToString()) + ") " + XMLText(datRead.GetDateTime(1).ToString()) + "</Name><URL>" + result + "</URL></MenuItem>";
                 }
 
                 retVal = "<CiscoIPPhoneMenu><Title>MSG Hist</Title><Prompt>MSG Hist</Prompt>" + entries + "</CiscoIPPhoneMenu>";
@@ -3299,17 +3299,17 @@ namespace DorlaLio
         public static string SearchAD(string ext)
         {
             //form for the user to fill out to submit a search
-            string foo = "";
+            string result = "";
 
             try
             {
-                foo = "<CiscoIPPhoneInput><Title>Search AD</Title><Prompt>Enter Search String</Prompt><URL>" + XMLURL(MPF.SocketHttpAddress + "/displayAD.htm?p=1&ext=" + ext + "&b1") + "</URL><InputItem><DisplayName>Search</DisplayName><QueryStringParam>message</QueryStringParam><DefaultValue></DefaultValue><InputFlags>A</InputFlags></InputItem></CiscoIPPhoneInput>";
+                result = "<CiscoIPPhoneInput><Title>Search AD</Title><Prompt>Enter Search String</Prompt><URL>" + XMLURL(MPF.SocketHttpAddress + "/displayAD.htm?p=1&ext=" + ext + "&b1") + "</URL><InputItem><DisplayName>Search</DisplayName><QueryStringParam>message</QueryStringParam><DefaultValue></DefaultValue><InputFlags>A</InputFlags></InputItem></CiscoIPPhoneInput>";
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end SearchAD
 
         public static string DisplayAD(string ext, string msg)
@@ -3364,17 +3364,17 @@ namespace DorlaLio
         public static string SearchAB(string ext)
         {
             //form for the user to fill out to submit a search
-            string foo = "";
+            string result = "";
 
             try
             {
-                foo = "<CiscoIPPhoneInput><Title>Search My AB</Title><Prompt>Enter Search String</Prompt><URL>" + XMLURL(MPF.SocketHttpAddress + "/displayAB.htm?p=1&ext=" + ext + "&b1") + "</URL><InputItem><DisplayName>Search</DisplayName><QueryStringParam>message</QueryStringParam><DefaultValue></DefaultValue><InputFlags>A</InputFlags></InputItem></CiscoIPPhoneInput>";
+                result = "<CiscoIPPhoneInput><Title>Search My AB</Title><Prompt>Enter Search String</Prompt><URL>" + XMLURL(MPF.SocketHttpAddress + "/displayAB.htm?p=1&ext=" + ext + "&b1") + "</URL><InputItem><DisplayName>Search</DisplayName><QueryStringParam>message</QueryStringParam><DefaultValue></DefaultValue><InputFlags>A</InputFlags></InputItem></CiscoIPPhoneInput>";
             }
             catch
             {
 
             }
-            return foo;
+            return result;
         }//end SearchAB
 
         public static string DisplayAB(string ext, string msg)
