@@ -1004,59 +1004,59 @@ namespace BriveRia
                 {
                     return;
                 }
-                int vvv = Convert.ToInt32(tVersion.Split('.')[0]) * 10 + Convert.ToInt32(tVersion.Split('.')[1].Substring(0, 1));
+                int verapi = Convert.ToInt32(tVersion.Split('.')[0]) * 10 + Convert.ToInt32(tVersion.Split('.')[1].Substring(0, 1));
 
-                if (vvv > 69)
+                if (verapi > 69)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/7.0";
                     CUCMVer = "CUCM:DB ver=7.0";
                 }
-                if (vvv > 79)
+                if (verapi > 79)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/8.0";
                     CUCMVer = "CUCM:DB ver=8.0";
                 }
-                if (vvv > 84)
+                if (verapi > 84)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/8.5";
                     CUCMVer = "CUCM:DB ver=8.5";
                 }
-                if (vvv > 89)
+                if (verapi > 89)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/9.0";
                     CUCMVer = "CUCM:DB ver=9.0";
                 }
-                if (vvv > 90)
+                if (verapi > 90)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/9.1";
                     CUCMVer = "CUCM:DB ver=9.1";
                 }
-                if (vvv > 99)
+                if (verapi > 99)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/10.0";
                     CUCMVer = "CUCM:DB ver=10.0";
                 }
-                if (vvv > 104)
+                if (verapi > 104)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/10.5";
                     CUCMVer = "CUCM:DB ver=10.0";
                 }
-                if (vvv > 109)
+                if (verapi > 109)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/11.0";
                     CUCMVer = "CUCM:DB ver=11.0";
                 }
-                if (vvv > 114)
+                if (verapi > 114)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/11.5";
                     CUCMVer = "CUCM:DB ver=11.5";
                 }
-                if (vvv > 119)
+                if (verapi > 119)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/12.0";
                     CUCMVer = "CUCM:DB ver=12.0";
                 }
-                if (vvv > 124)
+                if (verapi > 124)
                 {
                     CUCMAXLAPI = "http://www.cisco.com/AXL/API/12.5";
                     CUCMVer = "CUCM:DB ver=12.5";
