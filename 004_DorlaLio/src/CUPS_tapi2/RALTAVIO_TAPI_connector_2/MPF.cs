@@ -220,17 +220,17 @@ namespace DorlaLio
 
                 try
                 {
-                    string xx = "";
-                    string yy = "";
-                    string zz = "";
-                    try { xx =  pres.Show.ToString().ToUpper(); } catch{ xx = "NONE"; }
-                    try { yy = pres.Status.ToString();} catch { yy = ""; }
-                    try { zz = pres.InnerXml.ToString(); } catch { zz = ""; }
+                    string presence = "";
+                    string status = "";
+                    string xml = "";
+                    try { presence =  pres.Show.ToString().ToUpper(); } catch{ presence = "NONE"; }
+                    try { status = pres.Status.ToString();} catch { status = ""; }
+                    try { xml = pres.InnerXml.ToString(); } catch { xml = ""; }
                     string final = "";
                     if (CUPSJidType == "LDAP EMAIL" | CUPSJidType == "USER PRINCIPAL NAME") 
-                        final = "update xmppstatus_table set presence='" + xx.Replace("'", "''") + "', status='" + yy.Replace("'", "''") + "', lastdate=getdate(), xml='" + zz.Replace("'", "''") + "' where jid='" + pres.From.Bare.ToString().Replace("'", "''") + "'";
+                        final = "update xmppstatus_table set presence='" + presence.Replace("'", "''") + "', status='" + status.Replace("'", "''") + "', lastdate=getdate(), xml='" + xml.Replace("'", "''") + "' where jid='" + pres.From.Bare.ToString().Replace("'", "''") + "'";
                     else 
-                        final	 = "update xmppstatus_table set presence='" + xx.Replace("'", "''") + "', status='" + yy.Replace("'", "''") + "', lastdate=getdate(), xml='" + zz.Replace("'", "''") + "' where jid='" + JidPrepend + pres.From.Bare.ToString().Replace("'", "''").Split('@')[0] + "'";
+                        final	 = "update xmppstatus_table set presence='" + presence.Replace("'", "''") + "', status='" + status.Replace("'", "''") + "', lastdate=getdate(), xml='" + xml.Replace("'", "''") + "' where jid='" + JidPrepend + pres.From.Bare.ToString().Replace("'", "''").Split('@')[0] + "'";
 
                     RunSQLScript(PServerIP, PServerUser, PServerPassword, "RALTAVIO", final, true);
                 } catch (Exception ex) { report_error("Error updating " + pres.From.Bare + " : " + ex.Message.ToString()); }
