@@ -195,7 +195,7 @@ namespace DorlaLio
         private void SetPrimaryExt()
         {
             string CUCMX = CUCMAXLAPI.Replace("http://www.cisco.com/AXL/API/", "");
-            List<string> x = new List<string>();
+            List<string> addresses = new List<string>();
 
             report_info("Starting primary extension lookup");
             try
@@ -268,7 +268,7 @@ namespace DorlaLio
                 {
                     try
                     {
-                        x.Add(rdrw5.GetString(0).ToString());
+                        addresses.Add(rdrw5.GetString(0).ToString());
                         if (emu.Contains(rdrw5.GetString(0).ToString()))
                         {
                             Pri = "";
@@ -384,7 +384,7 @@ namespace DorlaLio
                         try
                         {
 
-                            foreach (string sep in x)
+                            foreach (string sep in addresses)
                             {
                                 Pri = "";
                                 try

@@ -736,7 +736,7 @@ namespace DorlaLio
         {
             var a = MPF.CUCMAXLAPI;
             var CCMXMLapi = a.Replace("http://www.cisco.com/AXL/API/", "");
-            var xx = new List<string>();
+            var addresses = new List<string>();
             MPF.report_info("Starting primary extension lookup");
             try
             {
@@ -803,7 +803,7 @@ namespace DorlaLio
                 {
                     try
                     {
-                        xx.Add(myReader.GetString(0).ToString());
+                        addresses.Add(myReader.GetString(0).ToString());
                         if (allsheep.Contains(myReader.GetString(0).ToString()))
                         {
                             extfromSEP = "";
@@ -934,7 +934,7 @@ namespace DorlaLio
                         MPF.report_info("Begining scan for all IP phone TCP/IP Addresses");
                         try
                         {
-                            foreach (var line in xx)
+                            foreach (var line in addresses)
                             {
                                 var strreturn = ax.GetRisPortFromSEP(line).Split(',');
                                 risStatus = strreturn[0].ToString();
