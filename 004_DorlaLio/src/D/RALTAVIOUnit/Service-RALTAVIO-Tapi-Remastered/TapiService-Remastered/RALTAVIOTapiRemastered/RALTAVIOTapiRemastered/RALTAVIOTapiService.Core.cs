@@ -759,7 +759,7 @@ namespace DorlaLio
                                                   ";user id=" + MPF.PServerUser + ";password=" +
                                                   MPF.PServerPassword);
             var myCommand = new SqlCommand();
-            var sep = "";
+            var ipAddress = "";
             var extfromSEP = "";
             var partfromEXT = "";
             var risStatus = "";
@@ -938,7 +938,7 @@ namespace DorlaLio
                             {
                                 var strreturn = ax.GetRisPortFromSEP(line).Split(',');
                                 risStatus = strreturn[0].ToString();
-                                sep = strreturn[1].ToString();
+                                ipAddress = strreturn[1].ToString();
                                 realTimeBack = strreturn[2].ToString();
                                 allowHTTP = strreturn[3].ToString();
                                 if (risStatus != "Error")
@@ -954,14 +954,14 @@ namespace DorlaLio
                                         {
                                             extfromSEP = extfromSEP.Substring(extfromSEP.IndexOf('+'));
                                         }
-                                        if (MPF.ArCurLine(extfromSEP, line, sep) == false)
+                                        if (MPF.ArCurLine(extfromSEP, line, ipAddress) == false)
                                         {
                                             MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,
                                                              "RALTAVIO", "delete from registeredphones_table where name='" +
                                                                     EscapeSqlText(line) + "'");
                                             updatecommand =
                                                 "insert into registeredphones_table(ext,name,ipaddr,httpd,reg) values ('" +
-                                                EscapeSqlText(extfromSEP) + "','" + EscapeSqlText(line) + "','" + EscapeSqlText(sep) + "','" + EscapeSqlText(realTimeBack) + "','" +
+                                                EscapeSqlText(extfromSEP) + "','" + EscapeSqlText(line) + "','" + EscapeSqlText(ipAddress) + "','" + EscapeSqlText(realTimeBack) + "','" +
                                                 EscapeSqlText(allowHTTP) + "')";
                                             MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword,
                                                              "RALTAVIO", updatecommand);
