@@ -37,7 +37,7 @@ namespace DorlaLio
             string part = "";
             string emu = "";
 
-            string ripaddr = "";
+            string risStatus = "";
             string curipaddr = "";
             string httpd = "";
             string tip = "Phones without httpd service enabled (No Screen Messages) \r\n\r\n";
@@ -147,12 +147,12 @@ namespace DorlaLio
                         try
                         {
                             string[] riputil = axl2.GetRisPortFromSEP(rdrw5.GetString(0).ToString()).Split(',');
-                            ripaddr = riputil[0].ToString();
+                            risStatus = riputil[0].ToString();
                             curipaddr = riputil[1].ToString();
                             httpd = riputil[2].ToString();
                             regstatus = riputil[3].ToString();
 
-                            if (ripaddr != "Error")
+                            if (risStatus != "Error")
                             {
                                 if (httpd != "Yes")
                                 {
@@ -221,7 +221,7 @@ namespace DorlaLio
             string emu = "";
 
 
-            string ripaddr = "";
+            string risStatus = "";
             string curipaddr = "";
             string regstatus = "";
             string tip = "";
@@ -394,12 +394,12 @@ namespace DorlaLio
                                 catch { }
 
                                 string[] riputil = axl2.GetRisPortFromSEP(sep).Split(',');
-                                ripaddr = riputil[0].ToString();
+                                risStatus = riputil[0].ToString();
                                 curipaddr = riputil[1].ToString();
                                 tip = riputil[2].ToString();
                                 regstatus = riputil[3].ToString();
 
-                                if (ripaddr != "Error")
+                                if (risStatus != "Error")
                                 {
                                     if (tip != "Yes")
                                     {
@@ -585,7 +585,7 @@ namespace DorlaLio
         private void getIPforSEP(string SEP)
         {
             string ext = "";
-            string ripaddr = "";
+            string risStatus = "";
             string curipaddr = "";
             string httpd = "";
             string regstatus = "";
@@ -612,12 +612,12 @@ namespace DorlaLio
 
 
                     string[] riputil = axl2.GetRisPortFromSEP(SEP).Split(',');
-                    ripaddr = riputil[0].ToString();
+                    risStatus = riputil[0].ToString();
                     curipaddr = riputil[1].ToString();
                     httpd = riputil[2].ToString();
                     regstatus = riputil[3].ToString();
 
-                    if (ripaddr != "Error")
+                    if (risStatus != "Error")
                     {
                         if (httpd != "Yes")
                         {
@@ -650,7 +650,7 @@ namespace DorlaLio
         private void getIPforSEP(string SEP, bool force)
         {
             string ext = "";
-            string ripaddr = "";
+            string risStatus = "";
             string curipaddr = "";
             string httpd = "";
             string regstatus = "";
@@ -677,12 +677,12 @@ namespace DorlaLio
 
 
                     string[] riputil = axl2.GetRisPortFromSEP(SEP).Split(',');
-                    ripaddr = riputil[0].ToString();
+                    risStatus = riputil[0].ToString();
                     curipaddr = riputil[1].ToString();
                     httpd = riputil[2].ToString();
                     regstatus = riputil[3].ToString();
 
-                    if (ripaddr != "Error")
+                    if (risStatus != "Error")
                     {
                         if (httpd != "Yes")
                         {
