@@ -12,10 +12,10 @@ namespace DorlaLio
             {
                 if (!DeviceExists(cid))
                 {
-                    SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                        + "MAX POOL SIZE=100000" + (object)';'
-                        + "SERVER=" + PServerIP + (object)';'
-                        + "user id=" + PServerUser + (object)';'
+                    SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                        + "MAX POOL SIZE=100000" + ';'
+                        + "SERVER=" + PServerIP + ';'
+                        + "user id=" + PServerUser + ';'
                         + "password=" + PServerPassword);
                     try
                     {
@@ -56,10 +56,10 @@ namespace DorlaLio
                 }
                 else
                 {
-                    SqlConnection sqlConnection2 = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                        + "MAX POOL SIZE=100000" + (object)';'
-                        + "SERVER=" + PServerIP + (object)';'
-                        + "user id=" + PServerUser + (object)';'
+                    SqlConnection sqlConnection2 = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                        + "MAX POOL SIZE=100000" + ';'
+                        + "SERVER=" + PServerIP + ';'
+                        + "user id=" + PServerUser + ';'
                         + "password=" + PServerPassword);
                     try
                     {
@@ -102,10 +102,10 @@ namespace DorlaLio
 
         public static void SetCIDLocal(string ext, string name)
         {
-            SqlConnection selectConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection selectConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             try
             {
@@ -183,10 +183,10 @@ namespace DorlaLio
             {
                 return "Unknown";
             }
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             try
             {
@@ -235,10 +235,10 @@ namespace DorlaLio
 
         public static string GetURIFromExt(string ext)
         {
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             string result;
             try
@@ -281,10 +281,10 @@ namespace DorlaLio
 
         public static string GetChannelContext(string channel)
         {
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             string result;
             try
@@ -331,10 +331,10 @@ namespace DorlaLio
 
         public static bool CallNeedsUpdate(string channel, string callerid, string calleridname, string extension, string state)
         {
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             bool result;
             try
@@ -414,10 +414,10 @@ namespace DorlaLio
             if (!UpdateRequestsSent.Contains("update calls_table set state='" + state + "',callerid='" + callerid + "', calleridname='" + calleridname.Replace("'", "") + "', extension='" + extension + "' where channel='" + channel + "' and priority<>'L'"))
             {
                 UpdateRequestsSent.Add("update calls_table set state='" + state + "',callerid='" + callerid + "', calleridname='" + calleridname.Replace("'", "") + "', extension='" + extension + "' where channel='" + channel + "' and priority<>'L'");
-                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                    + "MAX POOL SIZE=100000" + (object)';'
-                    + "SERVER=" + PServerIP + (object)';'
-                    + "user id=" + PServerUser + (object)';'
+                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                    + "MAX POOL SIZE=100000" + ';'
+                    + "SERVER=" + PServerIP + ';'
+                    + "user id=" + PServerUser + ';'
                     + "password=" + PServerPassword);
                 try
                 {
@@ -458,10 +458,10 @@ namespace DorlaLio
 
         public static bool StateExists(string chan, string state)
         {
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             bool result;
             try
@@ -515,10 +515,10 @@ namespace DorlaLio
         {
             if (!StateExists(channel, state))
             {
-                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                    + "MAX POOL SIZE=100000" + (object)';'
-                    + "SERVER=" + PServerIP + (object)';'
-                    + "user id=" + PServerUser + (object)';'
+                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                    + "MAX POOL SIZE=100000" + ';'
+                    + "SERVER=" + PServerIP + ';'
+                    + "user id=" + PServerUser + ';'
                     + "password=" + PServerPassword);
                 try
                 {
@@ -558,10 +558,10 @@ namespace DorlaLio
 
         public static bool HoldExists(string chan)
         {
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             bool result;
             try
@@ -614,10 +614,10 @@ namespace DorlaLio
         {
             if (!HoldExists(channel))
             {
-                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                    + "MAX POOL SIZE=100000" + (object)';'
-                    + "SERVER=" + PServerIP + (object)';'
-                    + "user id=" + PServerUser + (object)';'
+                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                    + "MAX POOL SIZE=100000" + ';'
+                    + "SERVER=" + PServerIP + ';'
+                    + "user id=" + PServerUser + ';'
                     + "password=" + PServerPassword);
                 try
                 {
@@ -658,10 +658,10 @@ namespace DorlaLio
         {
             if (HoldExists(channel))
             {
-                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                    + "MAX POOL SIZE=100000" + (object)';'
-                    + "SERVER=" + PServerIP + (object)';'
-                    + "user id=" + PServerUser + (object)';'
+                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                    + "MAX POOL SIZE=100000" + ';'
+                    + "SERVER=" + PServerIP + ';'
+                    + "user id=" + PServerUser + ';'
                     + "password=" + PServerPassword);
                 try
                 {
@@ -702,10 +702,10 @@ namespace DorlaLio
         {
             if (!VMExtExists(ext))
             {
-                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                    + "MAX POOL SIZE=100000" + (object)';'
-                    + "SERVER=" + PServerIP + (object)';'
-                    + "user id=" + PServerUser + (object)';'
+                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                    + "MAX POOL SIZE=100000" + ';'
+                    + "SERVER=" + PServerIP + ';'
+                    + "user id=" + PServerUser + ';'
                     + "password=" + PServerPassword);
                 try
                 {
@@ -758,10 +758,10 @@ namespace DorlaLio
         {
             if (!ArCurDevVMNew(ext, vm))
             {
-                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                    + "MAX POOL SIZE=100000" + (object)';'
-                    + "SERVER=" + PServerIP + (object)';'
-                    + "user id=" + PServerUser + (object)';'
+                SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                    + "MAX POOL SIZE=100000" + ';'
+                    + "SERVER=" + PServerIP + ';'
+                    + "user id=" + PServerUser + ';'
                     + "password=" + PServerPassword);
                 try
                 {
@@ -797,10 +797,10 @@ namespace DorlaLio
 
         public static void DeleteVMExt(string ext)
         {
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             try
             {
@@ -893,10 +893,10 @@ namespace DorlaLio
 
         public static bool VMExtExistsDepreciated(string ext)
         {
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             bool result;
             try
@@ -996,10 +996,10 @@ namespace DorlaLio
             {
                 return false;
             }
-            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + (object)';'
-                + "MAX POOL SIZE=100000" + (object)';'
-                + "SERVER=" + PServerIP + (object)';'
-                + "user id=" + PServerUser + (object)';'
+            SqlConnection sqlConnection = new SqlConnection("DATABASE=RALTAVIO" + ';'
+                + "MAX POOL SIZE=100000" + ';'
+                + "SERVER=" + PServerIP + ';'
+                + "user id=" + PServerUser + ';'
                 + "password=" + PServerPassword);
             bool result;
             try
