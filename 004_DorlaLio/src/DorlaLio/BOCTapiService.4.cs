@@ -1089,8 +1089,7 @@ namespace DorlaLio
                     }
                     try
                     {
-                        string resp = (string)response;
-                        byte[] resptoBytes = System.Text.Encoding.ASCII.GetBytes(resp);
+                        byte[] resptoBytes = System.Text.Encoding.ASCII.GetBytes(response);
                         clientStream.Write(resptoBytes, 0, resptoBytes.Length);
                         clientStream.Flush();
                         

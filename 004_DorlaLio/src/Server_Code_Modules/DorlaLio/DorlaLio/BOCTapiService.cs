@@ -111,10 +111,10 @@ namespace DorlaLio
 
                         try
                         {
-                            string address = (string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0];
-                            string ext = (string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0];
+                            string address = MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0];
+                            string ext = MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0];
 
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from sharedlines_table where address = '" + EscapeSql((string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0]) + "' and ext='" + EscapeSql((string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0]) + "'");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from sharedlines_table where address = '" + EscapeSql(MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0]) + "' and ext='" + EscapeSql(MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0]) + "'");
                             MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into sharedlines_table(name,address,ext) values ('" + EscapeSql(e.Line.Name.ToString()) + "','" + EscapeSql(address) + "','" + EscapeSql(ext) + "')");
 
                             MPF.report_info("Line Added: " + e.Line.Name.ToString() + ", " + address + ", " + ext);
@@ -174,7 +174,7 @@ namespace DorlaLio
                 {
                    Thread thread2go = new Thread( () =>
                      {
-                         string thenewname = (string)MPF.GetStringInBetween("[","]",e.Line.Name.ToString(),false,false)[0];
+                         string thenewname = MPF.GetStringInBetween("[","]",e.Line.Name.ToString(),false,false)[0];
                          MPF.report_info("Line Change Detected : " + e.Line.Name.ToString() + " " + e.Change.ToString() );
                         SetPrimaryExtforSEP(thenewname);
 
@@ -291,10 +291,10 @@ namespace DorlaLio
 
                         try
                         {
-                            string address = (string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0];
-                            string ext = (string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0];
+                            string address = MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0];
+                            string ext = MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0];
 
-                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from sharedlines_table where address = '" + EscapeSql((string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0]) + "' and ext='" + EscapeSql((string)MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0]) + "'");
+                            MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "delete from sharedlines_table where address = '" + EscapeSql(MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0]) + "' and ext='" + EscapeSql(MPF.GetStringInBetween("(", ")", e.Line.Name.ToString(), false, false)[0]) + "'");
                             MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", "insert into sharedlines_table(name,address,ext) values ('" + EscapeSql(e.Line.Name.ToString()) + "','" + EscapeSql(address) + "','" + EscapeSql(ext) + "')");
                         }
                         catch { }
@@ -348,7 +348,7 @@ namespace DorlaLio
 
                     Thread thread2go = new Thread(() =>
                                 {
-                                    string thenewname = (string)MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0];
+                                    string thenewname = MPF.GetStringInBetween("[", "]", e.Line.Name.ToString(), false, false)[0];
                                    
                                     MPF.report_info("Line Add Detected : " + e.Line.Name.ToString());
                                     SetPrimaryExtforSEP(thenewname);
