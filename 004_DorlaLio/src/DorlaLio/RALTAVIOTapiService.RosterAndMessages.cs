@@ -584,11 +584,8 @@ namespace DorlaLio
                     // check if it contains anything
                     if (thumbnail != null)
                     {
-                        System.IO.MemoryStream stream = new System.IO.MemoryStream(thumbnail);
-                        {
-                            // pass it into an Image constructor
-                            return System.Drawing.Image.FromStream(stream);
-                        }
+                        // pass it into an Image constructor, which keeps the stream
+                        return System.Drawing.Image.FromStream(new System.IO.MemoryStream(thumbnail));
                     }
                     else
                     {
@@ -605,11 +602,8 @@ namespace DorlaLio
                 // check if it contains anything
                 if (data != null)
                 {
-                    System.IO.MemoryStream stream = new System.IO.MemoryStream(data);
-                    {
-                        // pass it into an Image constructor
-                        return System.Drawing.Image.FromStream(stream);
-                    }
+                    // pass it into an Image constructor, which keeps the stream
+                    return System.Drawing.Image.FromStream(new System.IO.MemoryStream(data));
                 }
                 else
                 {
