@@ -949,7 +949,7 @@ namespace DorlaLio
                                     }
                                     else
                                     {
-                                        extfromSEP = MPF.getPrimaryLineForSep(line) ?? "";
+                                        extfromSEP = MPF.GetDeviceExtFromAddressSQL(line);
                                         if (extfromSEP.Contains("+"))
                                         {
                                             extfromSEP = extfromSEP.Substring(extfromSEP.IndexOf('+'));
