@@ -438,7 +438,6 @@ namespace DorlaLio
                         addressToConvert = addressToConvert.Replace(',', '+');
                         addressToConvert = addressToConvert.Replace(' ', '+');
                         MPF.GEOAddress cleanAddr = MPF.getAddressParts(Dlib.GetPageContent("http://maps.google.com/maps/geo?q=" + addressToConvert));
-                        removeList.Add(myReader.GetGuid(0).ToString());
                         SQLinsert = "insert into globalab_table(primaryphone,name,category,company,email,email2,addr1,addr2,city,state,zip,country," +
                         "firstname,lastname,title,department,ipphone,mobile,home,pager,fax,manager,office,location,notes,custom1,custom2,custom3," +
                         "custom4,custom5,custom6,custom7,custom8,custom9,custom10,updated) values ('" + sqlSafe(myReader.GetString(1).ToString()) + "','" +
@@ -446,6 +445,7 @@ namespace DorlaLio
                         sqlSafe(myReader.GetString(7).ToString()) + "','','" + sqlSafe(cleanAddr.Addr) + "','','" + sqlSafe(cleanAddr.City) + "','" + sqlSafe(cleanAddr.State) + "','" +
                         sqlSafe(cleanAddr.Zip) + "','" + sqlSafe(cleanAddr.Country) + "','','','','','','','','','','','','','','','','','','','','','','','',1)";
                         MPF.RunSQLScript(MPF.PServerIP, MPF.PServerUser, MPF.PServerPassword, "RALTAVIO", SQLinsert);
+                        removeList.Add(myReader.GetGuid(0).ToString());
                     }
                     catch { };
                 }

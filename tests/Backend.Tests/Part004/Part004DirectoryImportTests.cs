@@ -74,6 +74,20 @@ namespace Backend.Tests
             }
         }
 
+        // migrateToGAB (OnStart) moves the old phone book into the global address book; a row that it cannot move (no email) stays where it was
+        [Fact]
+        public void OldPhoneBookMovesToTheGlobalAddressBook()
+        {
+            using (var service = new DorlaLioBehindGate(Lines))
+            {
+                service.Execute("insert into globalphonebook_table(phone,name,phonetype,category,company,address,email) values ('5550101','Amy Alder','Work','Vendors','Acme','1 Main St','amy@example.com')");
+                service.Execute("insert into globalphonebook_table(phone,name,phonetype,category,company,address) values ('5550102','Abe Ash','Work','Vendors','Acme','2 Main St')");
+                service.Run("migrateToGAB");
+                Assert.Equal("5550101,Amy Alder,Vendors,Acme,amy@example.com", Dump(service.Rows("select primaryphone,name,category,company,email from globalab_table")));
+                Assert.Equal("Abe Ash", service.Scalar("select name from globalphonebook_table"));
+            }
+        }
+
         // CRMEnabled with the DICRM purchase: the test starts behind that check, at the calls that follow it
         [Fact]
         public void CrmContactsAndAccountsReachTheGlobalAddressBook()
