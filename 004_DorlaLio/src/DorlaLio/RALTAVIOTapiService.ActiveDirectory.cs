@@ -663,11 +663,11 @@ public partial class RALTAVIOTapiService : ServiceBase
                            
                     }
                     #region "update directory name on phone"
+                    if (!string.IsNullOrEmpty(ext) && !string.IsNullOrEmpty(name))
+                    {
+                        SetTAPINameAXL(ext, name);
+                    }
                 }   //end AD
-                if (!string.IsNullOrEmpty(ext) && !string.IsNullOrEmpty(name))
-                {
-                    SetTAPINameAXL(ext, name);
-                }
             }
             catch
             {
@@ -1295,11 +1295,11 @@ public partial class RALTAVIOTapiService : ServiceBase
                         #endregion
                         }
                         #region "update directory name on phone"
+                        if (!string.IsNullOrEmpty(ext) && !string.IsNullOrEmpty(name))
+                        {
+                            SetTAPINameAXL(ext, name);
+                        }
                     }   //end AD
-                }
-                if (!string.IsNullOrEmpty(ext) && !string.IsNullOrEmpty(name))
-                {
-                    SetTAPINameAXL(ext, name);
                 }
             }
             catch

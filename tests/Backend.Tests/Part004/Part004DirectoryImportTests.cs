@@ -27,13 +27,15 @@ namespace Backend.Tests
         [Fact]
         public void FullImportFillsAdTableWithTheEnabledUsersInTheNameFormat()
         {
-            using (var ldap = new SlapdStandIn(User("Ann Able", "Ann", "Able", "1001", 512) + User("Bob Best", "Bob", "Best", "(555) 100-2", 512) + User("Dan Dis", "Dan", "Dis", "1003", 514)))
+            using (var ldap = new SlapdStandIn(User("Ann Able", "Ann", "Able", "1001", 512) + User("Anna Ames", "Anna", "Ames", "1004", 512) +
+                User("Bob Best", "Bob", "Best", "(555) 100-2", 512) + User("Dan Dis", "Dan", "Dis", "1003", 514)))
             using (var service = Service(ldap))
             {
                 service.Run("updateADTableFull");
-                Assert.Equal("1001,Able, Ann,ann@example.com,Engineer,ann@example.com;5551002,Best, Bob,bob@example.com,Engineer,bob@example.com",
-                    Dump(service.Rows("select ext,name,email,title,upn from ad_table order by ext")));
-                Assert.Equal("Able, Ann", service.Scalar("select name from tapinames_table where ext='1001'"));
+                Assert.Equal("1001,Able, Ann,ann@example.com,Engineer,ann@example.com;1004,Ames, Anna,anna@example.com,Engineer,anna@example.com;" +
+                    "5551002,Best, Bob,bob@example.com,Engineer,bob@example.com", Dump(service.Rows("select ext,name,email,title,upn from ad_table order by ext")));
+                // each user that one prefix (AN) finds gets the name
+                Assert.Equal("1001,Able, Ann;1004,Ames, Anna", Dump(service.Rows("select ext,name from tapinames_table where ext in ('1001','1004') order by ext")));
             }
         }
 
