@@ -382,18 +382,18 @@ namespace DorlaLio
                     try
                     {
                         guidMSG = myReader.GetGuid(0).ToString();
-                        fromUser = myReader.GetString(1).ToString();
-                        fromName = myReader.GetString(2).ToString();
-                        fromExt = myReader.GetString(3).ToString();
-                        fromPos = myReader.GetString(4).ToString();
-                        fromIP = myReader.GetString(5).ToString();
-                        title = myReader.GetString(6).ToString();
-                        message = myReader.GetString(7).ToString();
-                        promptDir = myReader.GetString(8).ToString();
-                        promptNum = myReader.GetString(9).ToString();
-                        toDir = myReader.GetString(10).ToString();
-                        toNum = myReader.GetString(11).ToString();
-                        soundFile = myReader.GetString(12).ToString();
+                        fromUser = myReader[1].ToString();
+                        fromName = myReader[2].ToString();
+                        fromExt = myReader[3].ToString();
+                        fromPos = myReader[4].ToString();
+                        fromIP = myReader[5].ToString();
+                        title = myReader[6].ToString();
+                        message = myReader[7].ToString();
+                        promptDir = myReader[8].ToString();
+                        promptNum = myReader[9].ToString();
+                        toDir = myReader[10].ToString();
+                        toNum = myReader[11].ToString();
+                        soundFile = myReader[12].ToString();
                         timeMSG = myReader.GetDateTime(13).ToString();
                         try
                         {

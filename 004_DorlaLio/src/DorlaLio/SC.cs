@@ -2736,12 +2736,12 @@ namespace DorlaLio
                             try
                             {
                                 rowguid = datRead.GetGuid(0).ToString();
-                                toext = datRead.GetString(1).ToString();
-                                fromext = datRead.GetString(3).ToString();
-                                fromname = datRead.GetString(4).ToString();
-                                title = datRead.GetString(6).ToString();
-                                message = datRead.GetString(7).ToString();
-                                prompt = datRead.GetString(8).ToString();
+                                toext = datRead[1].ToString();
+                                fromext = datRead[3].ToString();
+                                fromname = datRead[4].ToString();
+                                title = datRead[6].ToString();
+                                message = datRead[7].ToString();
+                                prompt = datRead[8].ToString();
                             }
                             catch
                             {
@@ -3157,7 +3157,7 @@ namespace DorlaLio
                 while (datRead.Read() == true)
                 {
                     result = XMLURL(MPF.SocketHttpAddress + "newmessagehist.htm?a=1&rowguid=" + datRead.GetGuid(0).ToString() + "&b=1");
-                    entries = entries + "<MenuItem><Name>(" + XMLText(datRead.GetString(2).ToString()) + ") " + XMLText(datRead.GetDateTime(1).ToString()) + "</Name><URL>" + result + "</URL></MenuItem>";
+                    entries = entries + "<MenuItem><Name>(" + XMLText(datRead[2].ToString()) + ") " + XMLText(datRead.GetDateTime(1).ToString()) + "</Name><URL>" + result + "</URL></MenuItem>";
                 }
 
                 retVal = "<CiscoIPPhoneMenu><Title>MSG Hist</Title><Prompt>MSG Hist</Prompt>" + entries + "</CiscoIPPhoneMenu>";

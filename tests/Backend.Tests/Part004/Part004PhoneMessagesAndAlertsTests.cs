@@ -204,7 +204,8 @@ namespace Backend.Tests
         }
 
         // A message for an extension without a phone reaches no phone and does not stop the run: the message after it
-        // (the plain text push, without NewParkScreen) reaches its phone, and the queue is empty for the next run.
+        // (the plain text push, without NewParkScreen) reaches its phone, and the queue is empty for the next run. The rows name no
+        // directory entry or sound (NULL).
         [Fact]
         public void MessageForAnExtensionWithoutPhoneIsLeftUnsentAndTheTimerGoesOn()
         {
@@ -214,7 +215,7 @@ namespace Backend.Tests
                 PhoneFor(service, "1002", "SEP001122334466", phone);
                 foreach (string to in new[] { "1999", "1002" })
                     service.Execute("insert into phonemessages_table(toext, toname, fromext, fromname, phoneip, title, message, prompt, directoryname, directorynumber, soundfile, messagetype, messagetime) " +
-                        "values ('" + to + "', '', '1001', 'Ann Lee', '', 'Message From Ann Lee', 'For " + to + "', 'From: Ann Lee(1001)', '', '', '', 'BOCFORWARD', dateadd(second, -" + to + ", getdate()))");
+                        "values ('" + to + "', '', '1001', 'Ann Lee', '', 'Message From Ann Lee', 'For " + to + "', 'From: Ann Lee(1001)', null, null, null, 'BOCFORWARD', dateadd(second, -" + to + ", getdate()))");
 
                 service.Run("PhoneMessageTimer_Elapsed", null, null);
 
