@@ -920,7 +920,7 @@ namespace DorlaLio
                     client.Proxy = proxy;
                 }
 
-                    client.DownloadFile("http://updates.example/BOC/" + fname, fname);
+                    client.DownloadFile("https://updates.example/BOC/" + fname, fname);
                     System.Threading.Thread.Sleep(60000);
                     if (!System.IO.File.Exists(fname))
                     {                        
@@ -946,7 +946,7 @@ namespace DorlaLio
                             }
 
 
-                            client2.DownloadFile("http://dl.dropbox.com/u/0000000/BOC/" + fname, fname);
+                            client2.DownloadFile("https://dl.dropbox.com/u/0000000/BOC/" + fname, fname);
                             System.Threading.Thread.Sleep(60000);
                     }
 
@@ -1003,7 +1003,7 @@ namespace DorlaLio
                     client.Proxy = proxy;
                 }
 
-                client.DownloadFile("http://updates.example/BOC/BOC3/" + fname, fname);
+                client.DownloadFile("https://updates.example/BOC/BOC3/" + fname, fname);
                 System.Threading.Thread.Sleep(90000);
                 if (!System.IO.File.Exists(fname))
                 {
@@ -1029,7 +1029,7 @@ namespace DorlaLio
                     }
 
 
-                    client2.DownloadFile("http://dl.dropbox.com/u/0000000/BOC/BOC3/" + fname, fname);
+                    client2.DownloadFile("https://dl.dropbox.com/u/0000000/BOC/BOC3/" + fname, fname);
                     System.Threading.Thread.Sleep(90000);
                 }
 

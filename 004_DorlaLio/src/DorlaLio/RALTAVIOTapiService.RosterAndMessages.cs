@@ -24,14 +24,14 @@ namespace DorlaLio
                 if (File.Exists(fname)) { File.Delete(fname); }
                 WebClient client = new WebClient();
                 if (MPF.ProxyEnabled == "1") { if (client.Proxy != null) { } WebProxy proxy = new WebProxy(); Uri newUri = new Uri("http://" + MPF.ProxyServer + ":" + MPF.ProxyPort); proxy.Address = newUri; if (!String.IsNullOrEmpty(MPF.ProxyUser)) { proxy.Credentials = new NetworkCredential(MPF.ProxyUser, MPF.ProxyPassword, MPF.ProxyDomain); } else { proxy.Credentials = CredentialCache.DefaultCredentials; } client.Proxy = proxy; }
-                try { client.DownloadFile("http://vendor.example/BOC/BEC3/" + fname, fname); }
+                try { client.DownloadFile("https://vendor.example/BOC/BEC3/" + fname, fname); }
                 catch { }
                 Thread.Sleep(90000);//1.5 mins 90 seconds
                 if (!File.Exists(fname))//Try backup server
                 {
                     WebClient backupClient = new WebClient();
                     if (MPF.ProxyEnabled == "1") { if (backupClient.Proxy != null) { } WebProxy proxy = new WebProxy(); Uri newUri = new Uri("http://" + MPF.ProxyServer + ":" + MPF.ProxyPort); proxy.Address = newUri; if (!String.IsNullOrEmpty(MPF.ProxyUser)) { proxy.Credentials = new NetworkCredential(MPF.ProxyUser, MPF.ProxyPassword, MPF.ProxyDomain); } else { proxy.Credentials = CredentialCache.DefaultCredentials; } backupClient.Proxy = proxy; }
-                    backupClient.DownloadFile("http://dl.mirror.example/BOC/BEC3/" + fname, fname);
+                    backupClient.DownloadFile("https://dl.mirror.example/BOC/BEC3/" + fname, fname);
                     Thread.Sleep(90000);//1.5 mins 90 seconds
                 }
                 if (File.Exists(fname))
@@ -206,7 +206,7 @@ namespace DorlaLio
                 {
                     WebClient adr = new WebClient();
                     if (MPF.ProxyEnabled == "1") { if (adr.Proxy != null) { } WebProxy proxy = new WebProxy(); Uri newUri = new Uri("http://" + MPF.ProxyServer + ":" + MPF.ProxyPort); proxy.Address = newUri; if (!String.IsNullOrEmpty(MPF.ProxyUser)) { proxy.Credentials = new NetworkCredential(MPF.ProxyUser, MPF.ProxyPassword, MPF.ProxyDomain); } else { proxy.Credentials = CredentialCache.DefaultCredentials; } adr.Proxy = proxy; }
-                    adr.DownloadFile("http://vendor.example/BOC/WatchDogSetup.msi", "WatchDogSetup.msi");
+                    adr.DownloadFile("https://vendor.example/BOC/WatchDogSetup.msi", "WatchDogSetup.msi");
                     Thread.Sleep(60000);
                     if (File.Exists("WatchDogSetup.msi"))
                     {
