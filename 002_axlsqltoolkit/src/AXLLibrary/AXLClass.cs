@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Security;
 using System.Text;
 using System.Xml;
 using System.Data;
@@ -895,7 +896,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
 
             var xmlString = ExecuteSOAPRequest("#RisPort#SelectCmDevice", SoapRequest, AXLServiceType.RisPort);
             XmlDocument soapResponse = new XmlDocument();
@@ -932,7 +933,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
 
             var xmlString = ExecuteSOAPRequest("#RisPort#SelectCmDevice", SoapRequest, AXLServiceType.RisPort);
             XmlDocument soapResponse = new XmlDocument();
@@ -975,7 +976,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
 
             var xmlString = ExecuteSOAPRequest("#RisPort#SelectCmDevice", SoapRequest, AXLServiceType.RisPort);
             XmlDocument soapResponse = new XmlDocument();
@@ -1148,7 +1149,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1229,7 +1230,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1262,8 +1263,8 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
-            SoapRequest = SoapRequest.Replace("||PART||", part);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
+            SoapRequest = SoapRequest.Replace("||PART||", SqlValue(part));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1296,7 +1297,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1395,7 +1396,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1422,7 +1423,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1449,8 +1450,8 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", ext);
-            SoapRequest = SoapRequest.Replace("||PART||", part);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(ext));
+            SoapRequest = SoapRequest.Replace("||PART||", SqlValue(part));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1493,6 +1494,12 @@ namespace AXLLibrary
             return result;
         }
 
+        // a caller's value for an executeSQLQuery/executeSQLUpdate template: its quotes doubled for the SQL, then escaped for the XML around it
+        private static string SqlValue(string value)
+        {
+            return SecurityElement.Escape(value?.Replace("'", "''"));
+        }
+
         public string GetSoapReturned(string msg)
         {
             var SoapRequestStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("AXLLibrary.GetSoapReturned.xml");
@@ -1521,7 +1528,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||USER||", user);
+            SoapRequest = SoapRequest.Replace("||USER||", SqlValue(user));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1549,7 +1556,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||USER||", user);
+            SoapRequest = SoapRequest.Replace("||USER||", SqlValue(user));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1577,7 +1584,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||USER||", user);
+            SoapRequest = SoapRequest.Replace("||USER||", SqlValue(user));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1605,7 +1612,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||USER||", user);
+            SoapRequest = SoapRequest.Replace("||USER||", SqlValue(user));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1633,7 +1640,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||SEP||", SEP);
+            SoapRequest = SoapRequest.Replace("||SEP||", SqlValue(SEP));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1667,8 +1674,8 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||FROM||", from);
-            SoapRequest = SoapRequest.Replace("||TO||", to);
+            SoapRequest = SoapRequest.Replace("||FROM||", SqlValue(from));
+            SoapRequest = SoapRequest.Replace("||TO||", SqlValue(to));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1690,8 +1697,8 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||FROM||", from);
-            SoapRequest = SoapRequest.Replace("||TO||", to);
+            SoapRequest = SoapRequest.Replace("||FROM||", SecurityElement.Escape(from));
+            SoapRequest = SoapRequest.Replace("||TO||", SecurityElement.Escape(to));
 
             string xmlString = ExecuteSOAPRequest2NoHeader(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1715,7 +1722,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||SEP||", sep);
+            SoapRequest = SoapRequest.Replace("||SEP||", SecurityElement.Escape(sep));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1739,7 +1746,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||SEP||", sep);
+            SoapRequest = SoapRequest.Replace("||SEP||", SqlValue(sep));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1764,7 +1771,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||SEP||", sep);
+            SoapRequest = SoapRequest.Replace("||SEP||", SqlValue(sep));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1787,7 +1794,7 @@ namespace AXLLibrary
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
             SoapRequest = SoapRequest.Replace("||FROM||", from);
-            SoapRequest = SoapRequest.Replace("||TO||", to);
+            SoapRequest = SoapRequest.Replace("||TO||", SecurityElement.Escape(to));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1871,8 +1878,8 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||USER||", user);
-            SoapRequest = SoapRequest.Replace("||PHONE||", phone);
+            SoapRequest = SoapRequest.Replace("||USER||", SqlValue(user));
+            SoapRequest = SoapRequest.Replace("||PHONE||", SqlValue(phone));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -1902,7 +1909,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", name);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SecurityElement.Escape(name));
 
             if (!apiver.Contains("6.1") && !apiver.Contains("7.0"))
             {
@@ -1942,7 +1949,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", name);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SecurityElement.Escape(name));
 
             SoapRequest = SoapRequest.Replace("phoneName", "name");
 
@@ -1979,7 +1986,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", SEP);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SecurityElement.Escape(SEP));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
             int val1 = xmlString.IndexOf("<enduser><userId>");
@@ -1997,7 +2004,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", SEP);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SecurityElement.Escape(SEP));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
             int val1 = xmlString.IndexOf("<asciiLabel>");
@@ -2036,7 +2043,7 @@ namespace AXLLibrary
 
         public string GetDND3(string phone)
         {
-            string SoapRequest = new StreamReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("AXLLibrary.getDNDForPhone.xml")).ReadToEnd().Replace("IIEXTII", phone);
+            string SoapRequest = new StreamReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("AXLLibrary.getDNDForPhone.xml")).ReadToEnd().Replace("IIEXTII", SqlValue(phone));
             string result = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
             return GetStringInBetween("<dndstatus>", "</dndstatus>", result, false, false)[0];
         }
@@ -2109,9 +2116,9 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", phone);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(phone));
 
-            SoapRequest = SoapRequest.Replace("||PART||", part);
+            SoapRequest = SoapRequest.Replace("||PART||", SqlValue(part));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -2138,7 +2145,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", phone);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(phone));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -2165,9 +2172,9 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IIEXTII", phone);
+            SoapRequest = SoapRequest.Replace("IIEXTII", SqlValue(phone));
 
-            SoapRequest = SoapRequest.Replace("||PART||", part);
+            SoapRequest = SoapRequest.Replace("||PART||", SqlValue(part));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -2259,7 +2266,7 @@ namespace AXLLibrary
                 var SoapRequestSR = new StreamReader(SoapRequestStream);
                 string SoapRequest = SoapRequestSR.ReadToEnd();
 
-                SoapRequest = SoapRequest.Replace("IISEPII", SEP);
+                SoapRequest = SoapRequest.Replace("IISEPII", SecurityElement.Escape(SEP));
 
                 string xmlString = ExecuteSOAPRequest3("http://schemas.cisco.com/ast/soap/action/#RisPort#SelectCmDevice", SoapRequest, AXLServiceType.RisPort);
 
@@ -2403,7 +2410,7 @@ namespace AXLLibrary
                 var SoapRequestSR = new StreamReader(SoapRequestStream);
                 string SoapRequest = SoapRequestSR.ReadToEnd();
 
-                SoapRequest = SoapRequest.Replace("||NAME||", query);
+                SoapRequest = SoapRequest.Replace("||NAME||", SqlValue(query));
  
                 string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -2769,7 +2776,7 @@ namespace AXLLibrary
                 string SoapRequest = SoapRequestSR.ReadToEnd();
 
                 SoapRequest = SoapRequest.Replace("||SESSION||", sess);
-                SoapRequest = SoapRequest.Replace("||NUMBER||", number);
+                SoapRequest = SoapRequest.Replace("||NUMBER||", SecurityElement.Escape(number));
                 SoapRequest = SoapRequest.Replace("||SERVER||", server);
 
 
@@ -2790,7 +2797,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("||NUMBER||", number);
+            SoapRequest = SoapRequest.Replace("||NUMBER||", SqlValue(number));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 
@@ -2818,7 +2825,7 @@ namespace AXLLibrary
                 string SoapRequest = SoapRequestSR.ReadToEnd();
 
                 SoapRequest = SoapRequest.Replace("||SESSION||", sess);
-                SoapRequest = SoapRequest.Replace("||NUMBER||", number);
+                SoapRequest = SoapRequest.Replace("||NUMBER||", SecurityElement.Escape(number));
                 SoapRequest = SoapRequest.Replace("||SERVER||", server);
 
 
@@ -2947,7 +2954,7 @@ namespace AXLLibrary
                 var SoapRequestSR = new StreamReader(SoapRequestStream);
                 string SoapRequest = SoapRequestSR.ReadToEnd();
 
-                SoapRequest = SoapRequest.Replace("||SEP||", sep);
+                SoapRequest = SoapRequest.Replace("||SEP||", SqlValue(sep));
 
 
                 string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
@@ -2986,7 +2993,7 @@ namespace AXLLibrary
             var SoapRequestSR = new StreamReader(SoapRequestStream);
             string SoapRequest = SoapRequestSR.ReadToEnd();
 
-            SoapRequest = SoapRequest.Replace("IINAMEII", ext);
+            SoapRequest = SoapRequest.Replace("IINAMEII", SqlValue(ext));
 
             string xmlString = ExecuteSOAPRequest2(dbver, SoapRequest, AXLServiceType.RisPort);
 

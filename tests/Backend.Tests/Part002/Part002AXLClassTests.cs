@@ -22,6 +22,8 @@ namespace Backend.Tests
             Assert.Equal("Lobby Phone", ax.GetName2Part("1001", "PT_Lobby"));
             Assert.Equal("Mary Jones", ax.GetName("1002"));
             Assert.Equal("John, Smith, 1001, Sales, mjones, jsmith@example.com, 5550101, 5550201, Rep, jsmith", ax.GetEndUser2("1001"));
+            // a user id with an apostrophe reaches CUCM's SQL as a value
+            Assert.Equal("Pat, ONeil, 1004, Support", ax.GetEndUser2FromEndUserID("o'neil"));
         }
 
         [Fact]
